@@ -1,0 +1,80 @@
+using Dordetia.Common;
+using Dordetia.DB;
+using DordetiaCommon;
+using System;
+using System.Reflection;
+using System.Runtime.InteropServices;
+
+namespace RensaRex
+{
+	/// <summary>
+	/// Reports login state and sets the CLSID in the folder's desktop.ini, so the explorer shows
+	/// the login or logout icon.
+	/// </summary>
+	public class CheckLogInStatusProcessor : DordetiaProcessorBase
+	{
+		[DllImport("kernel32.dll")]
+		static extern int WritePrivateProfileString(string lpApplicationName, string lpKeyName, string lpstring, string lpFileName);
+
+		public override void Process()
+		{
+			try
+			{
+				var req_body = new CheckLogInStatusRequestMessage();
+				req_body.Header = requestHeader;
+				req_body.Read(Data);
+
+				LogInStatus logInStatus = LogInStatus.Logout;
+
+				Account account;
+				{
+					var guid = req_body.Header.Guid;
+					account = DataHelper.GetAccountByGUID(guid.ToString());
+				}
+				if (account == null)
+				{
+					new CheckLogInStatusResponseMessage().DisposeMemory(requestHeader.MemoryName);
+					return;
+				}
+
+				//-- レジストリ上のshellクラスIDの設定
+				string path = System.IO.Path.Combine(account.DordetiaFolder, "desktop.ini");
+				string section = ".ShellClassInfo";
+				string key = "CLSID";
+
+				try
+				{
+					// If the cast fails, the state stays Logout, so the logout icon and status are
+					// reported.
+					logInStatus = (LogInStatus)account.LogInFlg;
+				}
+				catch (Exception ex)
+				{
+					Log.WriteException(MethodBase.GetCurrentMethod(), ex);
+				}
+
+				if (logInStatus == LogInStatus.Login)
+				{
+					// Writes CLSID under .ShellClassInfo in desktop.ini in the account's cabinet
+					// folder.
+					WritePrivateProfileString(section, key, ClantInfo.RensaRexGuid, path);
+				}
+				else
+				{
+					WritePrivateProfileString(section, key, ClantInfo.RensaRexLogoutGuid, path);
+				}
+
+				new CheckLogInStatusResponseMessage
+				{
+					LogInStatus = logInStatus,
+				}.Write(req_body.Header.MemoryName);
+
+			}
+			catch (Exception ex)
+			{
+				Log.WriteException(MethodBase.GetCurrentMethod(), ex);
+				new CheckLogInStatusResponseMessage().DisposeMemory(requestHeader.MemoryName);
+			}
+		}
+	}
+}

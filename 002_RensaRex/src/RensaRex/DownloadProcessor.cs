@@ -1,0 +1,60 @@
+using Dordetia.Common;
+using DordetiaCommon;
+using System;
+using System.IO;
+using System.Reflection;
+
+namespace RensaRex
+{
+	public class DownloadProcessor : DordetiaProcessorBase
+	{
+		public override void Process()
+		{
+			try
+			{
+				var req_body = new DownloadRequestMessage();
+				req_body.Header = requestHeader;
+				req_body.Read(Data);
+
+				Account account;
+				{
+					var guid = req_body.Header.Guid;
+					account = Dordetia.DB.DataHelper.GetAccountByGUID(guid.ToString());
+				}
+				if (account == null)
+				{
+					new DownloadResponseMessage().DisposeMemory(requestHeader.MemoryName);
+					return;
+				}
+
+				var resp_body = new DownloadResponseMessage();
+
+				var resp_header = new ResponseMessageHeader
+				{
+					Version = 100,
+					ProcessCode = ProcessCode.DownLoad,
+					Guid = requestHeader.Guid,
+				};
+
+				DownloadMessage message = new DownloadMessage();
+
+				message.Path = req_body.DownloadPath;
+				// The temp file name is the download's name without extension plus ".__dordetia__" in
+				// the user temp folder, e.g. report.pdf gives report.__dordetia__. Names that differ
+				// only by extension share one temp path.
+				message.TemporaryPath = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(req_body.DownloadPath) + ".__dordetia__");
+				message.Guid = account.GUID;
+				message.Date = DateTime.Now;
+				message.DownloadType = DownloadType.AUTO;
+
+				// The download is queued with AUTO type.
+				Static.Instance.Thread4Download.Add(message);
+			}
+			catch (Exception ex)
+			{
+				Log.WriteException(MethodBase.GetCurrentMethod(), ex);
+				new DownloadResponseMessage().DisposeMemory(requestHeader.MemoryName);
+			}
+		}
+	}
+}

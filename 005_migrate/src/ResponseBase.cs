@@ -1,0 +1,9 @@
+namespace migrate
+{
+    public class ResponseBase
+    {
+        public ResponseBase()
+        {
+        }
+    }
+}

@@ -1,0 +1,53 @@
+namespace PelnoNor
+{
+	using System;
+	using System.Collections.Generic;
+	using System.IO;
+
+	/// <summary>
+	/// Query with no body. Only the header is encoded.
+	/// </summary>
+	public class QueryObjectTrashRequestMessage : DordetiaMessageRequestBodyBase
+	{
+		public override int DataNum
+		{
+			get
+			{
+				return 0;
+			}
+		}
+
+		public override int DataLength
+		{
+			get
+			{
+				return 0;
+			}
+		}
+
+		public QueryObjectTrashRequestMessage()
+		{
+		}
+
+		public QueryObjectTrashRequestMessage(DordetiaMessageHeaderBase header) : base(header)
+		{
+		}
+
+		public override string Write()
+		{
+			string result;
+			using (new MemoryStream())
+			{
+				byte[] first = this.header.Write();
+				// The body is always empty, so the Base64 text encodes only the header bytes.
+				byte[] buffer = new byte[0];
+				List<byte> message = new List<byte>(first.Length + buffer.Length);
+				message.AddRange(first);
+				message.AddRange(buffer);
+				string text = Convert.ToBase64String(message.ToArray());
+				result = text;
+			}
+			return result;
+		}
+	}
+}
