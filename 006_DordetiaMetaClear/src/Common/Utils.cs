@@ -18,6 +18,11 @@ namespace DordetiaMetaClear.Common
             {
                 return System.Security.Principal.WindowsIdentity.GetCurrent().User.ToString();
             }
+            catch (NotImplementedException)
+            {
+                // Mono にはSIDが無いため、ユーザー名をSIDとして使う
+                return System.Security.Principal.WindowsIdentity.GetCurrent().Name;
+            }
             catch (Exception)
             {
                 // Returns null, not an empty string, when the identity cannot be read.

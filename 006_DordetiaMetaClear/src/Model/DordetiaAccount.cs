@@ -141,7 +141,7 @@ namespace DordetiaMetaClear.Model
 
             // The file is <id>_account.db under CommonApplicationData\CompanyName\ProductName, the
             // same path CheckDBFile tests. For example, id "abc" opens "...\abc_account.db".
-            return string.Format("data source=\"{0}\\{1}{2}\";default timeout=300;enlist=false;default isolationlevel=ReadCommitted;pooling=true;page size=2048;cache size=5000;", filePath, id, "_account.db");
+            return string.Format("data source=\"{0}\";default timeout=300;enlist=false;default isolationlevel=ReadCommitted;pooling=true;page size=2048;cache size=5000;", System.IO.Path.Combine(filePath, id + "_account.db"));
         }
 
         private static bool CheckDBFile(string id)
@@ -151,7 +151,7 @@ namespace DordetiaMetaClear.Model
                 Application.CompanyName,
                 Application.ProductName);
 
-            if (File.Exists(string.Format(@"{0}\{1}{2}", filePath, id, "_account.db")))
+            if (File.Exists(System.IO.Path.Combine(filePath, id + "_account.db")))
                 return true;
 
             return false;
