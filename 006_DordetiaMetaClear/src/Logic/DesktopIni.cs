@@ -62,6 +62,8 @@ namespace DordetiaMetaClear.Logic
             string guid = sb.ToString();
             guid = guid.Replace("{{", "{").Replace("}}", "}");
             desktopIni.AccountGuid = new Guid(guid);
+            // コンフリクトファイルはGUIDを名前にしたフォルダ (makecb が作る) に退避されている
+            desktopIni.ConflictDirectoryName = "{" + desktopIni.AccountGuid.ToString() + "}";
             sb.Clear();
             WinApi.GetPrivateProfileString("PelnoNor", "Cabinet", "", sb, (uint)sb.Capacity, fileName);
             desktopIni.CabinetPath = sb.ToString();
