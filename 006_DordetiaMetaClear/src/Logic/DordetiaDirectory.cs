@@ -239,13 +239,12 @@ namespace DordetiaMetaClear.Logic
         }
 
         /// <summary>
-        /// Replaces the last character with "_", so the path is expected to end with a separator:
-        /// "C:\Dordetia\" becomes "C:\Dordetia_". Without the separator the name loses a letter:
-        /// "C:\Dordetia" becomes "C:\Doca_".
+        /// Replaces the trailing separator with "_", or appends "_": "C:\Dordetia\" and
+        /// "C:\Dordetia" both become "C:\Dordetia_".
         /// </summary>
         private string CreateEscapedDirectoryPath(string directory)
         {
-            return directory.Substring(0, directory.Length - 1) + "_";
+            return directory.TrimEnd(Path.DirectorySeparatorChar) + "_";
         }
 
         /// <summary>
