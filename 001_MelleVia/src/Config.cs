@@ -469,7 +469,7 @@ namespace MelleVia
             {
                 // In manual mode the registry address and port are used as stored; every other
                 // mode asks the system proxy for the matching server URL.
-                if (ProxyUserMode == (int)ProxyUserModeType.CONFSET)
+                if (ProxyUserMode == (int)ProxyUserModeType.USEPROXY)
                 {
                     address1 = ProxyAddress;
                     port1 = ProxyPort;

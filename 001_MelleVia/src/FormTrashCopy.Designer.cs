@@ -124,6 +124,7 @@ namespace MelleVia
 			this.buttonCancel.TabIndex = 4;
 			this.buttonCancel.Text = "キャンセル";
 			this.buttonCancel.UseVisualStyleBackColor = true;
+			this.buttonCancel.Click += new System.EventHandler(this.buttonCancel_Click);
 			// 
 			// labelPathName
 			// 
