@@ -50,7 +50,7 @@ namespace MelleVia
             // The id becomes part of the file name, so for example GUID "abc" maps to
             // "abc_account.db" under CommonApplicationData\Company\Product; CheckDBFile must build
             // the same path.
-            return "data source=\"" + Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), Application.CompanyName, Application.ProductName) + @"\" + id + "_account.db" + "\";" +
+            return "data source=\"" + Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), Application.CompanyName, Application.ProductName, id + "_account.db") + "\";" +
             "default timeout=300;" +
             "enlist=false;" +
             "default isolationlevel=ReadCommitted;" +
@@ -66,7 +66,7 @@ namespace MelleVia
         /// <returns>true:存在する  false:存在しない</returns>
         private static bool CheckDBFile(string id)
         {
-            string strAccountDBPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), Application.CompanyName, Application.ProductName) + @"\" + id + "_account.db";
+            string strAccountDBPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), Application.CompanyName, Application.ProductName, id + "_account.db");
             return File.Exists(strAccountDBPath);
         }
     }

@@ -240,9 +240,9 @@ namespace MelleVia
                         Log.Write("どこでもキャビネットフォルダー配下指定");
                         MessageBox.Show(this, "どこでもキャビネットフォルダー配下は指定できません。", Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
                     }
-                    else if (newCopyPath.StartsWith(Environment.GetEnvironmentVariable(Environment.Is64BitOperatingSystem ? "ProgramW6432" : "ProgramFiles"), true, CultureInfo.CurrentCulture) ||
-                        newCopyPath.StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), true, CultureInfo.CurrentCulture) ||
-                        newCopyPath.StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.Windows), true, CultureInfo.CurrentCulture))
+                    else if (IsUnderSpecialFolder(newCopyPath, Environment.GetEnvironmentVariable(Environment.Is64BitOperatingSystem ? "ProgramW6432" : "ProgramFiles")) ||
+                        IsUnderSpecialFolder(newCopyPath, Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData)) ||
+                        IsUnderSpecialFolder(newCopyPath, Environment.GetFolderPath(Environment.SpecialFolder.Windows)))
                     {
                         // 特殊フォルダー
                         Log.Write("Windows特殊フォルダー配下指定");
@@ -291,7 +291,7 @@ namespace MelleVia
                     // it match, but a sibling that only shares the prefix does not. With
                     // DordetiaFolder "C:\Cab", "C:\Cab\a" and "C:\Cab" match, while "C:\Cab2" does
                     // not.
-                    if ((path + "\\").StartsWith(account.Value.DordetiaFolder + "\\", StringComparison.CurrentCultureIgnoreCase))
+                    if ((path + Path.DirectorySeparatorChar).StartsWith(account.Value.DordetiaFolder + Path.DirectorySeparatorChar, StringComparison.CurrentCultureIgnoreCase))
                     {
                         result = true;
                         break;
@@ -299,6 +299,16 @@ namespace MelleVia
                 }
             }
             return result;
+        }
+
+        /// <summary>
+        /// 特殊フォルダー配下判定
+        /// </summary>
+        /// <param name="path">パス</param>
+        /// <param name="specialFolder">特殊フォルダー（Mono では空や未設定のものがあり、それは配下とみなさない）</param>
+        private static bool IsUnderSpecialFolder(string path, string specialFolder)
+        {
+            return !string.IsNullOrEmpty(specialFolder) && path.StartsWith(specialFolder, true, CultureInfo.CurrentCulture);
         }
 
         /// <summary>

@@ -97,6 +97,11 @@ namespace MelleVia
                 var cid = WindowsIdentity.GetCurrent();
                 return cid.User.ToString();
             }
+            catch (NotImplementedException)
+            {
+                // Mono には SID がないので、ユーザー名で代える
+                return WindowsIdentity.GetCurrent().Name;
+            }
             catch (Exception)
             {
                 return null;
