@@ -163,9 +163,9 @@ namespace MelleVia
                                 // and the exception ends up in the result.
                                 TrashFile lastTrashFile = trashFiles[trashFiles.Count - 1];
                                 // The next page starts after the last item, keyed by objectId plus
-                                // modifyTime written with a fixed +09:00 offset and URL-escaped,
+                                // modifyTime written with the local offset and URL-escaped,
                                 // e.g. 2020-01-02T03:04:05.678+09:00.
-                                var markers = string.Format("&marker={0}&markerModifyTime={1}" , lastTrashFile.objectId , Uri.EscapeDataString( lastTrashFile.modifyTime.ToString("yyyy-MM-ddTHH:mm:ss.fff+09:00")));
+                                var markers = string.Format("&marker={0}&markerModifyTime={1}" , lastTrashFile.objectId , Uri.EscapeDataString( lastTrashFile.modifyTime.ToString("yyyy-MM-ddTHH:mm:ss.fffzzz")));
                                 // Rebuilt from the base query so the markers of earlier pages do
                                 // not pile up.
                                 requestUri = account.UserAPIUrl + requestBaseUri + markers;
