@@ -13,19 +13,15 @@ namespace CloudServer
         {
             int port = 8080;
             Server server = new Server();
-            if (args.Length % 2 != 0)
+            for (int i = 0; i < args.Length; i += 2)
             {
-                args = new[] { "--help", "" };
-            }
-            for (int i = 0; i + 1 < args.Length; i += 2)
-            {
-                string value = args[i + 1];
-                switch (args[i])
+                string value = i + 1 < args.Length ? args[i + 1] : "";
+                switch (value.Length == 0 ? "" : args[i])
                 {
                     case "--port": port = int.Parse(value); break;
                     case "--account":
-                        int colon = value.IndexOf(':');
-                        server.Accounts[value.Substring(0, colon)] = value.Substring(colon + 1);
+                        string[] account = value.Split(new[] { ':' }, 2);
+                        server.Accounts[account[0]] = account.Length > 1 ? account[1] : "";
                         break;
                     case "--trash": server.Trash = new Trash(value); break;
                     case "--page-size": server.PageSize = int.Parse(value); break;
