@@ -320,12 +320,12 @@ public class CopyHookExt : ICopyHook
             // Only paths the service has metadata for are offered for download before the rename.
             List<string> folders = new List<string>();
             var infoX = MessageHelper.GetInfo(accountGuid, srcFolder);
-            if (infoX != null && !infoX.HasAttribute(ObjectAttribute.MetadataNotFound))
+            if (infoX != null && !infoX.HasAttribute(ObjectAttribute.NoMetaData))
             {
                 folders.Add(srcFolder);
             }
             var infoY = MessageHelper.GetInfo(accountGuid, dstFolder);
-            if (infoY != null && !infoY.HasAttribute(ObjectAttribute.MetadataNotFound))
+            if (infoY != null && !infoY.HasAttribute(ObjectAttribute.NoMetaData))
             {
                 folders.Add(dstFolder);
             }

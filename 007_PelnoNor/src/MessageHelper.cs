@@ -165,7 +165,7 @@ namespace PelnoNor
             Utils client = new Utils();
             string memoryValue = string.Empty;
             // Returned unchanged when the reply is empty.
-            var data = new LockData { LockStatus = LockStatus.UNLOCK } ;
+            var data = new LockData { LockStatus = LockStatus.NoLocked } ;
             using (var mf = Utils.CreateMemoryFile(guid.ToString(), 1000))
             {
                 if (mf == null) { throw new ApplicationException("メモリ割り当てに失敗しました。"); }
@@ -180,9 +180,9 @@ namespace PelnoNor
             // The first line is the numeric lock status, and Convert.ToInt32 throws
             // FormatException on non-numeric text.
             data.LockStatus = (LockStatus)Convert.ToInt32(results[0]);
-            if (data.LockStatus == LockStatus.OTHERLOCK)
+            if (data.LockStatus == LockStatus.OtherLocked)
             {
-                // A second line, the lock holder's name, is read only for OTHERLOCK.
+                // A second line, the lock holder's name, is read only for OtherLocked.
                 data.LockUserName = results[1].ToString();
             }
 
