@@ -52,13 +52,13 @@ namespace PelnoNor
             {
                 string root;
                 string escape;
-                if (!Utils.IsDordetiaFolder(path, out root) || Utils.IsEscapeFolder(path, out escape)
-                    || (accountGuid != null && accountGuid != Utils.GetGUID(root)))
+                string guid = Utils.IsDordetiaFolder(path, out root) && !Utils.IsEscapeFolder(path, out escape) ? Utils.GetGUID(root) : null;
+                if (guid == null || (accountGuid != null && accountGuid != guid))
                 {
                     accountGuid = null;
                     return;
                 }
-                accountGuid = Utils.GetGUID(root);
+                accountGuid = guid;
             }
         }
 
