@@ -985,7 +985,7 @@ namespace RensaRex
                 }
 
                 // 常時ロックの場合は状態を変更しない
-                if (clntobj.LockFlg != (int)FlgType.OnAlways)
+                if (clntobj.LockFlg != (int)FlgType.OTHER)
                 {
                     if(lockStatusResult == DordetiaLockStatus.Locked)
                     {
@@ -1030,14 +1030,14 @@ namespace RensaRex
         /// <param name="jobdata">The jobdata.</param>
         protected override void SaveJobData(Message msg, JobData jobdata)
         {
-            jobdata.Type = (int)Define.JobType.Download;
+            jobdata.Type = (int)JobDataType.DOWNLOAD;
             jobdata.Path = msg.Path;
             Account account = DataHelper.GetAccountByGUID(msg.Guid);
             // The job key is the path relative to the account folder with forward slashes. For
             // example, C:\Dordetia\a\b.txt under C:\Dordetia becomes "a/b.txt".
             jobdata.Key = Utils.MakeRelativePath(account.DordetiaFolder, msg.Path).Replace("\\", "/");
             jobdata.OptionalData = "";
-            jobdata.Direction = (int)Define.Direction.Download;
+            jobdata.Direction = (int)JobDirection.Download;
       
         }
 

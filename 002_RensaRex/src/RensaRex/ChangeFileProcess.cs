@@ -921,12 +921,12 @@ namespace RensaRex
 
         protected override void SaveJobData(Message msg, JobData jobdata)
         {
-            jobdata.Type = (int)DataType.Upload;
+            jobdata.Type = (int)JobDataType.CHANGE;
             jobdata.Path = msg.Path;
             Account account = DataHelper.GetAccountByGUID(msg.Guid);
             jobdata.Key = Utils.MakeRelativePath(account.DordetiaFolder, msg.Path).Replace("\\", "/");
             jobdata.OptionalData = "";
-            jobdata.Direction = (long)ProcessType.Upload;
+            jobdata.Direction = (int)JobDirection.Upload;
         }
 
         /// <summary>

@@ -30,7 +30,7 @@ namespace RensaRex
 					Message message;
 					// If the auto-download bit is set, an auto-download change is queued; any
 					// other attribute gives a virtual change.
-					if((param.Attribute & Attribute.AttrAutoDownload) == Attribute.AttrAutoDownload)
+					if((param.Attribute & AttributeType.Auto) == AttributeType.Auto)
 					{
 						message = new ChangeAutoDownloadMessage() { IsRecursive = param.IsRecursive, Hierarchy = 0 };
 					}

@@ -25,7 +25,7 @@ namespace RensaRex
                 requestMessage.Header = requestHeader;
                 requestMessage.Read(Data);
 
-                LockStatus lockStatus = LockStatus.UNLOCK;
+                LockStatus lockStatus = LockStatus.NoLocked;
 
                 var account = DataHelper.GetAccountByGUID(requestMessage.Header.Guid.ToString());
                 if (account == null)
@@ -43,7 +43,7 @@ namespace RensaRex
                 // lock flag is zero.
                 if (clntobj != null && clntobj.LockFlg != 0)
                 {
-                    lockStatus = LockStatus.LOCK;
+                    lockStatus = LockStatus.SelfLocked;
                 }
 
                 var responseMessage = new CheckLockResponseMessage()

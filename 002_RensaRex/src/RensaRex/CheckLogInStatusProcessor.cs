@@ -24,7 +24,7 @@ namespace RensaRex
 				req_body.Header = requestHeader;
 				req_body.Read(Data);
 
-				LogInStatus logInStatus = LogInStatus.Logout;
+				LogInStatus logInStatus = LogInStatus.LogOut;
 
 				Account account;
 				{
@@ -53,7 +53,7 @@ namespace RensaRex
 					Log.WriteException(MethodBase.GetCurrentMethod(), ex);
 				}
 
-				if (logInStatus == LogInStatus.Login)
+				if (logInStatus == LogInStatus.LogIn)
 				{
 					// Writes CLSID under .ShellClassInfo in desktop.ini in the account's cabinet
 					// folder.

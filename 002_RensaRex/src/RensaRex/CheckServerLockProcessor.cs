@@ -26,7 +26,7 @@ namespace RensaRex
 				req_body.Read(Data);
 
 				var lockData = new LockData();
-				lockData.LockStatus = LockStatus.Unlock;
+				lockData.LockStatus = LockStatus.NoLocked;
 				var lockUserName = string.Empty;
 
 				Account account;
@@ -51,7 +51,7 @@ namespace RensaRex
 
 				// UnDecided means the state could not be found, so the memory is released instead
 				// of answering.
-				if (lockData.LockStatus != LockStatus.UnDecided)
+				if (lockData.LockStatus != LockStatus.Error)
 				{
 					resp_body.LockStatus = lockData.LockStatus;
 					resp_body.LockUesrName = lockData.LockUserName;
@@ -84,14 +84,14 @@ namespace RensaRex
 			ClntObject clntobj = DataHelper.GetClntObjectByPathUpper(account.GUID, Path.Combine(account.DordetiaFolder, rpath));
 			if (clntobj == null)
 			{
-				lockData.LockStatus = LockStatus.UnDecided;
+				lockData.LockStatus = LockStatus.Error;
 				return lockData;
 			}
 
 			// If the first check is undecided, it is retried once after 100 ms. Thread.Sleep
 			// blocks the thread meanwhile.
 			lockData = await CheckHeadLock(clntobj, account);
-			if (lockData.LockStatus == LockStatus.UnDecided)
+			if (lockData.LockStatus == LockStatus.Error)
 			{
 				Thread.Sleep(100);
 				lockData = await CheckHeadLock(clntobj, account);
@@ -123,7 +123,7 @@ namespace RensaRex
 					//-- サーバー上がアンロック状態の場合
 					if (response.XDordetiaLockStatus == DordetiaLockStatus.Unlocked)
 					{
-						lockData.LockStatus = LockStatus.Unlock;
+						lockData.LockStatus = LockStatus.NoLocked;
 					}
 					//-- ロック所有者IDの有無により、自端末保持か
 					else if (response.XDordetiaLockOwnerId != string.Empty)
@@ -139,16 +139,16 @@ namespace RensaRex
 					}
 
 					//-- サーバー上のロック状態によりローカルDB更新.
-					if (clntobj != null && clntobj.LockFlg != (int)FILE_LOCK_STATUS.CONFLICTED)
+					if (clntobj != null && clntobj.LockFlg != (int)FlgType.OTHER)
 					{
 						if (lockData.LockStatus == LockStatus.SelfLocked)
 						{
-							if ((long)clntobj.LockFlg == (int)FILE_LOCK_STATUS.NON_LOCKED)
+							if ((long)clntobj.LockFlg == (int)FlgType.OFF)
 							{
 								DataHelper.UpdateLock(account.GUID, clntobj.ID, DordetiaLockStatus.Locked);
 							}
 						}
-						else if (clntobj.LockFlg == (int)FILE_LOCK_STATUS.SELF_LOCKED)//-- サーバー上がアンロックなら、ローカルDBがロック(1)ならアンロック
+						else if (clntobj.LockFlg == (int)FlgType.ON)//-- サーバー上がアンロックなら、ローカルDBがロック(1)ならアンロック
 						{
 							DataHelper.UpdateLock(account.GUID, clntobj.ID, DordetiaLockStatus.Unlocked);
 						}

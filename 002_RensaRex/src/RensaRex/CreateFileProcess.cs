@@ -5,7 +5,6 @@ using System.Net;
 using Dordetia.Common;
 using System.IO;
 using Dordetia.DB;
-using DordetiaCommon.Win;
 using System.Threading.Tasks;
 using RensaRex.Properties;
 
@@ -872,12 +871,12 @@ namespace RensaRex
         {
             // Stores the job with the same forward-slash relative key as the upload, so a restored
             // job targets the same object.
-            jobdata.Type = (long)RensaRex.MessageType.CREATE_FILE;
+            jobdata.Type = (int)JobDataType.CREATE;
             jobdata.Path = msg.Path;
             Account account = DataHelper.GetAccountByGUID(msg.Guid);
             jobdata.Key = Utils.MakeRelativePath(account.DordetiaFolder, msg.Path).Replace(Const.BACK_SLASH.ToString(), Const.FORWARD_SLASH.ToString());
             jobdata.OptionalData = "";
-            jobdata.Direction = (long)DirectionType.UPLOAD;
+            jobdata.Direction = (int)JobDirection.Upload;
         }
 
         private void RecoveryOnError(Account account, string targetPath, ErrorStatus errorStatus)

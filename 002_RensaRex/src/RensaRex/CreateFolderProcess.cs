@@ -8,7 +8,6 @@ using Dordetia.DB;
 using RensaRex.Properties;
 using System.Net;
 using System.IO;
-using RensaRex.Util;
 using System.Reflection;
 using Newtonsoft.Json;
 using System.Runtime.InteropServices;
@@ -118,7 +117,7 @@ namespace RensaRex
             {
                 // An existing row with DownloadFlg ON lets the job go on; any other existing row
                 // means the create was already recorded and the job stops.
-                if (clntObject.DownloadFlg == (int)DownloadFlgType.ON)
+                if (clntObject.DownloadFlg == (int)FlgType.ON)
                 {
                     return Process.ProcEnd.Complete;
                 }
@@ -165,7 +164,7 @@ namespace RensaRex
 
                 // 親フォルダのリトライを追加
                 CreateMessage cMsg = new CreateMessage();
-                cMsg.ObjectType = Dordetia.Common.ObjectType.FOLDER;
+                cMsg.ObjectType = ObjectType.FOLDER;
                 cMsg.Path = parentPath;
                 cMsg.Guid = accountGuid;
                 cMsg.Date = DateTime.Now;
@@ -464,13 +463,13 @@ namespace RensaRex
 
                 bool updateFlg, deleteFlag;
 
-                updateFlg = DataHelper.UpdateSvrFromWebPart(msg.ClntObject.ID, key, (long)Dordetia.Common.SyncType.SYNC, msg.LastModified, msg.Etag, null, uploadFlg, (long)deleteFlg, folderAccessTime, msg.ExecuteDate, msg.Guid) < 0;
+                updateFlg = DataHelper.UpdateSvrFromWebPart(msg.ClntObject.ID, key, (long)DordetiaObjectType.FOLDER, msg.LastModified, msg.Etag, null, uploadFlg, (long)deleteFlg, folderAccessTime, msg.ExecuteDate, msg.Guid) < 0;
                 if (updateFlg == true)
                 {
                     Log.Write(MethodBase.GetCurrentMethod(), "(UpdateSvrFromWebPart)DB更新失敗", account, msg.Path);
                 }
 
-                deleteFlag = DataHelper.UpdateDeleteFlg(account, msg.ClntObject.ID, (long)DeleteFlgType.OFF) < 0;
+                deleteFlag = DataHelper.UpdateDeleteFlg(account, msg.ClntObject.ID, (long)FlgType.OFF) < 0;
                 if (deleteFlag == true)
                 {
                     Log.Write(MethodBase.GetCurrentMethod(), "(UpdateDeleteFlg)DB更新失敗", account, msg.Path);
@@ -486,7 +485,7 @@ namespace RensaRex
                         outMsg.Guid = msg.Guid;
                         outMsg.Path = msg.Path;
                         outMsg.Date = DateTime.Now;
-                        outMsg.ObjectType = Dordetia.Common.ObjectType.FOLDER;
+                        outMsg.ObjectType = ObjectType.FOLDER;
                         Static.Instance.Thread4FEMng.Add(outMsg);
                     }
                 }
@@ -508,7 +507,7 @@ namespace RensaRex
 
                 // On an exception the processing flag is cleared so the row is not left locked in
                 // progress.
-                bool updateFlg = DataHelper.UpdateProc(account.GUID, msg.ClntObject.ID, (long)DeleteFlgType.OFF) < 0;
+                bool updateFlg = DataHelper.UpdateProc(account.GUID, msg.ClntObject.ID, (long)FlgType.OFF) < 0;
                 if (updateFlg == true)
                 {
                     Log.Write(MethodBase.GetCurrentMethod(), "(Exception)処理中フラグOFF失敗", account, msg.Path);
@@ -538,7 +537,7 @@ namespace RensaRex
                 {
                     parent = System.IO.Path.GetDirectoryName(parent);
                     SvrObject svr = DataHelper.GetSvrObjectByPathUpper(msg.Guid, parent);
-                    if (svr != null && svr.Type == (int)ObjectType.CABINET)
+                    if (svr != null && svr.Type == (int)DordetiaObjectType.CABINET)
                     {
                         createFlag = true;
                     }
@@ -597,14 +596,14 @@ namespace RensaRex
 
         protected override void SaveJobData(Message msg, JobData jobdata)
         {
-            jobdata.Type = (int)JobData.TypeName.Folder;
+            jobdata.Type = (int)JobDataType.CREATE;
             jobdata.Path = msg.Path;
 
             var account = DataHelper.GetAccountByGUID(msg.Guid);
             // Unlike the request key, the job key has no trailing "/".
             jobdata.Key = Utils.MakeRelativePath(account.DordetiaFolder, msg.Path).Replace("\\", "/");
             jobdata.OptionalData = "";
-            jobdata.Direction = (int)JobData.DirectionType.UPLOAD;
+            jobdata.Direction = (int)JobDirection.Upload;
         }
 
         /// <summary>

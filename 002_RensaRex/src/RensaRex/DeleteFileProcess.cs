@@ -225,12 +225,12 @@ namespace RensaRex {
         }
 
         protected override void SaveJobData(Message msg, JobData jobdata) {
-            jobdata.Type = (int)JobType.LMDL;
+            jobdata.Type = (int)JobDataType.DELETE;
             jobdata.Path = msg.Path;
             Account account = DataHelper.GetAccountByGUID(msg.Guid);
             jobdata.Key = Utils.MakeRelativePath(account.DordetiaFolder, msg.Path).Replace("\\", "/");
             jobdata.OptionalData = "";
-            jobdata.Direction = (int)JobDirection.UPLOAD;
+            jobdata.Direction = (int)JobDirection.Upload;
         }
 
         /// <summary>

@@ -637,17 +637,17 @@ namespace RensaRex
                         {
                             message = new DordetiaProtocol.DirectDownloadResponseMessage();
                             ((DordetiaProtocol.DirectDownloadResponseMessage)message).Size = getObjectSize;
-                            messageHeader.ProcessCode = ProcessCode.SHELL_DOWNLOAD_RESPONSE;
+                            messageHeader.ProcessCode = ProcessCode.DirectDownload;
                         }
                         else
                         {
                             message = new DordetiaProtocol.DownloadResponseMessage();
                             ((DordetiaProtocol.DownloadResponseMessage)message).Size = getObjectSize;
-                            messageHeader.ProcessCode = ProcessCode.DOWNLOAD_RESPONSE;
+                            messageHeader.ProcessCode = ProcessCode.Download;
                         }
                         messageHeader.Version = 100;
                         messageHeader.Guid = new Guid(account.GUID);
-                        messageHeader.ReturnCode = ReturnCode.SUCCEEDED;
+                        messageHeader.ReturnCode = ReturnCode.Success;
                         messageHeader.DataNum = message.DataNum;
                         messageHeader.DataLength = message.DataLength;
                         message.Header = messageHeader;
@@ -885,17 +885,17 @@ namespace RensaRex
                                 {
                                     message = new DordetiaProtocol.DirectDownloadResponseMessage();
                                     ((DordetiaProtocol.DirectDownloadResponseMessage)message).Size = fi.Length;
-                                    messageHeader.ProcessCode = ProcessCode.SHELL_DOWNLOAD_RESPONSE;
+                                    messageHeader.ProcessCode = ProcessCode.DirectDownload;
                                 }
                                 else
                                 {
                                     message = new DordetiaProtocol.DownloadResponseMessage();
                                     ((DordetiaProtocol.DownloadResponseMessage)message).Size = fi.Length;
-                                    messageHeader.ProcessCode = ProcessCode.DOWNLOAD_RESPONSE;
+                                    messageHeader.ProcessCode = ProcessCode.Download;
                                 }
                                 messageHeader.Version = 100;
                                 messageHeader.Guid = new Guid(account.GUID);
-                                messageHeader.ReturnCode = ReturnCode.SUCCEEDED;
+                                messageHeader.ReturnCode = ReturnCode.Success;
                                 messageHeader.DataNum = message.DataNum;
                                 messageHeader.DataLength = message.DataLength;
                                 message.Header = messageHeader;
@@ -1459,11 +1459,11 @@ namespace RensaRex
 
             responseMessage = new DordetiaProtocol.DirectDownloadResponseMessage();
             ((DordetiaProtocol.DirectDownloadResponseMessage)responseMessage).Size = 0;
-            messageHeader.ProcessCode = ProcessCode.SHELL_DOWNLOAD_RESPONSE;
+            messageHeader.ProcessCode = ProcessCode.DirectDownload;
 
             messageHeader.Version = 100;
             messageHeader.Guid = new Guid(account.GUID);
-            messageHeader.ReturnCode = ReturnCode.FAILED;
+            messageHeader.ReturnCode = ReturnCode.Error;
             messageHeader.DataNum = responseMessage.DataNum;
             messageHeader.DataLength = responseMessage.DataLength;
             responseMessage.Header = messageHeader;
@@ -1491,11 +1491,11 @@ namespace RensaRex
 
             responseMessage = new DordetiaProtocol.DirectDownloadResponseMessage();
             ((DordetiaProtocol.DirectDownloadResponseMessage)responseMessage).Size = fileSize;
-            messageHeader.ProcessCode = ProcessCode.SHELL_DOWNLOAD_RESPONSE;
+            messageHeader.ProcessCode = ProcessCode.DirectDownload;
 
             messageHeader.Version = 100;
             messageHeader.Guid = new Guid(account.GUID);
-            messageHeader.ReturnCode = ReturnCode.SUCCEEDED;
+            messageHeader.ReturnCode = ReturnCode.Success;
             messageHeader.DataNum = responseMessage.DataNum;
             messageHeader.DataLength = responseMessage.DataLength;
             responseMessage.Header = messageHeader;

@@ -40,7 +40,7 @@ namespace RensaRex
                 DirectDownloadResponseMessage responseMessage1 = new DirectDownloadResponseMessage();
                 ResponseMessageHeader responseHeader = new ResponseMessageHeader();
                 responseHeader.Version = 100;
-                responseHeader.ProcessCode = ProcessCode.DOWNLOAD;
+                responseHeader.ProcessCode = ProcessCode.Download;
                 responseHeader.Guid = requestHeader.Guid;
                 DirectDownloadMessage ddMessage = new DirectDownloadMessage();
                 ddMessage.Path = requestMessage.DownloadPath;

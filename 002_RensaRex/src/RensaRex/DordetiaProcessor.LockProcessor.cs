@@ -179,7 +179,7 @@ namespace RensaRex
                 {
                     // Any pending upload job for this object means the upload is still in
                     // progress.
-                    if (jobdata.Value.Direction == (int)EDirection.UPLOAD)
+                    if (jobdata.Value.Direction == (int)JobDirection.Upload)
                     {
                         // アップロード中
                         return true;
@@ -208,7 +208,7 @@ namespace RensaRex
                         }
                         else
                         {
-                            if (clntobj.ProcFlg == (int)EProcFlg.TMP_MODIFIED)
+                            if (clntobj.ProcFlg == (int)FlgType.OTHER)
                             {
                                 // 編集中ファイル
                                 return true;

@@ -32,7 +32,7 @@ namespace RensaRex
 				var resp_header = new ResponseMessageHeader
 				{
 					Version = 100,
-					ProcessCode = ProcessCode.DownLoad,
+					ProcessCode = ProcessCode.Download,
 					Guid = requestHeader.Guid,
 				};
 

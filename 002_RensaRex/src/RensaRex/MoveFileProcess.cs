@@ -673,7 +673,7 @@ namespace RensaRex
                     relativePath = relativePath.TrimStart(new char[] { '/' });
                 }
                 // A fixed auto flag and a size of 1 are passed to the server-side record update.
-                long autoTargetFlag = (int)AutoType.AUTO;
+                long autoTargetFlag = (int)FlgType.ON;
                 long svrSize = 1;
                 DateTime svrLastAccessTime = DateTime.Now;
 
@@ -704,7 +704,7 @@ namespace RensaRex
                     if (srcClntObj != null)
                     {
                         //移動元フォルダが手動同期フォルダだった場合で、移動先が自動フォルダであった場合にDownloadを飛ばす。
-                        if (srcClntObj.AutoFlg == (int)AutoType.MANUAL && clntObj.AutoFlg == (int)AutoType.AUTO)
+                        if (srcClntObj.AutoFlg == (int)FlgType.OFF && clntObj.AutoFlg == (int)FlgType.ON)
                         {
                             DownloadMessage dlmsg = new DownloadMessage();
                             dlmsg.Guid = account.GUID;
@@ -738,7 +738,7 @@ namespace RensaRex
                         account.ID, DateTime.Now, distPath, sourcePath);
                     return ProcEnd.End;
                 }
-                FormUtils.SHChangeNotify(Define.SHCNE_UPDATEDIR, distDirectoryName);
+                FormUtils.SHChangeNotify((uint)LowLevelFileAPI.HChangeNotifyEventID.SHCNE_UPDATEDIR, distDirectoryName);
             }
             catch (Exception e)
             {

@@ -628,12 +628,12 @@ namespace RensaRex
         /// </summary>
         protected override void SaveJobData(Message msg, JobData jobdata)
         {
-            jobdata.Type = (int)ProcessType.Move;
+            jobdata.Type = (int)JobDataType.MOVE;
             jobdata.Path = ((MoveMessage)msg).DistinationPath;
             Account account = DataHelper.GetAccountByGUID(msg.Guid);
             jobdata.Key = Utils.MakeRelativePath(account.DordetiaFolder, ((MoveMessage)msg).DistinationPath).Replace("\\", "/");
             jobdata.OptionalData = ((MoveMessage)msg).SourcePath;
-            jobdata.Direction = (int)ProcessDirection.Upload;
+            jobdata.Direction = (int)JobDirection.Upload;
         }
 
         private void RecoveryOnError(Account account, string distPath, string sourcePath)

@@ -25,7 +25,7 @@ namespace RensaRex
 				var resp_header = new ResponseMessageHeader
 				{
 					Version = 100,
-					ProcessCode = ProcessCode.LogOut,
+					ProcessCode = ProcessCode.QueryLogOut,
 					Guid = requestHeader.Guid,
 				};
 
@@ -44,9 +44,9 @@ namespace RensaRex
 				try
 				{
 					// A DB failure here is only logged; the response is still written.
-					account.LogInFlg = (int)LogInStatus.Logout;
+					account.LogInFlg = (int)LogInStatus.LogOut;
 					DataHelper.UpdateAccount(account);
-					resp_header.ReturnCode = ReturnCode.Successful;
+					resp_header.ReturnCode = ReturnCode.Success;
 				}
 				catch (Exception ex)
 				{

@@ -1,14 +1,12 @@
 using Dordetia.Common;
 using Dordetia.DB;
 using DordetiaCommon;
-using DordetiaCommon.Entity;
 using System;
 using System.IO;
 using System.Net;
 using System.Reflection;
 using Account = Dordetia.Common.Account;
 using Log = Dordetia.Common.Log;
-using SyncFolders = Dordetia.Common.SyncFolders;
 using Utils = Dordetia.Common.Utils;
 
 namespace RensaRex
@@ -99,7 +97,7 @@ namespace RensaRex
 							DataHelper.UpdateAccount(account);
 						}
 
-						resp_header.ReturnCode = ReturnCode.Successful;
+						resp_header.ReturnCode = ReturnCode.Success;
 						resp_body.Write(req_body.Header.MemoryName);
 						return;
 					}
@@ -133,7 +131,7 @@ namespace RensaRex
 						// this case.
 						ErrorData.SendError(b);
 
-						resp_header.ReturnCode = ReturnCode.HaveOtherErrorWithOutDB;
+						resp_header.ReturnCode = ReturnCode.Error;
 
 						return;
 					}

@@ -44,7 +44,7 @@ namespace RensaRex
                 QueryObjectTrashResponseMessage responseMessage = new QueryObjectTrashResponseMessage();
                 ResponseMessageHeader responseHeader = new ResponseMessageHeader();
                 responseHeader.Version = 100;
-                responseHeader.ProcessCode = ProcessCode.REFRESH;
+                responseHeader.ProcessCode = ProcessCode.Refresh;
                 responseHeader.Guid = requestHeader.Guid;
 
                 id = account.ID;
@@ -143,7 +143,7 @@ namespace RensaRex
                         // disposes the shared memory.
                         ErrorData.SendError(messageStr, "");
 
-                        responseHeader.ReturnCode = ReturnCode.ERROR;
+                        responseHeader.ReturnCode = ReturnCode.Error;
 
                         return;
                     }

@@ -43,7 +43,7 @@ namespace RensaRex
                 QueryObjectVersionResponseMessage responseMessage = new QueryObjectVersionResponseMessage();
                 ResponseMessageHeader responseHeader = new ResponseMessageHeader();
                 responseHeader.Version = 100;
-                responseHeader.ProcessCode = ProcessCode.FILEVERSIONS;
+                responseHeader.ProcessCode = ProcessCode.QueryObjectVersion;
                 responseHeader.Guid = requestHeader.Guid;
 
                 string accountGuid = requestMessage.Header.Guid.ToString();
@@ -150,7 +150,7 @@ namespace RensaRex
                         // neither writes nor disposes the shared memory.
                         ErrorData.SendError(messageStr, path);
 
-                        responseHeader.ReturnCode = ReturnCode.ERROR;
+                        responseHeader.ReturnCode = ReturnCode.Error;
 
                         return;
                     }

@@ -27,7 +27,7 @@ namespace RensaRex
 
                 ResponseMessageHeader responseHeader = new ResponseMessageHeader();
                 responseHeader.Version = 100;
-                responseHeader.ProcessCode = ProcessCode.REFRESH;
+                responseHeader.ProcessCode = ProcessCode.Refresh;
                 responseHeader.Guid = requestHeader.Guid;
 
                 var account = DataHelper.GetAccountByGUID(requestMessage.Header.Guid.ToString()); ;

@@ -1,0 +1,9 @@
+namespace Dordetia.Common
+{
+    /// <summary>
+    /// 共通処理
+    /// </summary>
+    public static class Utils
+    {
+    }
+}
