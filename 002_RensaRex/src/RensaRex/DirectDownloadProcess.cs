@@ -2,6 +2,7 @@ using Dordetia;
 using Dordetia.Common;
 using DordetiaCommon;
 using DordetiaProtocol = DordetiaCommon;
+using DB = Dordetia.DB;
 using Newtonsoft.Json;
 using System;
 using System.Diagnostics;

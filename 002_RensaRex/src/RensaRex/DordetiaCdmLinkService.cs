@@ -586,7 +586,7 @@ namespace RensaRex
             return result;
         }
         //安全なファイル回復
-        protected static void ReCreateFile(Account account, string targetPath)
+        internal static void ReCreateFile(Account account, string targetPath)
         {
             // Does nothing for a path with no stored record.
             ClntObject targetClntObject = DataHelper.GetClntObjectByPathUpper(account.GUID, targetPath);
@@ -602,7 +602,7 @@ namespace RensaRex
         /// Brings a file and its stored record back to the placeholder state: empty content, not
         /// deleted, not busy, with the current file-system object ID.
         /// </summary>
-        protected static void ReCreateFile(Account account, ClntObject targetClntObject)
+        internal static void ReCreateFile(Account account, ClntObject targetClntObject)
         {
             //ファイルの中身を空にする
             if (string.IsNullOrEmpty(targetClntObject.LastModifyDate))

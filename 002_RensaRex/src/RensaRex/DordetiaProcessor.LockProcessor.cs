@@ -153,7 +153,7 @@ namespace RensaRex
             
             // Success is recorded only when there is no error message. Any error leaves the local
             // state Locked.
-            DataHelper.UpdateLock(accountGuid, clntobj.ID,(flgSuccess ? DordetiaLockStatus.Success : DordetiaLockStatus.Locked));
+            DataHelper.UpdateLock(accountGuid, clntobj.ID,(flgSuccess ? DordetiaLockStatus.Locked : DordetiaLockStatus.Locked));
             return flgSuccess;
         }
 

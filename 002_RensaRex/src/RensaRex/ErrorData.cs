@@ -160,7 +160,7 @@ namespace RensaRex
         /// blank. When a path is given, it goes on a second line with backslashes turned into
         /// forward slashes, e.g. "a\b.txt" becomes "a/b.txt".
         /// </summary>
-        public static void SendError(string msg, string path)
+        public static void SendError(string msg, string path = "")
         {
             if (string.IsNullOrEmpty(msg))
             {

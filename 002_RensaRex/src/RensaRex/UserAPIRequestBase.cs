@@ -289,9 +289,9 @@ namespace RensaRex
                    // The response wrapper can mark an HTTP success as an error. That case is
                    // raised as a ReceiveFailure so it goes through the same handling below.
                    this.response = this.GetResponse(Request.GetResponse());
-                   if (this.response.IsErrorResponse)
+                   if (((UserAPIResponseBase)this.response).IsErrorResponse)
                    {
-                       throw new System.Net.WebException(this.response.ErrorReason, System.Net.WebExceptionStatus.ReceiveFailure);
+                       throw new System.Net.WebException(((UserAPIResponseBase)this.response).ErrorReason, System.Net.WebExceptionStatus.ReceiveFailure);
                    }
                }
                catch (System.Net.WebException wex)
@@ -486,7 +486,7 @@ namespace RensaRex
 
         public UserAPIResponseBase GetResponse()
         {
-            return this.response;
+            return (UserAPIResponseBase)this.response;
         }
 
         /// <summary>

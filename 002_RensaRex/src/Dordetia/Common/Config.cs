@@ -1950,7 +1950,7 @@ namespace Dordetia.Common
 
                 // Mode USESETTING takes the address and port typed into the settings. Every other
                 // mode, including the USELAN default, asks Windows for its proxy.
-                if (ProxyUserMode == (int)ProxyUserModeType.USESETTING)
+                if (ProxyUserMode == (int)ProxyUserModeType.USEPROXY)
                 {
                     tmpproxyaddress = Config.ProxyAddress;
                     tmpproxyport = Config.ProxyPort;

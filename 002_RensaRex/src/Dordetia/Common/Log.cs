@@ -230,7 +230,7 @@ namespace Dordetia.Common
         /// <param name="loginName">使用者</param>
         /// <param name="filePath">操作対象のファイルパス</param>
         /// <param name="filePath2">操作対象のファイルパス2(ファイルパス欄に入りきらない場合、これを使用する)</param>
-        public static void WriteOperation(string operation_type, string result, string reason, string loginName, DateTime Date, string filePath, string filePath2)
+        public static void WriteOperation(string operation_type, string result, string reason, string loginName, DateTime Date, string filePath = "", string filePath2 = "")
         {
             // Each record has seven quoted, comma-separated columns in a fixed order that readers
             // of the operation log rely on. Only reason has its quotes doubled, and reason must
@@ -338,7 +338,7 @@ namespace Dordetia.Common
         /// <param name="text">出力内容</param>
         /// <param name="account">アカウント</param>
         /// <param name="path">ログに追記する情報</param>
-        public static void Write(MethodBase method, string text, Account account, string path)
+        public static void Write(MethodBase method, string text, Account account = null, string path = null)
         {
             var logger = LogManager.GetLogger(method.DeclaringType);
             StringBuilder sb = new StringBuilder();

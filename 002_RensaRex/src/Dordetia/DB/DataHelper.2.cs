@@ -561,9 +561,9 @@ namespace Dordetia.DB
                                 // The parameters are cleared here because the command text chosen
                                 // above takes a different set of named parameters.
                                 cmd.Parameters.Clear();
-                                cmd.Parameters.Add(new SQLiteParameter("proc_flg", 0));
+                                cmd.Parameters.Add(new SQLiteParameter("proc_flg", (object)0));
                                 cmd.Parameters.Add(new SQLiteParameter("comm_date", Utils.DateTimeTextOf(comm_date)));
-                                cmd.Parameters.Add(new SQLiteParameter("comm_ret", 0));
+                                cmd.Parameters.Add(new SQLiteParameter("comm_ret", (object)0));
                                 cmd.Parameters.Add(new SQLiteParameter("last_access_date", Utils.DateTimeTextOf(last_access_date)));
                                 cmd.Parameters.Add(new SQLiteParameter("id", id));
                                 cmd.Parameters.Add(new SQLiteParameter("download_flg", download_flg));

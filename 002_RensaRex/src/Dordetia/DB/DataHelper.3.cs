@@ -91,9 +91,9 @@ namespace Dordetia.DB
                             myCommand.Parameters.Add(new System.Data.SQLite.SQLiteParameter("size", size));
                             // Both proc_flg and comm_ret are reset to 0, which records a
                             // completed, successful exchange for this item.
-                            myCommand.Parameters.Add(new System.Data.SQLite.SQLiteParameter("proc_flg", 0));
+                            myCommand.Parameters.Add(new System.Data.SQLite.SQLiteParameter("proc_flg", (object)0));
                             myCommand.Parameters.Add(new System.Data.SQLite.SQLiteParameter("comm_date", Dordetia.Common.Utils.DateTimeTextOf(comm_date)));
-                            myCommand.Parameters.Add(new System.Data.SQLite.SQLiteParameter("comm_ret", 0));
+                            myCommand.Parameters.Add(new System.Data.SQLite.SQLiteParameter("comm_ret", (object)0));
                             myCommand.Parameters.Add(new System.Data.SQLite.SQLiteParameter("last_access_date", Dordetia.Common.Utils.DateTimeTextOf(last_access_date)));
                             myCommand.Parameters.Add(new System.Data.SQLite.SQLiteParameter("id", id));
                             myCommand.Parameters.Add(new System.Data.SQLite.SQLiteParameter("download_flg", download_flg));
@@ -182,7 +182,7 @@ namespace Dordetia.DB
                             // along with the delete mark.
                             myCommand.CommandText = "UPDATE clnt_object SET proc_flg = @proc_flg, del_flg=@del_flg, MODIFY_DATE=@MODIFY_DATE WHERE id = @id";
                             myCommand.Parameters.Clear();
-                            myCommand.Parameters.Add(new System.Data.SQLite.SQLiteParameter("proc_flg", 0));
+                            myCommand.Parameters.Add(new System.Data.SQLite.SQLiteParameter("proc_flg", (object)0));
                             myCommand.Parameters.Add(new System.Data.SQLite.SQLiteParameter("del_flg", delFlg));
                             myCommand.Parameters.Add(new System.Data.SQLite.SQLiteParameter("id", id));
                             myCommand.Parameters.Add(new System.Data.SQLite.SQLiteParameter("MODIFY_DATE", Dordetia.Common.Utils.DateTimeTextOf(System.DateTime.Now)));
@@ -501,9 +501,9 @@ namespace Dordetia.DB
                             // successful (0) communication result and the given time.
                             myCommand.CommandText = "UPDATE clnt_object SET proc_flg = @proc_flg, comm_date=@comm_date, comm_ret=@comm_ret , del_flg=1, lock_flg=0 WHERE id = @id";
                             myCommand.Parameters.Clear();
-                            myCommand.Parameters.Add(new System.Data.SQLite.SQLiteParameter("proc_flg", 0));
+                            myCommand.Parameters.Add(new System.Data.SQLite.SQLiteParameter("proc_flg", (object)0));
                             myCommand.Parameters.Add(new System.Data.SQLite.SQLiteParameter("comm_date", Dordetia.Common.Utils.DateTimeTextOf(comm_date)));
-                            myCommand.Parameters.Add(new System.Data.SQLite.SQLiteParameter("comm_ret", 0));
+                            myCommand.Parameters.Add(new System.Data.SQLite.SQLiteParameter("comm_ret", (object)0));
                             myCommand.Parameters.Add(new System.Data.SQLite.SQLiteParameter("id", id));
                             ret = myCommand.ExecuteNonQuery();
                             // Requires rows in both tables. If the client row is missing, the

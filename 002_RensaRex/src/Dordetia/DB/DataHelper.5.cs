@@ -689,8 +689,8 @@ namespace Dordetia.DB
                             command.Parameters.Add(new SQLiteParameter("auto_flg", auto_flg));
                             command.Parameters.Add(new SQLiteParameter("id", id));
                             // conflict_flg and unmanaged_flg are always cleared by a batch update.
-                            command.Parameters.Add(new SQLiteParameter("conflict_flg", 0));
-                            command.Parameters.Add(new SQLiteParameter("unmanaged_flg", 0));
+                            command.Parameters.Add(new SQLiteParameter("conflict_flg", (object)0));
+                            command.Parameters.Add(new SQLiteParameter("unmanaged_flg", (object)0));
                             command.Parameters.Add(new SQLiteParameter("MODIFY_DATE", Utils.DateTimeTextOf(System.DateTime.Now)));
 
                             ret = command.ExecuteNonQuery();

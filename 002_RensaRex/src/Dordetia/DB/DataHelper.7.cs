@@ -432,7 +432,7 @@ namespace Dordetia.DB
             // takes a guid opens this file, so renaming the suffix would make existing state
             // unreachable.
             return string.Format(
-                "data source=\"{0}\\{1}{2}\";" +
+                "data source=\"{0}\";" +
                     "default timeout=300;" +
                     "enlist=false;" +
                     "default isolationlevel=ReadCommitted;" +
@@ -443,10 +443,9 @@ namespace Dordetia.DB
                     Environment.GetFolderPath(
                         Environment.SpecialFolder.CommonApplicationData),
                     Application.CompanyName,
-                    Application.ProductName
-                ),
-                guid,  // Object DBはGUID
-                "_object.db"
+                    Application.ProductName,
+                    guid + "_object.db"  // Object DBはGUID
+                )
             );
         }
 
@@ -747,7 +746,7 @@ namespace Dordetia.DB
             // two separate files. The busy timeout of 300 lets a writer wait for another
             // connection instead of failing at once.
             return string.Format(
-                "data source=\"{0}\\{1}{2}\";" +
+                "data source=\"{0}\";" +
                     "default timeout=300;" +
                     "enlist=false;" +
                     "default isolationlevel=ReadCommitted;" +
@@ -758,10 +757,9 @@ namespace Dordetia.DB
                     Environment.GetFolderPath(
                         Environment.SpecialFolder.CommonApplicationData),
                     Application.CompanyName,
-                    Application.ProductName
-                ),
-                id,  // Account DBはGUID
-                "_account.db"
+                    Application.ProductName,
+                    id + "_account.db"  // Account DBはGUID
+                )
             );
         }
         #endregion

@@ -20,7 +20,7 @@ namespace Dordetia.DB
             // Builds the per-account database path under the common application data folder,
             // company and product name, then "<id>_account.db"; only existence is checked, the
             // file is not opened.
-            string accountPropertyFile = string.Format("{0}\\{1}{2}", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), Application.CompanyName, Application.ProductName), id, "_account.db");
+            string accountPropertyFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), Application.CompanyName, Application.ProductName, id + "_account.db");
             if (File.Exists(accountPropertyFile))
             {
                 return true;

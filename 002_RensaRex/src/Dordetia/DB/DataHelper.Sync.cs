@@ -234,12 +234,12 @@ namespace Dordetia.DB
                                                 cm.Parameters.Add(new SQLiteParameter("size", row.Value.Size == null ? 0 : row.Value.Size));
                                                 cm.Parameters.Add(new SQLiteParameter("auto_flg", autoFlg));
                                                 cm.Parameters.Add(new SQLiteParameter("lock_flg", row.Value.LockFlg));
-                                                cm.Parameters.Add(new SQLiteParameter("proc_flg", 0));
-                                                cm.Parameters.Add(new SQLiteParameter("del_flg", 0));
-                                                cm.Parameters.Add(new SQLiteParameter("conflict_flg", 0));
-                                                cm.Parameters.Add(new SQLiteParameter("download_flg", 0));
-                                                cm.Parameters.Add(new SQLiteParameter("fs_file_id", 0)); //ダウンロード時点では0で、後で取得しています
-                                                cm.Parameters.Add(new SQLiteParameter("unmanaged_flg", 0));
+                                                cm.Parameters.Add(new SQLiteParameter("proc_flg", (object)0));
+                                                cm.Parameters.Add(new SQLiteParameter("del_flg", (object)0));
+                                                cm.Parameters.Add(new SQLiteParameter("conflict_flg", (object)0));
+                                                cm.Parameters.Add(new SQLiteParameter("download_flg", (object)0));
+                                                cm.Parameters.Add(new SQLiteParameter("fs_file_id", (object)0)); //ダウンロード時点では0で、後で取得しています
+                                                cm.Parameters.Add(new SQLiteParameter("unmanaged_flg", (object)0));
                                                 cm.Parameters.Add(new SQLiteParameter("CREATE_DATE", DateTime.Now.DateTimeTextOf()));
                                                 cm.Parameters.Add(new SQLiteParameter("MODIFY_DATE", DateTime.Now.DateTimeTextOf()));
                                                 cm.ExecuteNonQuery();
@@ -382,8 +382,8 @@ namespace Dordetia.DB
                                             cm.Parameters.Add(new SQLiteParameter("key", row.Value.Key));
                                             cm.Parameters.Add(new SQLiteParameter("lock_flg", row.Value.LockFlg));
                                             cm.Parameters.Add(new SQLiteParameter("id", row.Value.ID));
-                                            cm.Parameters.Add(new SQLiteParameter("conflict_flg", 0));
-                                            cm.Parameters.Add(new SQLiteParameter("unmanaged_flg", 0));
+                                            cm.Parameters.Add(new SQLiteParameter("conflict_flg", (object)0));
+                                            cm.Parameters.Add(new SQLiteParameter("unmanaged_flg", (object)0));
                                             cm.Parameters.Add(new SQLiteParameter("MODIFY_DATE", DateTime.Now.DateTimeTextOf()));
                                             cm.ExecuteNonQuery();
 
