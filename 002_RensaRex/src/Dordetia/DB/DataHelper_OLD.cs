@@ -124,7 +124,7 @@ namespace Dordetia.DB
                                 // "C:\DORDETIA\A\B" gives "C:\DORDETIA\A". A path without any backslash
                                 // makes `LastIndexOf` return -1, so `Substring` throws and the
                                 // catch below ends the method without a commit.
-                                cmd.Parameters.Add(new SQLiteParameter("parent_path_upper", path_upper.Substring(0, path_upper.LastIndexOf("\\"))));
+                                cmd.Parameters.Add(new SQLiteParameter("parent_path_upper", path_upper.Substring(0, path_upper.LastIndexOf(System.IO.Path.DirectorySeparatorChar))));
                                 cmd.Parameters.Add(new SQLiteParameter("CREATE_DATE", Utils.DateTimeTextOf(DateTime.Now)));
                                 cmd.Parameters.Add(new SQLiteParameter("MODIFY_DATE", Utils.DateTimeTextOf(DateTime.Now)));
                                 ret = cmd.ExecuteNonQuery();
@@ -150,7 +150,7 @@ namespace Dordetia.DB
                                 cmd.Parameters.Add(new SQLiteParameter("etag", etag));
                                 cmd.Parameters.Add(new SQLiteParameter("size", size));
                                 cmd.Parameters.Add(new SQLiteParameter("auto_flg", auto_flg));
-                                cmd.Parameters.Add(new SQLiteParameter("parent_path_upper", path_upper.Substring(0, path_upper.LastIndexOf("\\"))));
+                                cmd.Parameters.Add(new SQLiteParameter("parent_path_upper", path_upper.Substring(0, path_upper.LastIndexOf(System.IO.Path.DirectorySeparatorChar))));
                                 cmd.Parameters.Add(new SQLiteParameter("fs_file_id", fs_file_id));
                                 cmd.Parameters.Add(new SQLiteParameter("CREATE_DATE", Utils.DateTimeTextOf(DateTime.Now)));
                                 cmd.Parameters.Add(new SQLiteParameter("MODIFY_DATE", Utils.DateTimeTextOf(DateTime.Now)));
