@@ -153,7 +153,7 @@ namespace RensaRex
             
             // Success is recorded only when there is no error message. Any error leaves the local
             // state Locked.
-            DataHelper.UpdateLock(accountGuid, clntobj.ID,(flgSuccess ? DordetiaLockStatus.Success : DordetiaLockStatus.Locked));
+            DataHelper.UpdateLock(accountGuid, clntobj.ID,(flgSuccess ? DordetiaLockStatus.Locked : DordetiaLockStatus.Locked));
             return flgSuccess;
         }
 
@@ -179,7 +179,7 @@ namespace RensaRex
                 {
                     // Any pending upload job for this object means the upload is still in
                     // progress.
-                    if (jobdata.Value.Direction == (int)EDirection.UPLOAD)
+                    if (jobdata.Value.Direction == (int)JobDirection.Upload)
                     {
                         // アップロード中
                         return true;
@@ -208,7 +208,7 @@ namespace RensaRex
                         }
                         else
                         {
-                            if (clntobj.ProcFlg == (int)EProcFlg.TMP_MODIFIED)
+                            if (clntobj.ProcFlg == (int)FlgType.OTHER)
                             {
                                 // 編集中ファイル
                                 return true;
