@@ -86,7 +86,7 @@ namespace migrate
                     {
                         con.Open();
                         //アカウント情報取得
-                        cmd.CommandText = "SELECT GUID, USER_ID, PASSWORD, DORDETIA_DIR," +
+                        cmd.CommandText = "SELECT GUID, USER_ID, PASSWORD, DORDETIA_DIR, ESCAPED_DIR," +
                                           "WIN_ACCOUNT_NAME, BUCKET_NAME, LAST_SYNC_DATE, LAST_SYC_END_DATE, SSO_SESSION_ID, " +
                                           "CERTIFICATION_SECRET_KEY, CERTIFICATION_PASSWORD, CERTIFICATION_FILE, IS_SECURE " +
                                           "FROM ACCOUNT ORDER BY USER_ID ASC ";
@@ -103,6 +103,7 @@ namespace migrate
                             account.USER_ID = row["USER_ID"].ToString();
                             account.PASSWORD = row["PASSWORD"].ToString();
                             account.DORDETIA_DIR = row["DORDETIA_DIR"].ToString();
+                            account.ESCAPED_DIR = row["ESCAPED_DIR"].ToString();
                             account.WIN_ACCOUNT_NAME = row["WIN_ACCOUNT_NAME"].ToString();
                             account.BUCKET_NAME = row["BUCKET_NAME"].ToString();
                             // DataRow returns DBNull rather than null for an empty column, so this

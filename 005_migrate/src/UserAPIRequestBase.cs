@@ -166,13 +166,7 @@ namespace migrate
                     if (Utils.IsUserApiErrorContent(resBody))
                     {
                         StreamReadWebExceptionUserAPI e2 = new StreamReadWebExceptionUserAPI(resBody, wex);
-                        if (!e2.DordetiaErrorCode.Equals("SignatureDoesNotMatch") &&
-                            !e2.DordetiaErrorCode.Equals("AccountLockout") &&
-                            !e2.DordetiaErrorCode.Equals("PasswordExpired")
-                            )
-                        {
-                            this.ExceptionConnected = e2;
-                        }
+                        this.ExceptionConnected = e2;
                     }
                     else
                     {
