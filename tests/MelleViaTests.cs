@@ -156,7 +156,7 @@ namespace Tests
 			throw new FileNotFoundException ("account.sql");
 		}
 
-		static int FreePort ()
+		internal static int FreePort ()
 		{
 			TcpListener listener = new TcpListener (IPAddress.Loopback, 0);
 			listener.Start ();

@@ -15,7 +15,7 @@ namespace Tests
 	public class RensaRexDbTests : IDisposable
 	{
 		/// <summary>Mono の ProgramData\IXLARIO CORPORATION\RensaRexClient (DataHelper が DB を開く場所)</summary>
-		static readonly string DataDir = Path.Combine (Environment.GetFolderPath (Environment.SpecialFolder.CommonApplicationData), "IXLARIO CORPORATION", "RensaRexClient");
+		internal static readonly string DataDir = Path.Combine (Environment.GetFolderPath (Environment.SpecialFolder.CommonApplicationData), "IXLARIO CORPORATION", "RensaRexClient");
 
 		readonly string guid = Guid.NewGuid ().ToString ();
 		readonly string cabinet = TestEnv.NewTempDir ();
@@ -41,7 +41,7 @@ namespace Tests
 		}
 
 		/// <summary>002 の同梱スキーマ (002_RensaRex/src/Dordetia/DB/*.sql) で DB を作る</summary>
-		static void CreateDb (string file, string schema, string sql = null, params object[] values)
+		internal static void CreateDb (string file, string schema, string sql = null, params object[] values)
 		{
 			string dir = AppDomain.CurrentDomain.BaseDirectory;
 			while (!Directory.Exists (Path.Combine (dir, "002_RensaRex")))

@@ -96,6 +96,46 @@ namespace RensaRex
         }
 
         /// <summary>
+        /// メッセージ1件を 実行前確認 → サーバー処理 → 実行後処理 の順に実行します。サーバー処理の間はジョブとして記録します。
+        /// サーバー処理が Retry のときはリトライ前の回復処理を済ませて Retry を返します(キューに戻すのは呼び出し側)。
+        /// </summary>
+        public async Task<ProcEnd> Execute(Message msg)
+        {
+            ProcEnd result = ExecuteBeforeProcess(msg);
+            if (result != ProcEnd.Complete)
+            {
+                return result;
+            }
+            if (msg.ClntObject == null)
+            {
+                msg.ClntObject = DataHelper.GetClntObjectByPathUpper(msg.Guid, msg.Path);
+            }
+            JobData jobdata = new JobData();
+            jobdata.ObjectID = msg.ClntObject == null ? 0 : msg.ClntObject.ID;
+            jobdata.Status = (int)JobStatus.Processing;
+            jobdata.CreateDate = Utils.DateTimeTextOf(DateTime.Now);
+            SaveJobData(msg, jobdata);
+            long jobid = DataHelper.InsertJobData(jobdata, msg.Guid);
+            try
+            {
+                result = await Execute2Server(msg);
+            }
+            finally
+            {
+                DataHelper.DeleteJobDataByID(jobid, msg.Guid);
+            }
+            if (result == ProcEnd.Complete)
+            {
+                return ExecuteAfterProcess(msg);
+            }
+            if (result == ProcEnd.Retry)
+            {
+                RetryProcessRecovery(msg);
+            }
+            return result;
+        }
+
+        /// <summary>
         /// 通信のタイムアウト(ミリ秒): 10分に、100KB/秒で送受信する時間を足したもの
         /// </summary>
         protected int GetTimeoutFromSize(long size)

@@ -1,11 +1,20 @@
 using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.ServiceModel;
 using System.Windows.Forms;
 using Dordetia.Common;
+using Dordetia.DB;
+using DordetiaCommon;
 
 namespace RensaRex
 {
-    static class Program
+    public static class Program
     {
+        /// <summary>Explorer 連携サービス(DordetiaCdmLinkService)のホスト</summary>
+        public static ServiceHost CdmLinkHost;
+
         /// <summary>
         /// アプリケーションのメイン エントリ ポイントです。
         /// </summary>
@@ -13,10 +22,123 @@ namespace RensaRex
         static void Main()
         {
             Log.Initialize();
-            Application.EnableVisualStyles();
-            Application.SetCompatibleTextRenderingDefault(false);
-            Static.Instance.MainForm = new MainForm();
-            Application.Run(Static.Instance.MainForm);
+            // 1ユーザーに1つだけ起動する: ロックファイルをロックできなければ起動済み
+            using (FileStream lockFile = new FileStream(Path.Combine(Path.GetTempPath(), "RensaRex." + Environment.UserName + ".lock"),
+                FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite))
+            {
+                try
+                {
+                    lockFile.Lock(0, 1);
+                }
+                catch (IOException)
+                {
+                    Log.Write(MethodBase.GetCurrentMethod(), "起動済みのため終了します");
+                    return;
+                }
+                Application.EnableVisualStyles();
+                Application.SetCompatibleTextRenderingDefault(false);
+                Initialize();
+                Application.Run(Static.Instance.MainForm);
+            }
+        }
+
+        /// <summary>
+        /// 起動処理: インストール時のアカウントの登録、共有の状態、メイン画面、キュー、起動時の同期、Explorer 連携サービス
+        /// </summary>
+        public static void Initialize()
+        {
+            RegisterInstallAccount();
+            Static s = new Static();
+            s.Accounts = Account.GetAccounts();
+            s.TempFolder = Config.Tempfolder;
+            s.Ts4FE = TimeSpan.FromMilliseconds(Config.WaitAfterFsEvent);
+            s.ServerSyncSpan = Config.ServerSyncSpan;
+            s.IsRunning = true;
+            s.IsSyncEnableInner = true;
+            s.MainForm = new MainForm();
+            Static.Instance = s;
+            foreach (Account account in s.Accounts.Values)
+            {
+                DataHelper.ProcFlgAllOff(account.GUID);
+            }
+            s.Thread4Upload = new Thread4Process();
+            s.Thread4Download = new Thread4Process();
+            s.Thread4DirectDownload = new Thread4Process();
+            s.Thread4Change = new Thread4Process();
+            s.Thread4Exp = new Thread4Process();
+            s.Thread4Sync = new Thread4Process();
+            s.Thread4FEMng = new Thread4FEMng();
+            ControlFolderService.ExecuteProcessingAtAppStrat();
+            foreach (Account account in s.Accounts.Values.Where(a => a.LogInFlg == (int)LogInStatus.LogIn))
+            {
+                RefreshMessage msg = new RefreshMessage();
+                msg.Path = account.DordetiaFolder;
+                msg.Guid = account.GUID;
+                msg.Date = DateTime.Now;
+                msg.IsFullSync = true;
+                s.Thread4Exp.Add(msg);
+            }
+            CdmLinkHost = new ServiceHost(new DordetiaCdmLinkService(), new Uri("net.pipe://localhost/DordetiaCdmLink"));
+            CdmLinkHost.Description.Behaviors.Find<ServiceBehaviorAttribute>().InstanceContextMode = InstanceContextMode.Single;
+            CdmLinkHost.AddServiceEndpoint(typeof(IDordetiaCdmLinkInterface), new NetNamedPipeBinding(), "Ipc");
+            CdmLinkHost.Open();
+        }
+
+        /// <summary>
+        /// キューとフォルダ監視、Explorer 連携サービスを止めます(処理中のジョブは最後まで実行されます)。
+        /// </summary>
+        public static void Stop()
+        {
+            Static s = Static.Instance;
+            s.IsRunning = false;
+            foreach (WorkerThread queue in new WorkerThread[] { s.Thread4Upload, s.Thread4Download, s.Thread4DirectDownload, s.Thread4Change, s.Thread4Exp, s.Thread4Sync, s.Thread4FEMng }
+                .Concat(s.Thread4FEWatchs.Values))
+            {
+                queue.Dispose();
+            }
+            CdmLinkHost.Close();
+        }
+
+        /// <summary>
+        /// インストーラーが設定したアカウント(InstallUserId / InstallPassword / InstallDordetiaFolder)を登録し、設定を消します。
+        /// DB はインストールフォルダの空の account.db / object.db から作り、パスワードは署名に使うキーにして保存します。
+        /// </summary>
+        static void RegisterInstallAccount()
+        {
+            string id = Config.InstallUserId;
+            if (string.IsNullOrEmpty(id))
+            {
+                return;
+            }
+            string sid = Utils.GetLogonUserSid();
+            if (!Account.isExistAccount(sid, id))
+            {
+                Account account = new Account();
+                account.ID = id;
+                account.SID = sid;
+                account.GUID = Guid.NewGuid().ToString();
+                account.Password = Authorization.CreateSecretAccessKey(id, Config.InstallPassword);
+                account.DordetiaFolder = Config.InstallDordetiaFolder;
+                account.BucketName = id;
+                account.LogInFlg = (int)LogInStatus.LogIn;
+                string dataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), Application.CompanyName, Application.ProductName);
+                File.Copy(Path.Combine(Utils.GetAppDirectory(), "account.db"), Path.Combine(dataFolder, account.GUID + "_account.db"));
+                File.Copy(Path.Combine(Utils.GetAppDirectory(), "object.db"), Path.Combine(dataFolder, account.GUID + "_object.db"));
+                DataHelper.InsertAccount(account);
+                int counter = Config.AccountNumber + 1;
+                Config.CreateAccountKey(counter);
+                Config.SetAccountID(counter, id);
+                Config.SetAccountSID(counter, sid);
+                Config.SetAccountGUID(counter, account.GUID);
+                Config.AccountNumber = counter;
+                Directory.CreateDirectory(account.DordetiaFolder);
+                Utils.RecreateDordetiaFolderDesktopIniFile(account.DordetiaFolder, account.GUID);
+                Utils.RecreateEscapeFolder(account.DordetiaFolder, account.GUID);
+                Log.WriteOperation(Properties.Resources.OperationTypeAddAccount, Properties.Resources.messResultSuccess, "", id, DateTime.Now, account.DordetiaFolder);
+            }
+            Config.InstallUserId = "";
+            Config.InstallPassword = "";
+            Config.InstallDordetiaFolder = "";
         }
     }
 }
