@@ -496,7 +496,7 @@ namespace RensaRex
                                         #region DeletedFolderのパターン回避
                                         // A trailing separator is added to both sides, so C:\a
                                         // matches C:\a\b and C:\a itself, but not C:\ab.
-                                        var pathforfolder = moveMsg.SourcePath + "\\";
+                                        var pathforfolder = moveMsg.SourcePath + Path.DirectorySeparatorChar;
 
                                         foreach (var olddelpaths in Static.Instance.DeletedFolders.Keys)
                                         {
@@ -505,7 +505,7 @@ namespace RensaRex
                                             // Deleted-folder records under the move source are
                                             // dropped, so the moved folder is not also reported as
                                             // deleted.
-                                            if (((olddelpaths + "\\").StartsWith(pathforfolder)) && !Static.Instance.DeletedFolders.TryRemove(olddelpaths, out removepath))
+                                            if (((olddelpaths + Path.DirectorySeparatorChar).StartsWith(pathforfolder)) && !Static.Instance.DeletedFolders.TryRemove(olddelpaths, out removepath))
                                             {
                                                 Log.Write(MethodBase.GetCurrentMethod(), "(DeletedFolders)remove失敗", null, co.Path);
                                             }
@@ -830,7 +830,7 @@ namespace RensaRex
                             // The separator is appended so only entries strictly under an
                             // in-progress destination are skipped, not siblings with a longer
                             // name.
-                            if(fullpath.StartsWith(array[i].DistinationPath + "\\") && array[i].IsInProgress==true)
+                            if(fullpath.StartsWith(array[i].DistinationPath + Path.DirectorySeparatorChar) && array[i].IsInProgress==true)
                             {
                                 hasValue = true;
                                 break;
@@ -892,7 +892,7 @@ namespace RensaRex
                                 {
                                     // The trailing separator limits the match to descendants only.
                                     // Children are queued before the parent delete.
-                                    var clntChildList = DataHelper.GetClntObjectsByPathUpperContains(msg.Guid, clntObject.PathUpper + @"\");
+                                    var clntChildList = DataHelper.GetClntObjectsByPathUpperContains(msg.Guid, clntObject.PathUpper + Path.DirectorySeparatorChar);
 
                                     foreach (var child in clntChildList)
                                     {
@@ -1034,17 +1034,17 @@ namespace RensaRex
                     // Contains with a trailing separator requires a path below DordetiaFolder, so the
                     // root itself is never queued. Contains matches anywhere in the string, not
                     // only at the start.
-                    if (!((CopyMessage)msg).DistinationPath.ToLower().Contains(account.DordetiaFolder.ToLower() + @"\"))
+                    if (!((CopyMessage)msg).DistinationPath.ToLower().Contains(account.DordetiaFolder.ToLower() + Path.DirectorySeparatorChar))
                         return;
                 }
                 else if (msg is MoveMessage)
                 {
-                    if (!((MoveMessage)msg).DistinationPath.ToLower().Contains(account.DordetiaFolder.ToLower() + @"\"))
+                    if (!((MoveMessage)msg).DistinationPath.ToLower().Contains(account.DordetiaFolder.ToLower() + Path.DirectorySeparatorChar))
                         return;
                 }
                 else
                 {
-                    if (!msg.Path.ToLower().Contains(account.DordetiaFolder.ToLower() + @"\"))
+                    if (!msg.Path.ToLower().Contains(account.DordetiaFolder.ToLower() + Path.DirectorySeparatorChar))
                         return;
                 }
             }

@@ -194,11 +194,16 @@ namespace Dordetia.Common
         }
 
         /// <summary>
-        /// アプリケーションの一時ファイル名か(~$ で始まる、または .tmp)
+        /// アプリケーションの一時ファイル名か(~$ で始まる、または .tmp)。パスの無いメッセージ(移動)は false。
         /// </summary>
         public static bool IsTempFileName(string path)
         {
+            if (path == null)
+            {
+                return false;
+            }
             string name = GetFileName(path);
+
             return name.StartsWith("~$") || name.EndsWith(".tmp", StringComparison.OrdinalIgnoreCase);
         }
 
