@@ -106,9 +106,11 @@ namespace RensaRex
             {
                 return result;
             }
-            if (msg.ClntObject == null)
+            // 移動・コピーのメッセージは Path を持たない(SourcePath / DistinationPath)
+            if (msg.ClntObject == null && msg.Path != null)
             {
                 msg.ClntObject = DataHelper.GetClntObjectByPathUpper(msg.Guid, msg.Path);
+
             }
             JobData jobdata = new JobData();
             jobdata.ObjectID = msg.ClntObject == null ? 0 : msg.ClntObject.ID;

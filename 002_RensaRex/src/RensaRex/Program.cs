@@ -15,6 +15,9 @@ namespace RensaRex
         /// <summary>Explorer 連携サービス(DordetiaCdmLinkService)のホスト</summary>
         public static ServiceHost CdmLinkHost;
 
+        /// <summary>サーバー同期(ServerSyncSpan 分ごと)のタイマー</summary>
+        public static System.Threading.Timer SyncTimer;
+
         /// <summary>
         /// アプリケーションのメイン エントリ ポイントです。
         /// </summary>
@@ -82,6 +85,22 @@ namespace RensaRex
             CdmLinkHost.Description.Behaviors.Find<ServiceBehaviorAttribute>().InstanceContextMode = InstanceContextMode.Single;
             CdmLinkHost.AddServiceEndpoint(typeof(IDordetiaCdmLinkInterface), new NetNamedPipeBinding(), "Ipc");
             CdmLinkHost.Open();
+            SyncTimer = new System.Threading.Timer(state => ServerSync(), null, TimeSpan.FromMinutes(s.ServerSyncSpan), TimeSpan.FromMinutes(s.ServerSyncSpan));
+        }
+
+        /// <summary>
+        /// サーバー同期: ログイン中のアカウントのキャビネットごとに、配下すべての同期をバックグラウンドで積みます
+        /// (前回の同期から7日以内なら RefreshProcess が操作ログによる差分にします)。
+        /// </summary>
+        public static void ServerSync()
+        {
+            foreach (Account account in Static.Instance.Accounts.Values.Where(a => a.LogInFlg == (int)LogInStatus.LogIn))
+            {
+                foreach (ClntObject cabinet in DataHelper.GetSubClntObjectsUnderDordetiaFolder(account).Values.Where(c => c.FolderFlg == 1 && c.DelFlg == 0))
+                {
+                    Static.Instance.Thread4Exp.Add(new RefreshMessage { Path = cabinet.Path, Guid = account.GUID, Date = DateTime.Now, IsFullSync = true, IsBuckGround = true });
+                }
+            }
         }
 
         /// <summary>
@@ -91,6 +110,8 @@ namespace RensaRex
         {
             Static s = Static.Instance;
             s.IsRunning = false;
+            SyncTimer.Dispose();
+
             foreach (WorkerThread queue in new WorkerThread[] { s.Thread4Upload, s.Thread4Download, s.Thread4DirectDownload, s.Thread4Change, s.Thread4Exp, s.Thread4Sync, s.Thread4FEMng }
                 .Concat(s.Thread4FEWatchs.Values))
             {

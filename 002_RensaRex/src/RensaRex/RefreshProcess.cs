@@ -882,19 +882,19 @@ namespace RensaRex
 										// keys the server did not list are deleted.
 										foreach (string clnt_key in clntObjects2ToDel.Keys)
 										{
-											if (clnt_key.ToLower() == cnt_contents.Key.TrimEnd('/').Replace("/", "\\").ToLower())
+											if (clnt_key.ToLower() == cnt_contents.Key.TrimEnd('/').Replace('/', Path.DirectorySeparatorChar).ToLower())
 											{
 												clntObjects2ToDel.Remove(clnt_key);
 												break;
 											}
 										}
-										string path = Path.Combine(account.DordetiaFolder, cnt_contents.Key.TrimEnd('/').Replace("/", "\\")).ToUpper();
+										string path = Path.Combine(account.DordetiaFolder, cnt_contents.Key.TrimEnd('/').Replace('/', Path.DirectorySeparatorChar)).ToUpper();
 										if (string.IsNullOrEmpty(((RefreshMessage)message).SyncPath) || ((RefreshMessage)message).SyncPath.ToUpper().Equals(path))
 										{
 											bool isUnchanged = false;
 											SvrObject svrobj = DataHelper.GetSvrObjectByPathUpper(
 												account.GUID,
-												Path.Combine(account.DordetiaFolder, cnt_contents.Key.TrimEnd('/').Replace("/", "\\")).ToUpper());
+												Path.Combine(account.DordetiaFolder, cnt_contents.Key.TrimEnd('/').Replace('/', Path.DirectorySeparatorChar)).ToUpper());
 											if (svrobj != null)
 											{
 												if (svrobj.DelFlg != (int)FlgType.ON)
@@ -985,7 +985,7 @@ namespace RensaRex
 											if (!isUnchanged)
 											{
 												SvrObject data = new SvrObject();
-												data.PathUpper = Path.Combine(account.DordetiaFolder, cnt_contents.Key.TrimEnd('/').Replace("/", "\\")).ToUpper();
+												data.PathUpper = Path.Combine(account.DordetiaFolder, cnt_contents.Key.TrimEnd('/').Replace('/', Path.DirectorySeparatorChar)).ToUpper();
 												data.Key = cnt_contents.Key;
 												switch (cnt_contents.ObjectType)
 												{
@@ -1441,7 +1441,7 @@ namespace RensaRex
 										FormUtils.SHChangeNotify(0, msg.Path);
 										kakuninVw = DataHelper.GetVWObjectByPathUpper(
 													account.GUID,
-													Path.Combine(account.DordetiaFolder, log.Key.TrimEnd('/').Replace("/", "\\")));
+													Path.Combine(account.DordetiaFolder, log.Key.TrimEnd('/').Replace('/', Path.DirectorySeparatorChar)));
 										CheckAndAutodownload(account, kakuninVw);
 										break;
 									case "RENAME":
@@ -1494,7 +1494,7 @@ namespace RensaRex
 										FormUtils.SHChangeNotify(0, msg.Path);
 										kakuninVw = DataHelper.GetVWObjectByPathUpper(
 													account.GUID,
-													Path.Combine(account.DordetiaFolder, log.Key.TrimEnd('/').Replace("/", "\\")));
+													Path.Combine(account.DordetiaFolder, log.Key.TrimEnd('/').Replace('/', Path.DirectorySeparatorChar)));
 										CheckAndAutodownload(account, kakuninVw);
 										break;
 									case "REMOVE":
@@ -1632,7 +1632,7 @@ namespace RensaRex
 		private void SetDataRow(string guid, SvrObject row, GetBucketLogResponse.Log log)
 		{
 			Account account = DataHelper.GetAccountByGUID(guid);
-			row.PathUpper = Path.Combine(account.DordetiaFolder, log.Key.TrimEnd('/').Replace('/', '\\')).ToUpper();
+			row.PathUpper = Path.Combine(account.DordetiaFolder, log.Key.TrimEnd('/').Replace('/', Path.DirectorySeparatorChar)).ToUpper();
 			row.Key = log.Key;
 			switch (log.ObjectType.ToUpper())
 			{
@@ -1706,7 +1706,7 @@ namespace RensaRex
 		/// </summary>
 		private void SetDataRow4Cabinet(Account account, SvrObject row, GetBucketLogResponse.Log log, int grant)
 		{
-			row.PathUpper = Path.Combine(account.DordetiaFolder, log.Key.TrimEnd('/').Replace('/', '\\')).ToUpper();
+			row.PathUpper = Path.Combine(account.DordetiaFolder, log.Key.TrimEnd('/').Replace('/', Path.DirectorySeparatorChar)).ToUpper();
 			row.Key = log.Key;
 			row.Type = (int)DordetiaObjectType.CABINET;
 			row.LastModifyDate = Utils.DateTimeTextOf(log.ContentLastModified);

@@ -134,7 +134,8 @@ namespace Dordetia.DB
         {
             string parentpathupper = "";
 
-            var separator = @"\"[0];              
+            var separator = System.IO.Path.DirectorySeparatorChar;
+
             
             if (childpathupper.EndsWith(separator.ToString()))
             {

@@ -61,7 +61,7 @@ namespace Dordetia.DB
                                 {
                                     // Logged before the folder check, so keys that are skipped
                                     // later still show up in the log.
-                                    Log.Write(MethodInfo.GetCurrentMethod(), "SetObjectForSyncBatch Start", account, Path.Combine(account.DordetiaFolder, row.Key.Replace("/", "\\")).TrimEnd(new char[] { '\\' }));
+                                    Log.Write(MethodInfo.GetCurrentMethod(), "SetObjectForSyncBatch Start", account, Path.Combine(account.DordetiaFolder, row.Key.Replace('/', Path.DirectorySeparatorChar)).TrimEnd(new char[] { Path.DirectorySeparatorChar }));
 
                                     try
                                     {
@@ -190,7 +190,7 @@ namespace Dordetia.DB
                                                 // The local path is built from the server key with
                                                 // '/' turned into '\', under the account's cabinet
                                                 // folder.
-                                                var itempath = Path.Combine(account.DordetiaFolder, row.Value.Key.Replace("/", "\\"));
+                                                var itempath = Path.Combine(account.DordetiaFolder, row.Value.Key.Replace('/', Path.DirectorySeparatorChar));
                                                 var itemname = row.Value.Key;
                                                 // Folder keys end in '/'. The name is the last
                                                 // segment plus a trailing '\'. For example, "a/b/"
@@ -219,8 +219,8 @@ namespace Dordetia.DB
                                                 // Trailing '\' is trimmed so folder paths are stored
                                                 // in the same form as file paths and match parent
                                                 // lookups by path_upper.
-                                                cm.Parameters.Add(new SQLiteParameter("path", itempath.TrimEnd(new char[] { '\\' })));
-                                                cm.Parameters.Add(new SQLiteParameter("path_upper", row.Value.PathUpper.TrimEnd(new char[] { '\\' })));
+                                                cm.Parameters.Add(new SQLiteParameter("path", itempath.TrimEnd(new char[] { Path.DirectorySeparatorChar })));
+                                                cm.Parameters.Add(new SQLiteParameter("path_upper", row.Value.PathUpper.TrimEnd(new char[] { Path.DirectorySeparatorChar })));
                                                 cm.Parameters.Add(new SQLiteParameter("key", row.Value.Key));
                                                 cm.Parameters.Add(new SQLiteParameter("directory_id", parentid));
                                                 cm.Parameters.Add(new SQLiteParameter("name", itemname));
@@ -253,7 +253,7 @@ namespace Dordetia.DB
                                             {
                                                 // Built from the dictionary key, not from
                                                 // row.Value.Key.
-                                                var newpath = Path.Combine(account.DordetiaFolder, row.Key.Replace("/", "\\")).TrimEnd(new char[] { '\\' });
+                                                var newpath = Path.Combine(account.DordetiaFolder, row.Key.Replace('/', Path.DirectorySeparatorChar)).TrimEnd(new char[] { Path.DirectorySeparatorChar });
                                                 // A local file or folder already sitting at the
                                                 // target path is moved to a timestamp-named escape
                                                 // folder before the new item is created, so local
@@ -262,13 +262,13 @@ namespace Dordetia.DB
                                                 {
                                                     // 新パスにファイルが存在した場合は、退避フォルダへ移動
                                                     var escapeSubFolder = Utils.DateTimeTextWithMillisecOf(DateTime.Now);
-                                                    Utils.MoveFileToEscapeFolderWithoutDB(row.Key.Replace("/", "\\").TrimEnd(new char[] { '\\' }), account.DordetiaFolder, escapeSubFolder, account, ErrorStatus.CONFLICT);
+                                                    Utils.MoveFileToEscapeFolderWithoutDB(row.Key.Replace('/', Path.DirectorySeparatorChar).TrimEnd(new char[] { Path.DirectorySeparatorChar }), account.DordetiaFolder, escapeSubFolder, account, ErrorStatus.CONFLICT);
                                                 }
                                                 else if (Directory.Exists(newpath))
                                                 {
                                                     // 新パスにフォルダが存在した場合は、退避フォルダへ移動
                                                     var escapeSubFolder = Utils.DateTimeTextWithMillisecOf(DateTime.Now);
-                                                    Utils.MoveFolderToEscapeFolderWithoutDB(row.Key.Replace("/", "\\"), account.DordetiaFolder, escapeSubFolder, account, ErrorStatus.CONFLICT);
+                                                    Utils.MoveFolderToEscapeFolderWithoutDB(row.Key.Replace('/', Path.DirectorySeparatorChar), account.DordetiaFolder, escapeSubFolder, account, ErrorStatus.CONFLICT);
                                                 }
 
                                                 // Stays true when the path is too long, or when the
@@ -377,8 +377,8 @@ namespace Dordetia.DB
                                                 "UPDATE clnt_object SET key=@key, path=@path, path_upper=@path_upper, del_flg=@del_flg, lock_flg=CASE WHEN lock_flg=2 OR @lock_flg=2 THEN lock_flg ELSE @lock_flg END, conflict_flg = @conflict_flg, unmanaged_flg = @unmanaged_flg, MODIFY_DATE=@MODIFY_DATE WHERE id = @id";
                                             cm.Parameters.Clear();
                                             cm.Parameters.Add(new SQLiteParameter("del_flg", row.Value.DelFlg));
-                                            cm.Parameters.Add(new SQLiteParameter("path", Path.Combine(account.DordetiaFolder, row.Value.Key.Replace("/", "\\")).TrimEnd(new char[] { '\\' })));
-                                            cm.Parameters.Add(new SQLiteParameter("path_upper", row.Value.PathUpper.TrimEnd(new char[] { '\\' })));
+                                            cm.Parameters.Add(new SQLiteParameter("path", Path.Combine(account.DordetiaFolder, row.Value.Key.Replace('/', Path.DirectorySeparatorChar)).TrimEnd(new char[] { Path.DirectorySeparatorChar })));
+                                            cm.Parameters.Add(new SQLiteParameter("path_upper", row.Value.PathUpper.TrimEnd(new char[] { Path.DirectorySeparatorChar })));
                                             cm.Parameters.Add(new SQLiteParameter("key", row.Value.Key));
                                             cm.Parameters.Add(new SQLiteParameter("lock_flg", row.Value.LockFlg));
                                             cm.Parameters.Add(new SQLiteParameter("id", row.Value.ID));
@@ -390,7 +390,7 @@ namespace Dordetia.DB
                                             // Read through a separate helper after the update
                                             // above, so it reflects the new key and flags.
                                             var clnt = GetClntObjectByID(account.GUID, row.Value.ID);
-                                            var destPath = Path.Combine(account.DordetiaFolder, row.Key.Replace("/", "\\")).TrimEnd(new char[] { '\\' });
+                                            var destPath = Path.Combine(account.DordetiaFolder, row.Key.Replace('/', Path.DirectorySeparatorChar)).TrimEnd(new char[] { Path.DirectorySeparatorChar });
                                             // A type mismatch at the destination, such as a file
                                             // where a folder belongs or a folder where a file
                                             // belongs, is moved to the escape folder.
@@ -398,13 +398,13 @@ namespace Dordetia.DB
                                             {
                                                 // 移動先フォルダにファイルが干渉した場合
                                                 var escapeSubFolder = Utils.DateTimeTextWithMillisecOf(DateTime.Now);
-                                                Utils.MoveFileToEscapeFolderWithoutDB(row.Key.Replace("/", "\\").TrimEnd(new char[] { '\\' }), account.DordetiaFolder, escapeSubFolder, account, ErrorStatus.CONFLICT);
+                                                Utils.MoveFileToEscapeFolderWithoutDB(row.Key.Replace('/', Path.DirectorySeparatorChar).TrimEnd(new char[] { Path.DirectorySeparatorChar }), account.DordetiaFolder, escapeSubFolder, account, ErrorStatus.CONFLICT);
                                             }
                                             else if (row.Value.Type == 0 && Directory.Exists(destPath))
                                             {
                                                 // 移動先にフォルダがすでに存在（0.9.0.45,0.9.1.11対応）
                                                 var escapeSubFolder = Utils.DateTimeTextWithMillisecOf(DateTime.Now);
-                                                Utils.MoveFolderToEscapeFolderWithoutDB(row.Key.Replace("/", "\\"), account.DordetiaFolder, escapeSubFolder, account, ErrorStatus.CONFLICT);
+                                                Utils.MoveFolderToEscapeFolderWithoutDB(row.Key.Replace('/', Path.DirectorySeparatorChar), account.DordetiaFolder, escapeSubFolder, account, ErrorStatus.CONFLICT);
                                             }
                                             else if (row.Value.Type == 0 && !Directory.Exists(destPath) && doesExistsClntObjInDB)
                                             {
@@ -616,7 +616,7 @@ namespace Dordetia.DB
                                                 // The row was stored as a file but arrives as a
                                                 // folder, so only that exact path is marked deleted;
                                                 // a file has no children.
-                                                var key = row.Value.PathUpper.TrimEnd(new char[] { '\\' });
+                                                var key = row.Value.PathUpper.TrimEnd(new char[] { Path.DirectorySeparatorChar });
                                                 cm.CommandText = "UPDATE svr_object SET del_flg=1 WHERE path_upper = @path_upper";
                                                 cm.Parameters.Clear();
                                                 // Upper-cased again so the parameter matches
@@ -696,11 +696,11 @@ namespace Dordetia.DB
         {
             // An empty base folder falls back to "." and so resolves against the process's current
             // directory.
-            var root = Path.GetFullPath(string.IsNullOrEmpty(baseFolder) ? "." : baseFolder).TrimEnd(new char[] { '\\' }) + "\\";
+            var root = Path.GetFullPath(string.IsNullOrEmpty(baseFolder) ? "." : baseFolder).TrimEnd(new char[] { Path.DirectorySeparatorChar }) + Path.DirectorySeparatorChar;
             // Both sides end in '\' so that a sibling with a longer name does not pass as inside.
             // For example, C:\Cab\ is not a prefix of C:\Cabinet\x\. A null or empty key resolves
             // to the folder itself and returns true.
-            var full = Path.GetFullPath(Path.Combine(string.IsNullOrEmpty(baseFolder) ? "." : baseFolder, (key ?? "").Replace("/", "\\"))).TrimEnd(new char[] { '\\' }) + "\\";
+            var full = Path.GetFullPath(Path.Combine(string.IsNullOrEmpty(baseFolder) ? "." : baseFolder, (key ?? "").Replace('/', Path.DirectorySeparatorChar))).TrimEnd(new char[] { Path.DirectorySeparatorChar }) + Path.DirectorySeparatorChar;
             // The comparison ignores case, matching the case-insensitive Windows file system.
             return full.StartsWith(root, StringComparison.OrdinalIgnoreCase);
         }
