@@ -15,7 +15,8 @@ namespace RensaRex
         /// <summary>Explorer 連携サービス(DordetiaCdmLinkService)のホスト</summary>
         public static ServiceHost CdmLinkHost;
 
-        /// <summary>サーバー同期(ServerSyncSpan 分ごと)のタイマー</summary>
+        /// <summary>サーバー同期と仮想ファイルキャッシュの削除(ServerSyncSpan 分ごと)のタイマー</summary>
+
         public static System.Threading.Timer SyncTimer;
 
         /// <summary>
@@ -85,7 +86,7 @@ namespace RensaRex
             CdmLinkHost.Description.Behaviors.Find<ServiceBehaviorAttribute>().InstanceContextMode = InstanceContextMode.Single;
             CdmLinkHost.AddServiceEndpoint(typeof(IDordetiaCdmLinkInterface), new NetNamedPipeBinding(), "Ipc");
             CdmLinkHost.Open();
-            SyncTimer = new System.Threading.Timer(state => ServerSync(), null, TimeSpan.FromMinutes(s.ServerSyncSpan), TimeSpan.FromMinutes(s.ServerSyncSpan));
+            SyncTimer = new System.Threading.Timer(state => { ServerSync(); VirtualFileCache.Clear(); }, null, TimeSpan.FromMinutes(s.ServerSyncSpan), TimeSpan.FromMinutes(s.ServerSyncSpan));
         }
 
         /// <summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using Dordetia.Common;
 
 namespace RensaRex
 {
@@ -21,7 +22,15 @@ namespace RensaRex
             Process.ProcEnd result = await CreateProcess(msg).Execute(msg);
             if (result == Process.ProcEnd.Retry && msg.RetryCounter < RETRY_MAX)
             {
+                // サーバーに届かない(オフラインの)間は、届くようになるまで待ってからリトライする
+                while (Static.Instance.IsRunning && !await Utils.InternetGetConnectedState(msg.Guid))
+                {
+                    NetworkStatus.SetConnectionFailure();
+                    await Task.Delay(Config.WaitAfterFsEvent);
+                }
+                NetworkStatus.SetConnectionSuccess();
                 msg.RetryCounter++;
+
                 Add(msg);
             }
         }
