@@ -20,6 +20,12 @@ namespace CloudServer
             this.dir = dir;
         }
 
+        /// <summary>ごみ箱のフォルダー (未指定なら null)</summary>
+        public string Dir
+        {
+            get { return dir; }
+        }
+
         /// <summary>ごみ箱の全オブジェクト (objectId 順)</summary>
         public List<TrashItem> List()
         {
