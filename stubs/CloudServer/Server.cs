@@ -43,7 +43,7 @@ namespace CloudServer
         /// <summary>ブラウザーのセッション (リダイレクト閲覧の Cookie の値): アカウント ID → セッション</summary>
         public Dictionary<string, string> Sessions { get; } = new Dictionary<string, string>();
 
-        /// <summary>オブジェクトの保存領域 (未指定なら Start で一時フォルダーに作る)</summary>
+        /// <summary>オブジェクトの保存領域 (未指定なら Start で一時フォルダーに作り、Stop で消す)</summary>
         public Store Store { get; set; }
 
         /// <summary>証明書付きの入口 (CertificateRequired で知らせる URL は Url + これ)</summary>
@@ -62,6 +62,8 @@ namespace CloudServer
         private readonly List<TcpClient> connections = new List<TcpClient>();
         private TcpListener listener;
         private Thread thread;
+        /// <summary>Start が作った一時フォルダーの保存領域 (Stop で消す)</summary>
+        private Store temporaryStore;
 
         public Server()
         {
@@ -117,7 +119,10 @@ namespace CloudServer
         public void Start(int port)
         {
             Url = "http://127.0.0.1:" + port;
-            Store = Store ?? new Store(Path.Combine(Path.GetTempPath(), "CloudServer-" + Guid.NewGuid().ToString("N")));
+            if (Store == null)
+            {
+                temporaryStore = Store = new Store(Path.Combine(Path.GetTempPath(), "CloudServer-" + Guid.NewGuid().ToString("N")));
+            }
             // 削除したファイルはごみ箱へ (ごみ箱の指定がなければ保存領域の .trash)
             Store.TrashDir = Store.TrashDir ?? Trash.Dir ?? Path.Combine(Store.Dir, ".trash");
             Trash = Trash.Dir == null ? new Trash(Store.TrashDir) : Trash;
@@ -142,6 +147,10 @@ namespace CloudServer
                 {
                     client.Close();
                 }
+            }
+            if (temporaryStore != null)
+            {
+                Directory.Delete(temporaryStore.Dir, true);
             }
         }
 
