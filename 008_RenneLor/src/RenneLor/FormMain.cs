@@ -267,23 +267,27 @@ namespace RenneLor
               // Framework or Framework64.
               string regasm = Path.Combine(RuntimeEnvironment.GetRuntimeDirectory(), "RegAsm.exe");
 
-              Process process = new Process()
+              // Mono には RegAsm.exe がない (COM の登録もない) ので、その時は登録解除を飛ばす
+              if (File.Exists(regasm))
               {
-                StartInfo = {
-                  FileName = regasm,
-                  Arguments = $"\"{Path.Combine(InstallPath, "PelnoNor.dll")}\" /u",
-                  UseShellExecute = false,
-                  RedirectStandardOutput = true,
-                  RedirectStandardInput = false,
-                  CreateNoWindow = true,
-                }
-              };
-              process.Start();
-              // Read stdout to the end before WaitForExit, or a full pipe buffer can block RegAsm
-              // and this wait forever.
-              string p1out = process.StandardOutput.ReadToEnd();
-              process.WaitForExit();
-              process.Close();
+                Process process = new Process()
+                {
+                  StartInfo = {
+                    FileName = regasm,
+                    Arguments = $"\"{Path.Combine(InstallPath, "PelnoNor.dll")}\" /u",
+                    UseShellExecute = false,
+                    RedirectStandardOutput = true,
+                    RedirectStandardInput = false,
+                    CreateNoWindow = true,
+                  }
+                };
+                process.Start();
+                // Read stdout to the end before WaitForExit, or a full pipe buffer can block RegAsm
+                // and this wait forever.
+                string p1out = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                process.Close();
+              }
             }
           }
 
@@ -332,7 +336,8 @@ namespace RenneLor
         {
           Log.Write(Properties.Resources.MsgLogsDeleteStart);
 
-          string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), Application.CompanyName, Application.ProductName, "Log");
+          // 本体と同じ "log" (Windows では大文字小文字を区別しないが、Mono では区別する)
+          string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), Application.CompanyName, Application.ProductName, "log");
           if (Directory.Exists(path))
           {
             // Only the two log name patterns are removed here; the folder itself goes with the
@@ -469,7 +474,8 @@ namespace RenneLor
           Log.Write(Properties.Resources.MsgDeleteFolder2StartMenuStart);
 
           string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms), Properties.Resources.ModuleName);
-          if (Directory.Exists(path))
+          // Mono では CommonPrograms が空文字で、path がカレントフォルダーからの相対パスになるので消さない
+          if (Path.IsPathRooted(path) && Directory.Exists(path))
           {
             Directory.Delete(path, true);
           }
@@ -494,12 +500,17 @@ namespace RenneLor
         {
           Log.Write(Properties.Resources.MsgDelete2StartUpStart);
 
-          DirectoryInfo dInfo = new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.CommonStartup));
-          // Matched as a substring of the full path, so every startup entry whose name contains
-          // this display name is removed.
-          foreach (var fInfo in dInfo.GetFiles().Where(x => x.FullName.Contains("どこでもキャビネット Windowsクライアント版アプリ")).ToArray())
+          string startup = Environment.GetFolderPath(Environment.SpecialFolder.CommonStartup);
+          // Mono にはスタートアップフォルダーがなく空文字が返るので、消すものもない
+          if (startup != "")
           {
-            fInfo.Delete();
+            DirectoryInfo dInfo = new DirectoryInfo(startup);
+            // Matched as a substring of the full path, so every startup entry whose name contains
+            // this display name is removed.
+            foreach (var fInfo in dInfo.GetFiles().Where(x => x.FullName.Contains("どこでもキャビネット Windowsクライアント版アプリ")).ToArray())
+            {
+              fInfo.Delete();
+            }
           }
 
           Log.Write(Properties.Resources.MsgDelete2StartUpEnd);
@@ -525,7 +536,7 @@ namespace RenneLor
 
           string subKey = "";
           // On 64-bit Windows the key is looked up under the Wow6432Node path of the 32-bit view.
-          if (Environment.Is64BitOperatingSystem)
+          if (Config.Is64BitRegistry)
           {
             subKey = string.Format(@"software\Wow6432Node\{0}\{1}", Application.CompanyName, Application.ProductName);
           }
@@ -590,7 +601,8 @@ namespace RenneLor
           }
           // RunOnce runs the batch once at the next start, when files that were locked in this
           // session, such as PelnoNor.dll, can be removed.
-          rk = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\RunOnce", true);
+          // (Mono のレジストリには RunOnce のキーがないので、なければ作る)
+          rk = Registry.LocalMachine.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\RunOnce");
           rk.SetValue(Application.ProductName, $"\"{dir}\\delown.bat\"");
 
           Log.Write(Properties.Resources.MsgDeleteUninstallerEnd);
@@ -662,7 +674,9 @@ namespace RenneLor
     private void DeleteShortcut(string dordetiaDir)
     {
       // Only the current user's desktop is searched.
-      string[] paths = Directory.GetFiles(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "*.lnk");
+      string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
+      // Mono ではデスクトップのフォルダーがないことがある (ない時はショートカットもない)
+      string[] paths = Directory.Exists(desktop) ? Directory.GetFiles(desktop, "*.lnk") : new string[0];
       // Trailing backslashes are trimmed and case is folded on both sides, so "C:\Cab\" and
       // "c:\cab" match.
       if (dordetiaDir.EndsWith(@"\"))

@@ -23,6 +23,21 @@ namespace Dordetia.Common
         private static string ACCOUNT_STRING64 = @"software\Wow6432Node\{0}\{1}\Account{2:D5}";
 
         /// <summary>
+        /// Wow6432Node のパスを読む 64bit OS か。Mono は 64bit と答えるが Wow6432Node がなく (リダイレクトもない)、
+        /// 本体は素のパスに書くので、Wow6432Node がない時は素のパスを読む
+        /// </summary>
+        internal static bool Is64BitRegistry
+        {
+            get
+            {
+                using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"software\Wow6432Node"))
+                {
+                    return Environment.Is64BitOperatingSystem && rk != null;
+                }
+            }
+        }
+
+        /// <summary>
         /// アカウント件数
         /// </summary>
         public static int AccountNumber
@@ -35,7 +50,7 @@ namespace Dordetia.Common
                 try
                 {
                     string rkName = "";
-                    if (Environment.Is64BitOperatingSystem)
+                    if (Is64BitRegistry)
                     {
                         //64bit
                         rkName = string.Format(SETTING_STRING64,
@@ -108,7 +123,7 @@ namespace Dordetia.Common
             try
             {
                 string rkName = "";
-                if (Environment.Is64BitOperatingSystem)
+                if (Is64BitRegistry)
                 {
                     //64bit
                     rkName = string.Format(ACCOUNT_STRING64,
@@ -159,7 +174,7 @@ namespace Dordetia.Common
             try
             {
                 string rkName = "";
-                if (Environment.Is64BitOperatingSystem)
+                if (Is64BitRegistry)
                 {
                     //64bit
                     rkName = string.Format(ACCOUNT_STRING64,
@@ -207,7 +222,7 @@ namespace Dordetia.Common
             try
             {
                 string rkName = "";
-                if (Environment.Is64BitOperatingSystem)
+                if (Is64BitRegistry)
                 {
                     //64bit
                     rkName = string.Format(ACCOUNT_STRING64,
@@ -255,7 +270,7 @@ namespace Dordetia.Common
             try
             {
                 string rkName = "";
-                if (Environment.Is64BitOperatingSystem)
+                if (Is64BitRegistry)
                 {
                     //64bit
                     rkName = string.Format(ACCOUNT_STRING64,

@@ -50,13 +50,14 @@ namespace Dordetia.DB
             // Builds a path like
             // "<CommonApplicationData>\<CompanyName>\<ProductName>\<id>_account.db" with a 300
             // second timeout. It must name the same file that CheckDBFile tests.
+            // (Path.Combine で結合: "\\" の結合は Mono ではファイル名の一部になり、SQLite が別のファイルを開く)
             return string.Format(
-                "data source=\"{0}\\{1}{2}\";default timeout={3};enlist=false;default isolationlevel=ReadCommitted;pooling=true;page size=2048;cache size=5000;",
+                "data source=\"{0}{1}\";default timeout={2};enlist=false;default isolationlevel=ReadCommitted;pooling=true;page size=2048;cache size=5000;",
                 System.IO.Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                     Application.CompanyName,
-                    Application.ProductName),
-                id,
+                    Application.ProductName,
+                    id),
                 "_account.db",
                 300);
         }
@@ -68,11 +69,11 @@ namespace Dordetia.DB
         private static bool CheckDBFile(string id)
         {
             //ファイルチェック
-            string file = string.Format("{0}\\{1}{2}",
+            string file = string.Format("{0}{1}",
                     System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                                             Application.CompanyName,
-                                            Application.ProductName),
-                            id,
+                                            Application.ProductName,
+                                            id),
                             "_account.db");
             if (System.IO.File.Exists(file))
             {
