@@ -92,6 +92,7 @@ namespace RenneLor
             this.MinimumSize = new System.Drawing.Size(400, 128);
             this.Name = "FormMain";
             this.ShowIcon = false;
+            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.FormMain_FormClosing);
             this.Load += new System.EventHandler(this.FormMain_Load);
             this.Shown += new System.EventHandler(this.FormMain_Shown);
             this.tableLayoutPanel1.ResumeLayout(false);

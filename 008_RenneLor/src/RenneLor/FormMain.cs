@@ -69,6 +69,20 @@ namespace RenneLor
       // owner.
       buttonUninstall_Click_Do();
     }
+
+    private void FormMain_FormClosing(object sender, FormClosingEventArgs e)
+    {
+      // アンインストール中に閉じようとした時は確認し、終了するなら実行中の処理の後で止める
+      // (Uninstall が isRunning を見て中止し、buttonUninstall_Click_Do が閉じる)
+      if (isRunning && !IsComplete)
+      {
+        if (DialogResult.Yes == MessageBox.Show(this, Properties.Resources.MsgConfirmCancel, Properties.Resources.AppName, MessageBoxButtons.YesNo, MessageBoxIcon.Question))
+        {
+          isRunning = false;
+        }
+        e.Cancel = true;
+      }
+    }
     #endregion
 
     private async void buttonUninstall_Click_Do()
@@ -215,6 +229,7 @@ namespace RenneLor
         MessageBox.Show(this, Properties.Resources.MsgFinishUninstallResultFail, Properties.Resources.AppName, MessageBoxButtons.OK, MessageBoxIcon.Error);
         DialogResult = DialogResult.Abort;
       }
+      isRunning = false;
     }
     #endregion
 
