@@ -76,11 +76,13 @@ namespace RenneLor
       // (Uninstall が isRunning を見て中止し、buttonUninstall_Click_Do が閉じる)
       if (isRunning && !IsComplete)
       {
-        if (DialogResult.Yes == MessageBox.Show(this, Properties.Resources.MsgConfirmCancel, Properties.Resources.AppName, MessageBoxButtons.YesNo, MessageBoxIcon.Question))
+        bool stop = DialogResult.Yes == MessageBox.Show(this, Properties.Resources.MsgConfirmCancel, Properties.Resources.AppName, MessageBoxButtons.YesNo, MessageBoxIcon.Question);
+        // 確認の間にアンインストールが終わっていれば (Uninstall が最後に isRunning を戻す)、そのまま閉じる
+        e.Cancel = isRunning;
+        if (stop)
         {
           isRunning = false;
         }
-        e.Cancel = true;
       }
     }
     #endregion
