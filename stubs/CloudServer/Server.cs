@@ -186,8 +186,9 @@ namespace CloudServer
                 using (client)
                 using (NetworkStream net = client.GetStream())
                 {
+                    BufferedStream input = new BufferedStream(net);
                     Call call;
-                    while ((call = Call.Read(net)) != null)
+                    while ((call = Call.Read(input, net)) != null)
                     {
                         Dispatch(call);
                         call.Response.Send(net, call.Request.HttpMethod == "HEAD");
@@ -291,14 +292,14 @@ namespace CloudServer
         }
 
         /// <summary>
-        /// 接続から 1 件読む (要求行、ヘッダー、Content-Length の本文。Expect: 100-continue には 100 を返す)。接続が閉じていれば null
+        /// 接続から 1 件読む (要求行、ヘッダー、Content-Length の本文。Expect: 100-continue には net に 100 を返す)。接続が閉じていれば null
         /// </summary>
-        public static Call Read(Stream net)
+        public static Call Read(Stream input, Stream net)
         {
             List<string> lines = new List<string>();
             StringBuilder line = new StringBuilder();
             int b;
-            while ((b = net.ReadByte()) >= 0)
+            while ((b = input.ReadByte()) >= 0)
             {
                 if (b == '\n')
                 {
@@ -338,7 +339,7 @@ namespace CloudServer
             byte[] body = new byte[length];
             for (int read = 0, n; read < length; read += n)
             {
-                if ((n = net.Read(body, read, (int)length - read)) == 0)
+                if ((n = input.Read(body, read, (int)length - read)) == 0)
                 {
                     return null;
                 }

@@ -21,7 +21,7 @@ using Org.BouncyCastle.X509;
 namespace CloudServer
 {
     /// <summary>
-    /// ユーザーAPI。どの呼び出しも DOCAPI 署名 (HMAC-SHA256、鍵はアカウントの保存パスワード) を確かめてから答える。
+    /// ユーザーAPI。どの呼び出しも DOCAPI 署名 (HMAC-SHA256、鍵はアカウントのパスワードかそれから導いた鍵) を確かめてから答える。
     /// </summary>
     public class UserApi
     {
