@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # 手動で試すための準備: 本体クライアントに登録済みのアカウントを 1 件、このマシンに作る。
 #   Mono のレジストリ (HKLM software\IXLARIO CORPORATION\RensaRexClient) の AccountNumber と Account0000n、
-#   <ProgramData>\IXLARIO CORPORATION\RensaRexClient\<GUID>_account.db (002 の account.sql から)、
+#   <ProgramData>\IXLARIO CORPORATION\RensaRexClient\<GUID>_account.db (002 の account.sql から) と空の <GUID>_object.db、
 #   キャビネットフォルダと desktop.ini。サーバーの URL はクラウドのスタンドイン (127.0.0.1) に向ける。
 # 使い方: MONO_REGISTRY_PATH=<dir> examples/make-account.sh <ID> <password> <cabinet folder> [port]
 set -e
@@ -49,6 +49,9 @@ con.execute("INSERT INTO ACCOUNT (USER_ID, SID, GUID, PASSWORD, DORDETIA_DIR, BU
             " VALUES (?, ?, ?, ?, ?, ?, 0, ?, ?, 1)", (uid, sid, guid, password, cabinet, uid, now, now))
 con.commit()
 PY
+# 同期が使うオブジェクトDB (空、002 の object.sql から)
+rm -f "$data/RensaRexClient/${guid}_object.db"
+python3 -c 'import sqlite3,sys; sqlite3.connect(sys.argv[1]).executescript(open(sys.argv[2],encoding="utf-8").read())' "$data/RensaRexClient/${guid}_object.db" "$root/002_RensaRex/src/Dordetia/DB/object.sql"
 mkdir -p "$cabinet/{$guid}"
 printf '\r\n[.ShellClassInfo]\r\nLocalizedResourceName=Escape\r\n\r\n' > "$cabinet/{$guid}/desktop.ini"
 printf '[.ShellClassInfo] \r\nIconResource=Icon\\RensaRex.ico,0\r\n[PelnoNor]\r\nCabinet = %s\r\nAccount = {%s}\r\n\r\n' "$cabinet" "$guid" > "$cabinet/desktop.ini"

@@ -110,7 +110,6 @@ namespace RensaRex
             if (msg.ClntObject == null && msg.Path != null)
             {
                 msg.ClntObject = DataHelper.GetClntObjectByPathUpper(msg.Guid, msg.Path);
-
             }
             JobData jobdata = new JobData();
             jobdata.ObjectID = msg.ClntObject == null ? 0 : msg.ClntObject.ID;

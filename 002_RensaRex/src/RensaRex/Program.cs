@@ -16,7 +16,6 @@ namespace RensaRex
         public static ServiceHost CdmLinkHost;
 
         /// <summary>サーバー同期と仮想ファイルキャッシュの削除(ServerSyncSpan 分ごと)のタイマー</summary>
-
         public static System.Threading.Timer SyncTimer;
 
         /// <summary>
@@ -112,7 +111,6 @@ namespace RensaRex
             Static s = Static.Instance;
             s.IsRunning = false;
             SyncTimer.Dispose();
-
             foreach (WorkerThread queue in new WorkerThread[] { s.Thread4Upload, s.Thread4Download, s.Thread4DirectDownload, s.Thread4Change, s.Thread4Exp, s.Thread4Sync, s.Thread4FEMng }
                 .Concat(s.Thread4FEWatchs.Values))
             {

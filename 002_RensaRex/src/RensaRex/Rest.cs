@@ -377,8 +377,6 @@ namespace RensaRex
             base(isOtgCollaborate, WebConst.GetPutObjectCopyUrl(isOtgCollaborate, accountGuid, bucketName, keyName), accountGuid)
         {
             this.request.Method = "PUT";
-            // 本文なし。Content-Length: 0 を明示する(.NET Framework は付けるが Mono は付けず、411 になる)
-            this.request.ContentLength = 0;
             this.bucketName = bucketName;
             this.keyName = keyName;
             
@@ -534,10 +532,7 @@ namespace RensaRex
             base(isOtgCollaborate, WebConst.GetPostObjectRenameUrl(isOtgCollaborate, accountGuid, bucketName, keyName), accountGuid)
         {
             this.request.Method = "POST";
-            // 本文なし。Content-Length: 0 を明示する(.NET Framework は付けるが Mono は付けず、411 になる)
-            this.request.ContentLength = 0;
             this.bucketName = bucketName;
-
             this.keyName = keyName;
         }
         protected override DordetiaResponseBase GetResponse(WebResponse hwr)

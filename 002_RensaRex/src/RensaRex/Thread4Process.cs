@@ -30,7 +30,6 @@ namespace RensaRex
                 }
                 NetworkStatus.SetConnectionSuccess();
                 msg.RetryCounter++;
-
                 Add(msg);
             }
         }

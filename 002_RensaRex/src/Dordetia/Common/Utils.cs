@@ -203,7 +203,6 @@ namespace Dordetia.Common
                 return false;
             }
             string name = GetFileName(path);
-
             return name.StartsWith("~$") || name.EndsWith(".tmp", StringComparison.OrdinalIgnoreCase);
         }
 

@@ -126,8 +126,7 @@ namespace Dordetia.DB
                                 // The parent path is everything before the last backslash, e.g.
                                 // "C:\A\B.TXT" gives "C:\A". A path with no backslash makes
                                 // Substring throw, which is logged and rolled back.
-                                command.Parameters.Add(new SQLiteParameter("parent_path_upper", new_path_upper.Substring(0, new_path_upper.LastIndexOf(System.IO.Path.DirectorySeparatorChar))
-));
+                                command.Parameters.Add(new SQLiteParameter("parent_path_upper", new_path_upper.Substring(0, new_path_upper.LastIndexOf(System.IO.Path.DirectorySeparatorChar))));
                                 command.Parameters.Add(new SQLiteParameter("CREATE_DATE", Dordetia.Common.Utils.DateTimeTextOf(DateTime.Now)));
                                 command.Parameters.Add(new SQLiteParameter("MODIFY_DATE", Dordetia.Common.Utils.DateTimeTextOf(DateTime.Now)));
                                 ret = command.ExecuteNonQuery();
@@ -153,8 +152,7 @@ namespace Dordetia.DB
                                 command.Parameters.Add(new SQLiteParameter("etag", etag));
                                 command.Parameters.Add(new SQLiteParameter("size", size));
                                 command.Parameters.Add(new SQLiteParameter("auto_flg", auto_flg));
-                                command.Parameters.Add(new SQLiteParameter("parent_path_upper", new_path_upper.Substring(0, new_path_upper.LastIndexOf(System.IO.Path.DirectorySeparatorChar))
-));
+                                command.Parameters.Add(new SQLiteParameter("parent_path_upper", new_path_upper.Substring(0, new_path_upper.LastIndexOf(System.IO.Path.DirectorySeparatorChar))));
                                 command.Parameters.Add(new SQLiteParameter("fs_file_id", fs_file_id));
                                 command.Parameters.Add(new SQLiteParameter("CREATE_DATE", Dordetia.Common.Utils.DateTimeTextOf(DateTime.Now)));
                                 command.Parameters.Add(new SQLiteParameter("MODIFY_DATE", Dordetia.Common.Utils.DateTimeTextOf(DateTime.Now)));

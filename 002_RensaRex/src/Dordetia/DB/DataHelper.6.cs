@@ -135,7 +135,6 @@ namespace Dordetia.DB
             string parentpathupper = "";
 
             var separator = System.IO.Path.DirectorySeparatorChar;
-
             
             if (childpathupper.EndsWith(separator.ToString()))
             {

@@ -285,9 +285,7 @@ namespace Dordetia.DB
                 // the folder itself. For example "C:\DOCS" matches "C:\DOCS\A.TXT" but not
                 // "C:\DOCS". The match is still a substring match, so the folder may appear
                 // anywhere in the path.
-                foreach (var val in db.GetTable<ClntObject>().Where(x =>  x.PathUpper.Contains(path.ToUpper()+ Path.DirectorySeparatorChar.ToString())
-
-))
+                foreach (var val in db.GetTable<ClntObject>().Where(x =>  x.PathUpper.Contains(path.ToUpper()+ Path.DirectorySeparatorChar.ToString())))
                 {
                     dic.Add(Utils.MakeRelativePath(account.DordetiaFolder, val.Path), val);
                 }
