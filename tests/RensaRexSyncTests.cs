@@ -30,11 +30,6 @@ namespace Tests
 		public RensaRexSyncTests ()
 		{
 			TestEnv.Init ();
-			if (Environment.GetEnvironmentVariable ("SYNC_TEST_LOG") != null) {
-				var fa = new log4net.Appender.FileAppender { File = Environment.GetEnvironmentVariable ("SYNC_TEST_LOG"), AppendToFile = true, Layout = new log4net.Layout.PatternLayout ("%message%newline") };
-				fa.ActivateOptions ();
-				log4net.Config.BasicConfigurator.Configure (log4net.LogManager.GetRepository (typeof (Log).Assembly), fa);
-			}
 			cabinet = Path.Combine (dir, "cabinet");
 			Directory.CreateDirectory (cabinet);
 			Directory.CreateDirectory (RensaRexDbTests.DataDir);
