@@ -229,7 +229,7 @@ namespace RensaRex
         /// <summary>
         /// ロック状態へふりかえ
         /// </summary>
-        private static async Task<string> PutObjectLock(string key, string accountBucketName, string accountGuid)
+        internal static async Task<string> PutObjectLock(string key, string accountBucketName, string accountGuid, DordetiaLockStatus lockStatus = DordetiaLockStatus.Locked)
         {
             bool retry_flag = false;
             string Message = string.Empty;
@@ -241,7 +241,7 @@ namespace RensaRex
                 try
                 {
                     var account = DataHelper.GetAccountByGUID(accountGuid);
-                    PutObjectLockRequest request = new PutObjectLockRequest(account.IsOtgCollaborate, accountBucketName, key, accountGuid,DordetiaLockStatus.Locked);
+                    PutObjectLockRequest request = new PutObjectLockRequest(account.IsOtgCollaborate, accountBucketName, key, accountGuid,lockStatus);
                     await request.OnExecuteAsync();
                     if (request.ExceptionConnected != null)
                     {
