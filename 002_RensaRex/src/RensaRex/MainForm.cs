@@ -48,6 +48,11 @@ namespace RensaRex
             { ProcessCode.QueryObjectVersion, () => new QueryObjectVersionProcessor() },
             { ProcessCode.QueryObjectTrash, () => new QueryObjectTrashProcessor() },
             { ProcessCode.QueryObjectSearch, () => new QueryObjectSearchProcessor() },
+            { ProcessCode.Info, () => new InfoProcessor() },
+            { ProcessCode.FolderStatus, () => new FolderStatusProcessor() },
+            { ProcessCode.Unlock, () => new UnlockProcessor() },
+            { ProcessCode.FileSend, () => new FileSendProcessor() },
+            { ProcessCode.FileReceive, () => new FileReceiveProcessor() },
         };
 
         /// <summary>タスクトレイのアイコン</summary>
