@@ -439,25 +439,29 @@ namespace Dordetia.Common
         /// <summary>
         /// アカウントのサーバーに接続できるか(ステータスチェックAPI)
         /// </summary>
-        public static async Task<bool> InternetGetConnectedState(string guid)
+        public static Task<bool> InternetGetConnectedState(string guid)
         {
-            try
+            // 呼び出し側はメイン画面のスレッドで .Result で待つため、その同期コンテキストに戻らないようスレッドプールで実行する
+            return Task.Run(async () =>
             {
-                var account = DataHelper.GetAccountByGUID(guid);
-                var req = new GetDiagnosticRequest(account.IsOtgCollaborate, guid);
-                await req.OnExecuteAsync().ConfigureAwait(false);
-                if (req.ExceptionConnected != null)
+                try
                 {
+                    var account = DataHelper.GetAccountByGUID(guid);
+                    var req = new GetDiagnosticRequest(account.IsOtgCollaborate, guid);
+                    await req.OnExecuteAsync();
+                    if (req.ExceptionConnected != null)
+                    {
+                        return false;
+                    }
+                    req.GetResponse().Close();
+                    return true;
+                }
+                catch (Exception e)
+                {
+                    Log.WriteException(MethodBase.GetCurrentMethod(), e);
                     return false;
                 }
-                req.GetResponse().Close();
-                return true;
-            }
-            catch (Exception e)
-            {
-                Log.WriteException(MethodBase.GetCurrentMethod(), e);
-                return false;
-            }
+            });
         }
 
         /// <summary>
