@@ -31,6 +31,21 @@ namespace RensaRex
         /// </summary>
         public void toolStripMenuItemViewCommunicationULStatus_ClickDelegate()
         {
+            // 作業スレッドからも呼ばれるので、画面のスレッドで開く・更新する
+            if (this.InvokeRequired)
+            {
+                this.BeginInvoke((MethodInvoker)toolStripMenuItemViewCommunicationULStatus_ClickDelegate);
+                return;
+            }
+            foreach (Form form in Application.OpenForms)
+            {
+                if (form is FormCommunicationULStatus)
+                {
+                    ((FormCommunicationULStatus)form).RefreshCounts();
+                    return;
+                }
+            }
+            new FormCommunicationULStatus().Show();
         }
 
         /// <summary>
@@ -38,6 +53,22 @@ namespace RensaRex
         /// </summary>
         public void OpenEdtingFileListInvoke()
         {
+            // 作業スレッドから呼ばれるので、画面のスレッドで開く
+            if (this.InvokeRequired)
+            {
+                this.BeginInvoke((MethodInvoker)OpenEdtingFileListInvoke);
+                return;
+            }
+            foreach (Form form in Application.OpenForms)
+            {
+                if (form is FormEdtingFileList)
+                {
+                    ((FormEdtingFileList)form).RefreshList();
+                    form.Activate();
+                    return;
+                }
+            }
+            new FormEdtingFileList().Show();
         }
     }
 }

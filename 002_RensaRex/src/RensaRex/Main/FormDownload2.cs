@@ -1,4 +1,7 @@
 using System;
+using System.ComponentModel;
+using System.IO;
+using System.Net;
 using System.Windows.Forms;
 using Dordetia.Common;
 
@@ -28,11 +31,100 @@ namespace RensaRex.Main
         private string tempPath;
         private ClntObject clntObject;
 
+        /// <summary>取消ボタンが押されたか</summary>
+        private bool isCancel;
+
         public FormDownload2(Account account, string tempPath, ClntObject clntObject)
         {
             this.account = account;
             this.tempPath = tempPath;
             this.clntObject = clntObject;
+            InitializeComponent();
+            this.Text = Properties.Resources.OperationTypeDownload + "-" + Properties.Resources.AppName;
+            this.labelFileName.Text = Path.GetFileName(clntObject.Path);
+        }
+
+        private void FormDownload2_Load(object sender, EventArgs e)
+        {
+            this.backgroundWorker.RunWorkerAsync();
+        }
+
+        /// <summary>
+        /// 取消ボタン: 取消ファイル(.__cncl__)を置いて書き込みを止めます。
+        /// </summary>
+        private void buttonCancel_Click(object sender, EventArgs e)
+        {
+            this.isCancel = true;
+            this.buttonCancel.Enabled = false;
+            using (File.Create(Path.ChangeExtension(this.tempPath, ".__cncl__"))) { }
+        }
+
+        /// <summary>
+        /// オブジェクトを一時ファイルへダウンロードします(GetObject)。中身のあるファイルは変更がなければ取り直しません。
+        /// </summary>
+        private void backgroundWorker_DoWork(object sender, DoWorkEventArgs e)
+        {
+            var req = new GetObjectRequest(this.account.IsOtgCollaborate, this.account.BucketName, this.clntObject.Key, this.account.GUID);
+            if (this.clntObject.DownloadFlg == 1 && File.Exists(this.clntObject.Path) && new FileInfo(this.clntObject.Path).Length > 0)
+            {
+                req.IfNoneMatch = "\"" + this.clntObject.Etag + "\"";
+            }
+            req.OnExecuteAsync().Wait();
+            if (req.ExceptionConnected != null)
+            {
+                var res304 = (req.ExceptionConnected as WebException)?.Response as HttpWebResponse;
+                if (res304 != null && res304.StatusCode == HttpStatusCode.NotModified)
+                {
+                    this.isNotModified = true;
+                    return;
+                }
+                this.isError = true;
+                this.errMsg = Utils.GetMessageFromWebException(req.ExceptionConnected);
+                return;
+            }
+            var res = (GetObjectResponse)req.GetResponse();
+            try
+            {
+                long size = Utils.CreateDummyFile(res, this.tempPath, FileMode.Create);
+                if (size == -1)
+                {
+                    return;
+                }
+                // 本文のサイズとハッシュが応答と一致しなければ失敗
+                if (size != res.ContentLength || Utils.CreateEtag(Utils.CreateFileHash(this.tempPath)) != res.ETag.Replace("\"", ""))
+                {
+                    this.isError = true;
+                    this.errMsg = Properties.Resources.errMessFileDownloadFail;
+                    return;
+                }
+                this.cabGetObjectByKeyResult = new CabGetObjectByKeyResult { objectItem = new ObjectItem { contentsModifyTime = res.XDordetiaContentLastModified, size = res.ContentLength } };
+                this.dordetiaApiResult = new DordetiaApiResult { Date = res.Date };
+            }
+            finally
+            {
+                res.Close();
+            }
+        }
+
+        private void backgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        {
+            if (e.Error != null)
+            {
+                Log.WriteException(System.Reflection.MethodBase.GetCurrentMethod(), e.Error);
+                this.isError = true;
+                this.errMsg = Properties.Resources.errMessFileDownloadFail;
+            }
+            if (this.isCancel)
+            {
+                Utils.SafeDeleteFile(Path.ChangeExtension(this.tempPath, ".__cncl__"));
+                Utils.SafeDeleteFile(this.tempPath);
+                this.DialogResult = DialogResult.Cancel;
+            }
+            else
+            {
+                this.DialogResult = this.isError ? DialogResult.Abort : DialogResult.OK;
+            }
+            this.Close();
         }
     }
 
