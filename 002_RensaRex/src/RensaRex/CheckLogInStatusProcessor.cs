@@ -53,15 +53,22 @@ namespace RensaRex
 					Log.WriteException(MethodBase.GetCurrentMethod(), ex);
 				}
 
-				if (logInStatus == LogInStatus.LogIn)
+				try
 				{
-					// Writes CLSID under .ShellClassInfo in desktop.ini in the account's cabinet
-					// folder.
-					WritePrivateProfileString(section, key, ClantInfo.RensaRexGuid, path);
+					if (logInStatus == LogInStatus.LogIn)
+					{
+						// Writes CLSID under .ShellClassInfo in desktop.ini in the account's cabinet
+						// folder.
+						WritePrivateProfileString(section, key, ClantInfo.RensaRexGuid, path);
+					}
+					else
+					{
+						WritePrivateProfileString(section, key, ClantInfo.RensaRexLogoutGuid, path);
+					}
 				}
-				else
+				catch (Exception ex) when (ex is DllNotFoundException || ex is EntryPointNotFoundException)
 				{
-					WritePrivateProfileString(section, key, ClantInfo.RensaRexLogoutGuid, path);
+					// kernel32 のない環境(Mono)では書かない(CLSID を読むエクスプローラーもない)
 				}
 
 				new CheckLogInStatusResponseMessage
