@@ -39,9 +39,9 @@ namespace RensaRex
                 }
                 foreach (var a in Static.Instance.Accounts)
                 {
-                    // Both sides get a trailing backslash so that a folder "C:\Cab" does not match
+                    // Both sides get a trailing separator so that a folder "C:\Cab" does not match
                     // "C:\Cab2\x", while the folder root itself still matches.
-                    if ((path + "\\").StartsWith(a.Value.DordetiaFolder + "\\", StringComparison.CurrentCultureIgnoreCase))
+                    if ((path + Path.DirectorySeparatorChar).StartsWith(a.Value.DordetiaFolder + Path.DirectorySeparatorChar, StringComparison.CurrentCultureIgnoreCase))
                     {
                         // A path containing the account GUID is taken to be inside the escape
                         // folder (the download temp folder below is built from the same GUID), and
@@ -108,7 +108,7 @@ namespace RensaRex
                 {
                     // The same prefix match and escape-folder test as in Sync, so both operations
                     // accept the same set of paths.
-                    if ((path + "\\").StartsWith(a.Value.DordetiaFolder + "\\", StringComparison.CurrentCultureIgnoreCase))
+                    if ((path + Path.DirectorySeparatorChar).StartsWith(a.Value.DordetiaFolder + Path.DirectorySeparatorChar, StringComparison.CurrentCultureIgnoreCase))
                     {
                         if (path.ToLower().Contains(a.Value.GUID.ToLower()))
                         {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -10,7 +11,7 @@ using Dordetia.DB;
 namespace RensaRex
 {
     /// <summary>
-    /// お知らせ(サービス情報API: ?dordetiaNotice)を取得し、まだ表示していないものをバルーンで表示します。
+    /// お知らせ(サービス情報API: ?dordetiaNotice)を取得し、まだ表示していないものをバルーンで表示します(お知らせごとに 1 回)。
     /// </summary>
     public static class NoticeService
     {
@@ -19,7 +20,7 @@ namespace RensaRex
 
         /// <summary>
         /// 前回の取得(LastNoticeDate)から NextNoticeHour 時間たっていれば、ログイン中のアカウントでお知らせを取得し、
-        /// 表示していないお知らせを 1 件ずつバルーンで表示します(設定 IsNoticeDisplay が false なら何もしない)。
+        /// 表示していないお知らせをバルーンで表示します(設定 IsNoticeDisplay が false なら何もしない)。
         /// </summary>
         public static async Task CheckNoticeAsync()
         {
@@ -52,12 +53,11 @@ namespace RensaRex
                     var res = (GetDordetiaInfoResponse)req.GetResponse();
                     res.Close();
                     Config.LastNoticeDate = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss", DateTimeFormatInfo.InvariantInfo);
-                    foreach (var info in res.InfoList)
+                    // バルーンは後のものが前のものを消すので、新しいお知らせはまとめて 1 つで表示する
+                    var texts = res.InfoList.Select(info => info.Text).Where(text => shownNotices.Add(text)).ToList();
+                    if (texts.Count > 0)
                     {
-                        if (shownNotices.Add(info.Text))
-                        {
-                            Static.Instance.MainForm.ShowBalloon(ToolTipIcon.Info, Properties.Resources.AppName, info.Text);
-                        }
+                        Static.Instance.MainForm.ShowBalloon(ToolTipIcon.Info, Properties.Resources.AppName, string.Join("\n", texts));
                     }
                 }
             }

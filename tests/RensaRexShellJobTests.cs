@@ -1,0 +1,162 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Dordetia.Common;
+using Dordetia.DB;
+using RensaRex;
+using Xunit;
+using C = DordetiaCommon;
+using P = PelnoNor;
+
+namespace Tests
+{
+	/// <summary>
+	/// 002 RensaRex がシェル拡張と Explorer 連携から受ける仕事: 版・ごみ箱・検索の画面、直接ダウンロード、ロック、
+	/// タスクトレイの画面、CdmLink サービス。起動処理で起こした RensaRex とクラウドのスタンドインで。
+	/// </summary>
+	public class RensaRexShellJobTests
+	{
+		static readonly byte [] Content = Encoding.UTF8.GetBytes ("中身のある文書\n");
+
+		/// <summary>サーバーに user1 の a.txt, b.txt を置いて起動し、最初の同期でプレースホルダーができるまで待つ</summary>
+		static RensaRexRun Start ()
+		{
+			var run = new RensaRexRun ("user1", "pass", s => {
+				s.Store = new CloudServer.Store (TestEnv.NewTempDir ());
+				s.Store.CreateBucket ("user1");
+				s.Store.CreateFolder ("user1", "cab1/", "user1");
+				s.Store.Put ("user1", "cab1/a.txt", Content, "user1");
+				s.Store.Put ("user1", "cab1/b.txt", Content, "user1");
+			});
+			Assert.True (RensaRexRun.Until (() => File.Exists (Path.Combine (run.Cabinet, "cab1", "b.txt")) && DataHelper.GetClntObjectByPathUpper (run.Guid, Path.Combine (run.Cabinet, "cab1", "b.txt")) != null));
+			return run;
+		}
+
+		[Fact]
+		public void VersionsTrashAndSearchAnswerTheBrowserUriWithItsTokenAndKeepTheSession ()
+		{
+			using (var run = Start ()) {
+				P.Utils.InProcessReceiver = MainForm.ReceiveRequest;
+				string versions = P.MessageHelper.GetObjectVersion (run.Guid, Path.Combine (run.Cabinet, "cab1", "a.txt"));
+				Assert.Matches ("^" + run.Server.Url + "/browse/user1/versions/cab1/a.txt\\?token=[0-9a-f]{32}$", versions);
+				string session = run.Server.Sessions ["user1"];
+				Assert.Equal (session, run.Account.SSOSessionID);
+
+				// 保存したセッションを送るので、サーバーは同じセッションのまま
+				Assert.Matches ("^" + run.Server.Url + "/browse/user1/trash\\?token=[0-9a-f]{32}$", P.MessageHelper.GetObjectTrash (run.Guid));
+				Assert.Matches ("^" + run.Server.Url + "/browse/user1/search\\?token=[0-9a-f]{32}$", P.MessageHelper.GetObjectSearch (run.Guid));
+				Assert.Equal (session, run.Server.Sessions ["user1"]);
+				Assert.Equal (session, run.Account.SSOSessionID);
+			}
+		}
+
+		[Fact]
+		public void DirectDownloadBringsTheContentLocksItAndHonoursTheErrorAndCancelMarkers ()
+		{
+			using (var run = Start ()) {
+				string a = Path.Combine (run.Cabinet, "cab1", "a.txt");
+				Assert.Equal (0, new FileInfo (a).Length);
+				// 応答は大きさ (中身を書く前に)、中身は一時ファイルを経てキャビネットへ、サーバーでは自分のロック
+				Assert.Equal (Content.Length.ToString (), run.Ask (C.ProcessCode.DirectDownload, new P.DirectDownloadRequestMessage { DownloadPath = a, IsLock = true }));
+				Assert.True (RensaRexRun.Until (() => new FileInfo (a).Length == Content.Length && DataHelper.GetClntObjectByPathUpper (run.Guid, a).ProcFlg == 0));
+				Assert.Equal (Content, File.ReadAllBytes (a));
+				Assert.Equal ("user1", run.Server.Store.Find ("user1", "cab1/a.txt").Meta.LockOwner);
+				Assert.Equal ((int)DordetiaLockStatus.Locked, DataHelper.GetClntObjectByPathUpper (run.Guid, a).LockFlg);
+
+				// 取消の印 (.__cncl__) があれば書かずにやめ、取ったロックを戻す
+				string b = Path.Combine (run.Cabinet, "cab1", "b.txt");
+				string cancel = Path.Combine (Path.GetTempPath (), "b.__cncl__");
+				File.WriteAllText (cancel, "");
+				run.Ask (C.ProcessCode.DirectDownload, new P.DirectDownloadRequestMessage { DownloadPath = b, IsLock = true });
+				Assert.True (RensaRexRun.Until (() => DataHelper.GetClntObjectByPathUpper (run.Guid, b).ProcFlg == 0 && run.Server.Store.Find ("user1", "cab1/b.txt").Meta.LockOwner == null));
+				Assert.Equal (0, new FileInfo (b).Length);
+				File.Delete (cancel);
+
+				// サーバーにないファイルは、エラーの印 (.__dcerr__) にその文言
+				string error = Path.Combine (Path.GetTempPath (), "b.__dcerr__");
+				File.Delete (error);
+				run.Server.Store.Delete ("user1", "cab1/b.txt", "user1", null);
+				run.Ask (C.ProcessCode.DirectDownload, new P.DirectDownloadRequestMessage { DownloadPath = b });
+				Assert.True (RensaRexRun.Until (() => File.Exists (error)));
+				Assert.Equal (RensaRexRun.Text ("errMessDirectDLGeneralError"), File.ReadAllText (error));
+				File.Delete (error);
+			}
+		}
+
+		[Fact]
+		public void LockThroughTheMainProgramShowsOnTheServerAndAnotherAccountsLockIsReported ()
+		{
+			using (var run = Start ()) {
+				Config.AutoLockMode = 1;
+				string a = Path.Combine (run.Cabinet, "cab1", "a.txt");
+				string b = Path.Combine (run.Cabinet, "cab1", "b.txt");
+				run.Server.Store.Lock ("user1", "cab1/b.txt", "user2", true);
+
+				run.Ask (C.ProcessCode.Lock, new P.LockRequestMessage { PathList = { a, b } });
+				Assert.True (RensaRexRun.Until (() => run.Server.Store.Find ("user1", "cab1/a.txt").Meta.LockOwner == "user1"
+					&& RensaRexRun.Balloons ().Any (t => t.StartsWith (RensaRexRun.Text ("errMessLockObjectLocked").Substring (0, 8)))));
+				Assert.Equal (((int)C.LockStatus.SelfLocked).ToString (), run.Ask (C.ProcessCode.CheckLock, new P.CheckLockRequestMessage { Path = a }));
+				Assert.Equal (((int)C.LockStatus.SelfLocked).ToString (), run.Ask (C.ProcessCode.CheckServerLock, new P.CheckServerLockRequestMessage { Path = a }));
+				// 他のアカウントのロック: 取れず (手元もロックにしない)、問い合わせにはその持ち主
+				Assert.Equal (((int)C.LockStatus.NoLocked).ToString (), run.Ask (C.ProcessCode.CheckLock, new P.CheckLockRequestMessage { Path = b }));
+				Assert.Equal (((int)C.LockStatus.OtherLocked) + "\r\nuser2", run.Ask (C.ProcessCode.CheckServerLock, new P.CheckServerLockRequestMessage { Path = b }));
+				Assert.Equal ("user2", run.Server.Store.Find ("user1", "cab1/b.txt").Meta.LockOwner);
+			}
+		}
+
+		[Fact]
+		public void TheTrayViewsShowTheQueuedJobsAndTheLockedFiles ()
+		{
+			using (var run = Start ()) {
+				foreach (int direction in new [] { 1, 1, 2 })
+					DataHelper.InsertJobData (new JobData { Type = 1, Path = "x", Key = "x", OptionalData = "", Direction = direction }, run.Guid);
+				// 作業スレッド (アップロードのキューに足したとき) から呼ばれても画面のスレッドで開く
+				Task.Run (() => Static.Instance.MainForm.toolStripMenuItemViewCommunicationULStatus_ClickDelegate ()).Wait ();
+				Assert.True (RensaRexRun.Until (() => Application.OpenForms.OfType<FormCommunicationULStatus> ().Any ()));
+				var view = Application.OpenForms.OfType<FormCommunicationULStatus> ().Single ();
+				ListViewItem row = RensaRexRun.Control<ListView> (view, "listViewStatus").Items.Cast<ListViewItem> ().Single (i => i.Text == "user1");
+				Assert.Equal (new [] { "2", "1" }, new [] { row.SubItems [1].Text, row.SubItems [2].Text });
+				// もう一度呼ばれると同じ画面の件数が新しくなる
+				DataHelper.InsertJobData (new JobData { Type = 1, Path = "y", Key = "y", OptionalData = "", Direction = 1 }, run.Guid);
+				Static.Instance.MainForm.toolStripMenuItemViewCommunicationULStatus_ClickDelegate ();
+				row = RensaRexRun.Control<ListView> (view, "listViewStatus").Items.Cast<ListViewItem> ().Single (i => i.Text == "user1");
+				Assert.Equal ("3", row.SubItems [1].Text);
+				Assert.Single (Application.OpenForms.OfType<FormCommunicationULStatus> ());
+
+				string a = Path.Combine (run.Cabinet, "cab1", "a.txt");
+				DataHelper.UpdateLock (run.Guid, DataHelper.GetClntObjectByPathUpper (run.Guid, a).ID, DordetiaLockStatus.Locked);
+				Task.Run (() => Static.Instance.MainForm.OpenEdtingFileListInvoke ()).Wait ();
+				Assert.True (RensaRexRun.Until (() => Application.OpenForms.OfType<FormEdtingFileList> ().Any ()));
+				var list = RensaRexRun.Control<ListView> (Application.OpenForms.OfType<FormEdtingFileList> ().Single (), "listViewFiles");
+				Assert.Equal (new [] { a + "|user1" }, list.Items.Cast<ListViewItem> ().Select (i => i.Text + "|" + i.SubItems [1].Text));
+			}
+		}
+
+		[Fact]
+		public void TheCdmLinkServiceTheStartHostsSyncsAPathAndDownloadsAFile ()
+		{
+			using (var run = Start ()) {
+				var service = (DordetiaCdmLinkService)Program.CdmLinkHost.SingletonInstance;
+				string a = Path.Combine (run.Cabinet, "cab1", "a.txt");
+				DordetiaCdmLinkMessage result = service.Download (a);
+				Assert.Equal (DordetiaCdmLinkMessage.RESULT_OK, result.StatusCode);
+				Assert.Equal (Content, File.ReadAllBytes (a));
+				ClntObject downloaded = DataHelper.GetClntObjectByPathUpper (run.Guid, a);
+				Assert.Equal (1, downloaded.DownloadFlg);
+				Assert.Equal (0, downloaded.ProcFlg);
+
+				run.Server.Store.Put ("user1", "cab1/c.txt", Content, "user2");
+				result = service.Sync (run.Cabinet);
+				Assert.Equal (DordetiaCdmLinkMessage.RESULT_OK, result.StatusCode);
+				Assert.True (RensaRexRun.Until (() => File.Exists (Path.Combine (run.Cabinet, "cab1", "c.txt"))));
+
+				result = service.Sync (run.Dir);
+				Assert.Equal (DordetiaCdmLinkMessage.RESULT_ERR, result.StatusCode);
+				Assert.Equal ("どこでもキャビネットフォルダー外のパスです。", result.ErrMessage);
+			}
+		}
+	}
+}
