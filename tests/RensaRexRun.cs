@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Dordetia.Common;
 using Microsoft.Win32;
@@ -71,15 +72,28 @@ namespace Tests
 		/// <summary>アカウント DB の今の行</summary>
 		public Account Account { get { return Dordetia.DB.DataHelper.GetAccountByGUID (Guid); } }
 
-		/// <summary>シェル拡張 (007) の送り方で要求を送り (Mono では同じプロセスの受け口 MainForm.ReceiveRequest へ)、応答の共有メモリの中身を返す</summary>
+		/// <summary>
+		/// シェル拡張 (007) の側の処理を別のスレッドで動かし、終わるまでこの (MainForm の) スレッドでメッセージを処理する。
+		/// 007 の要求は、WM_COPYDATA と同じく MainForm のスレッドで受け口 (MainForm.ReceiveRequest) に渡る (Mono ではウインドウメッセージがないので Invoke で)。
+		/// </summary>
+		public static T Shell<T> (Func<T> shell)
+		{
+			PelnoNor.Utils.InProcessReceiver = message => Static.Instance.MainForm.Invoke ((MethodInvoker)(() => MainForm.ReceiveRequest (message)));
+			Task<T> task = Task.Run (shell);
+			Until (() => task.IsCompleted, 60);
+			return task.Result;
+		}
+
+		/// <summary>シェル拡張 (007) の送り方で要求を送り、応答の共有メモリの中身を返す</summary>
 		public string Ask (DordetiaCommon.ProcessCode code, PelnoNor.DordetiaMessageRequestBodyBase body, int seconds = 10)
 		{
-			PelnoNor.Utils.InProcessReceiver = MainForm.ReceiveRequest;
 			body.Header = new PelnoNor.RequestMessageHeader { Version = 100, ProcessCode = code, Guid = new System.Guid (Guid), DataNum = body.DataNum, DataLength = 1, MemoryName = System.Guid.NewGuid () };
-			using (var map = PelnoNor.Utils.CreateMemoryFile (body.Header.MemoryName.ToString (), 1000)) {
-				new PelnoNor.Utils ().SendMessage2Exe (body.Write ());
-				return PelnoNor.Utils.ReadMemoryFile (map, body.Header.MemoryName.ToString (), seconds).Trim ((char)0);
-			}
+			return Shell (() => {
+				using (var map = PelnoNor.Utils.CreateMemoryFile (body.Header.MemoryName.ToString (), 1000)) {
+					new PelnoNor.Utils ().SendMessage2Exe (body.Write ());
+					return PelnoNor.Utils.ReadMemoryFile (map, body.Header.MemoryName.ToString (), seconds).Trim ((char)0);
+				}
+			});
 		}
 
 		/// <summary>cond が true になるまで (この画面のスレッドのメッセージを処理しながら) 待つ</summary>

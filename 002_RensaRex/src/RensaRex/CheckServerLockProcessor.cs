@@ -42,7 +42,7 @@ namespace RensaRex
 
 				//-- サーバー上のロック状態を確認する
 				//-- オフライン時には定期確認しない
-				if (Utils.InternetGetConnectedState(account.GUID).Result)
+				if (await Utils.InternetGetConnectedState(account.GUID))
 				{
 					lockData = await CheckLock(account, req_body.Path);
 				}

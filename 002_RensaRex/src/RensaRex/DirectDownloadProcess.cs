@@ -673,6 +673,8 @@ namespace RensaRex
                             {
                                 Log.Write(MethodInfo.GetCurrentMethod(), "CancelableFileDelete:失敗", account, tempfile_fullpath);
                             }
+                            // 取消の印は使ったので消す(残すと同じ名前のファイルを開くたびに取り消される)
+                            Utils.SafeDeleteFile(Path.ChangeExtension(tempfile_fullpath, ".__cncl__"));
                             Log.WriteOperation(Properties.Resources.OperationTypeDownload,
                                 Properties.Resources.messResultInfo,
                                 Properties.Resources.infoMessFileDownloadCancel,

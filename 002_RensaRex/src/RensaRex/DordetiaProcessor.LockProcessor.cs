@@ -151,9 +151,9 @@ namespace RensaRex
             }
             var flgSuccess = string.IsNullOrEmpty(errorMessage);
             
-            // Success is recorded only when there is no error message. Any error leaves the local
-            // state Locked.
-            DataHelper.UpdateLock(accountGuid, clntobj.ID,(flgSuccess ? DordetiaLockStatus.Locked : DordetiaLockStatus.Locked));
+            // The local state is Locked only when the server lock succeeded; any error leaves it
+            // Unlocked.
+            DataHelper.UpdateLock(accountGuid, clntobj.ID,(flgSuccess ? DordetiaLockStatus.Locked : DordetiaLockStatus.Unlocked));
             return flgSuccess;
         }
 
