@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Win32;
 using Xunit;
@@ -126,7 +127,11 @@ namespace Tests
 		/// <remarks>スレッドプールから呼ぶ: フォームを作ったこのスレッドにはメッセージループがなく、処理の await がここに戻れない</remarks>
 		string Step (string name)
 		{
-			object task = Task.Run (() => typeof (FormMain).GetMethod (name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke (form, null)).Result;
+			// 画面のスレッドで動く Uninstall と違い、await の続きはプールで (前のテストが画面を作ったスレッドの同期コンテキストを拾わない)
+			object task = Task.Run (() => {
+				SynchronizationContext.SetSynchronizationContext (null);
+				return typeof (FormMain).GetMethod (name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke (form, null);
+			}).Result;
 			return task.GetType ().GetProperty ("Result").GetValue (task).ToString ();
 		}
 

@@ -42,6 +42,8 @@ namespace Tests
 		[Fact]
 		public void StartRegistersTheInstalledAccountAndRunsItsFirstFullRefresh ()
 		{
+			if (TestEnv.InHost (this))
+				return;
 			// インストーラーが置くもの: インストールフォルダの空のDB、サーバーの URL と Install* の値
 			RensaRexDbTests.CreateDb (Path.Combine (Utils.GetAppDirectory (), "account.db"), "account.sql");
 			RensaRexDbTests.CreateDb (Path.Combine (Utils.GetAppDirectory (), "object.db"), "object.sql");
@@ -92,6 +94,8 @@ namespace Tests
 		[Fact]
 		public void ARequestFromTheShellExtensionReachesItsProcessorAndTheReplyLandsInTheNamedMap ()
 		{
+			if (TestEnv.InHost (this))
+				return;
 			guid = Guid.NewGuid ().ToString ();
 			RensaRexDbTests.CreateDb (guid + "_object.db", "object.sql");
 			RensaRexDbTests.CreateDb (guid + "_account.db", "account.sql",

@@ -116,6 +116,8 @@ namespace Tests
 		[Fact]
 		public void LocalChangesGoUpAsTheMatchingObjectOperations ()
 		{
+			if (TestEnv.InHost (this))
+				return;
 			Start ();
 			Assert.True (Directory.Exists (Local ("cab1")));
 
@@ -158,6 +160,8 @@ namespace Tests
 		[Fact]
 		public void ServerChangesComeDownAtStartAndThenFromTheLogOnTheSyncSpan ()
 		{
+			if (TestEnv.InHost (this))
+				return;
 			// 別のクライアントが置いたもの
 			server.Store.Put (Bucket, "cab1/remote.txt", Encoding.UTF8.GetBytes ("from server"), "user2");
 			server.Store.Put (Bucket, "cab1/gone.txt", Encoding.UTF8.GetBytes ("gone"), "user2");
@@ -206,6 +210,8 @@ namespace Tests
 		[Fact]
 		public void AutoDownloadFetchesTheFolderAndVirtualTurnsItBackIntoPlaceholders ()
 		{
+			if (TestEnv.InHost (this))
+				return;
 			server.Store.CreateFolder (Bucket, "cab1/auto/", "user2");
 			server.Store.Put (Bucket, "cab1/auto/f1.txt", Encoding.UTF8.GetBytes ("one"), "user2");
 			server.Store.CreateFolder (Bucket, "cab1/auto/sub/", "user2");
@@ -241,6 +247,8 @@ namespace Tests
 		[Fact]
 		public void AFileChangedOnBothSidesEndsAsAConflictCopyAndLosesNeitherSide ()
 		{
+			if (TestEnv.InHost (this))
+				return;
 			Start ();
 			File.WriteAllText (Local ("cab1/a.txt"), "base");
 			WaitFor (() => StoredText ("cab1/a.txt") == "base" && Clnt ("cab1/a.txt") != null && Clnt ("cab1/a.txt").Etag == Stored ("cab1/a.txt").ETag, "upload");
@@ -259,6 +267,8 @@ namespace Tests
 		[Fact]
 		public void WithTheServerStoppedChangesWaitAndGoUpOnceItIsBack ()
 		{
+			if (TestEnv.InHost (this))
+				return;
 			Start ();
 			server.Stop ();
 			File.WriteAllText (Local ("cab1/offline.txt"), "made offline");
@@ -288,6 +298,8 @@ namespace Tests
 		[Fact]
 		public void OptimizeComparesTheFolderOnDiskWithTheObjectDb ()
 		{
+			if (TestEnv.InHost (this))
+				return;
 			foreach (string name in new [] { "same.txt", "changed.txt", "gone.txt", "moved.txt" })
 				server.Store.Put (Bucket, "cab1/" + name, Encoding.UTF8.GetBytes (name), "user2");
 			Start ();
@@ -313,6 +325,8 @@ namespace Tests
 		[Fact]
 		public void LocalContentThatClashesWithTheServerIsKeptAsideAndNotOverwritten ()
 		{
+			if (TestEnv.InHost (this))
+				return;
 			// 同期の前から手元にあったもの: サーバーに同じ名前がある
 			Directory.CreateDirectory (Local ("cab1"));
 			File.WriteAllText (Local ("cab1/clash.txt"), "local");
@@ -335,6 +349,8 @@ namespace Tests
 		[Fact]
 		public void TheLogRefreshReplaysOperationsInOrderAndSkipsRoundTrips ()
 		{
+			if (TestEnv.InHost (this))
+				return;
 			server.Store.Put (Bucket, "cab1/stay.txt", Encoding.UTF8.GetBytes ("stay"), "user2");
 			server.Store.Put (Bucket, "cab1/edit.txt", Encoding.UTF8.GetBytes ("v1"), "user2");
 			server.Store.CreateFolder (Bucket, "cab1/old/", "user2");

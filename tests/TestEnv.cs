@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using Xunit;
 
 namespace Tests
 {
@@ -24,6 +27,43 @@ namespace Tests
 		/// <summary>静的コンストラクタを走らせる</summary>
 		public static void Init ()
 		{
+		}
+
+		const string HostName = "RensaRexHost";
+		static AppDomain host;
+
+		/// <summary>
+		/// RensaRex を起動する (Program.Initialize) テストを、テストの実行の終わりまで破棄しない AppDomain で動かす。
+		/// Mono: 起動処理が開く net.pipe の WCF ホストの受付スレッドは閉じた後も残り、その AppDomain を破棄すると testhost が落ちることがある。
+		/// テストの最初で <c>if (TestEnv.InHost (this)) return;</c> と呼ぶ: その AppDomain で同じテストを新しいインスタンスで実行し、失敗はここで報告する。
+		/// </summary>
+		public static bool InHost (object test, [CallerMemberName] string name = null)
+		{
+			if (AppDomain.CurrentDomain.FriendlyName == HostName)
+				return false;
+			if (host == null)
+				host = AppDomain.CreateDomain (HostName, null, AppDomain.CurrentDomain.SetupInformation);
+			var runner = (HostRunner)host.CreateInstanceAndUnwrap (typeof (HostRunner).Assembly.FullName, typeof (HostRunner).FullName);
+			string error = runner.Run (test.GetType ().FullName, name);
+			if (error != null)
+				Assert.Fail (error);
+			return true;
+		}
+
+		class HostRunner : MarshalByRefObject
+		{
+			public string Run (string type, string method)
+			{
+				object test = Activator.CreateInstance (Type.GetType (type));
+				try {
+					test.GetType ().GetMethod (method).Invoke (test, null);
+					return null;
+				} catch (TargetInvocationException e) {
+					return e.InnerException.ToString ();
+				} finally {
+					(test as IDisposable)?.Dispose ();
+				}
+			}
 		}
 
 		/// <summary>新しい空の一時フォルダを作って返す</summary>
