@@ -48,14 +48,22 @@ namespace Tests
 				key.SetValue ("InstallDordetiaFolder", Cabinet);
 			}
 			Program.Initialize ();
+			// Explorer 連携の WCF ホスト (net.pipe) はテストでは使わない (Mono では呼べない。サービスのオブジェクトは
+			// SingletonInstance で使う)。Mono ではその Close が待ったままになることがあるので、ここで Abort しておく
+			Program.CdmLinkHost.Abort ();
 		}
 
 		public void Dispose ()
 		{
 			string guid = Guid;
 			Program.Stop ();
-			foreach (Form form in Application.OpenForms.Cast<Form> ().Where (f => f != Static.Instance.MainForm).ToList ())
-				form.Invoke ((MethodInvoker)form.Close);
+			// 開いたままの画面を閉じる (ほかのスレッドの画面はそのスレッドで。止まったスレッドの画面は待たない)
+			foreach (Form form in Application.OpenForms.Cast<Form> ().Where (f => f != Static.Instance.MainForm).ToList ()) {
+				if (form.InvokeRequired)
+					form.BeginInvoke ((MethodInvoker)form.Close);
+				else
+					form.Close ();
+			}
 			Server.Stop ();
 			PelnoNor.Utils.InProcessReceiver = null;
 			SQLiteConnection.ClearAllPools ();

@@ -123,6 +123,14 @@ namespace Tests
 			}
 		}
 
+		/// <summary>通信状況の画面の user1 の行 (アップロード/ダウンロード)</summary>
+		static string Counts ()
+		{
+			var view = Application.OpenForms.OfType<FormCommunicationULStatus> ().SingleOrDefault ();
+			ListViewItem row = view == null ? null : RensaRexRun.Control<ListView> (view, "listViewStatus").Items.Cast<ListViewItem> ().SingleOrDefault (i => i.Text == "user1");
+			return row == null ? null : row.SubItems [1].Text + "/" + row.SubItems [2].Text;
+		}
+
 		[Fact]
 		public void TheTrayViewsShowTheQueuedJobsAndTheLockedFiles ()
 		{
@@ -131,23 +139,20 @@ namespace Tests
 					DataHelper.InsertJobData (new JobData { Type = 1, Path = "x", Key = "x", OptionalData = "", Direction = direction }, run.Guid);
 				// 作業スレッド (アップロードのキューに足したとき) から呼ばれても画面のスレッドで開く
 				Task.Run (() => Static.Instance.MainForm.toolStripMenuItemViewCommunicationULStatus_ClickDelegate ()).Wait ();
-				Assert.True (RensaRexRun.Until (() => Application.OpenForms.OfType<FormCommunicationULStatus> ().Any ()));
-				var view = Application.OpenForms.OfType<FormCommunicationULStatus> ().Single ();
-				ListViewItem row = RensaRexRun.Control<ListView> (view, "listViewStatus").Items.Cast<ListViewItem> ().Single (i => i.Text == "user1");
-				Assert.Equal (new [] { "2", "1" }, new [] { row.SubItems [1].Text, row.SubItems [2].Text });
+				Assert.True (RensaRexRun.Until (() => Counts () == "2/1"));
 				// もう一度呼ばれると同じ画面の件数が新しくなる
 				DataHelper.InsertJobData (new JobData { Type = 1, Path = "y", Key = "y", OptionalData = "", Direction = 1 }, run.Guid);
 				Static.Instance.MainForm.toolStripMenuItemViewCommunicationULStatus_ClickDelegate ();
-				row = RensaRexRun.Control<ListView> (view, "listViewStatus").Items.Cast<ListViewItem> ().Single (i => i.Text == "user1");
-				Assert.Equal ("3", row.SubItems [1].Text);
+				Assert.Equal ("3/1", Counts ());
 				Assert.Single (Application.OpenForms.OfType<FormCommunicationULStatus> ());
 
 				string a = Path.Combine (run.Cabinet, "cab1", "報告書.txt");
 				DataHelper.UpdateLock (run.Guid, DataHelper.GetClntObjectByPathUpper (run.Guid, a).ID, DordetiaLockStatus.Locked);
 				Task.Run (() => Static.Instance.MainForm.OpenEdtingFileListInvoke ()).Wait ();
-				Assert.True (RensaRexRun.Until (() => Application.OpenForms.OfType<FormEdtingFileList> ().Any ()));
-				var list = RensaRexRun.Control<ListView> (Application.OpenForms.OfType<FormEdtingFileList> ().Single (), "listViewFiles");
-				Assert.Equal (new [] { a + "|user1" }, list.Items.Cast<ListViewItem> ().Select (i => i.Text + "|" + i.SubItems [1].Text));
+				Assert.True (RensaRexRun.Until (() => {
+					var list = Application.OpenForms.OfType<FormEdtingFileList> ().SingleOrDefault ();
+					return list != null && string.Join (",", RensaRexRun.Control<ListView> (list, "listViewFiles").Items.Cast<ListViewItem> ().Select (i => i.Text + "|" + i.SubItems [1].Text)) == a + "|user1";
+				}));
 			}
 		}
 
