@@ -19,17 +19,20 @@ namespace Tests
 	/// </summary>
 	public class RensaRexAccountTests
 	{
-		/// <summary>最初の同期をやり直させる (アカウントの要求で画面が開く契機)</summary>
-		static void Refresh (RensaRexRun run)
+		/// <summary>サーバーに cab1/a.txt を置く (起動の同期が断られている間は手元に来ない)</summary>
+		static void PutFile (CloudServer.Server server)
 		{
-			Static.Instance.Thread4Exp.Add (new RefreshMessage { Path = run.Cabinet, Guid = run.Guid, Date = DateTime.Now, IsFullSync = true });
+			server.Store = new CloudServer.Store (TestEnv.NewTempDir ());
+			server.Store.CreateBucket ("user1");
+			server.Store.CreateFolder ("user1", "cab1/", "user1");
+			server.Store.Put ("user1", "cab1/a.txt", new byte [] { 1 }, "user1");
 		}
 
 		[Fact]
 		public void AFailedSignatureOpensTheResetDialogAndTheNewPasswordIsStoredAsTheSigningKey ()
 		{
 			// ウェブでパスワードが変わった: 保存している署名鍵 (pass から) をサーバーが断る
-			using (var run = new RensaRexRun ("user1", "pass", s => s.Accounts ["user1"] = "pass2")) {
+			using (var run = new RensaRexRun ("user1", "pass", s => { s.Accounts ["user1"] = "pass2"; PutFile (s); })) {
 				FormResetAccount form = RensaRexRun.Opened (() => Static.Instance.MainForm.ResetForm);
 
 				Assert.Equal (RensaRexRun.Text ("errMessNewPasswordDNotEntered"), RensaRexRun.Click (form, "buttonOK", "textBoxPassword", ""));
@@ -38,12 +41,8 @@ namespace Tests
 
 				Assert.True (RensaRexRun.Until (() => Static.Instance.MainForm.ResetForm == null));
 				Assert.Equal (Authorization.CreateSecretAccessKey ("user1", "pass2"), run.Account.Password);
-				// 仕事が続く: 次の同期は通り、画面はもう開かない
-				string file = Path.Combine (run.Cabinet, "cab1", "a.txt");
-				run.Server.Store.CreateFolder ("user1", "cab1/", "user1");
-				run.Server.Store.Put ("user1", "cab1/a.txt", new byte [] { 1 }, "user1");
-				Refresh (run);
-				Assert.True (RensaRexRun.Until (() => File.Exists (file)));
+				// 仕事が続く: 同期がやり直されて通り、画面はもう開かない
+				Assert.True (RensaRexRun.Until (() => File.Exists (Path.Combine (run.Cabinet, "cab1", "a.txt"))));
 				Assert.Null (Static.Instance.MainForm.ResetForm);
 			}
 		}
@@ -107,7 +106,7 @@ namespace Tests
 		[Fact]
 		public void ACertificateIsDownloadedAndStoredWhenTheServiceAsksForOne ()
 		{
-			using (var run = new RensaRexRun ("user1", "pass", s => s.CertificateSerials ["user1"] = "SERIAL-1")) {
+			using (var run = new RensaRexRun ("user1", "pass", s => { s.CertificateSerials ["user1"] = "SERIAL-1"; PutFile (s); })) {
 				FormDLCertificate form = RensaRexRun.Opened (() => Static.Instance.MainForm.DLCertificateForm);
 
 				Assert.Equal (RensaRexRun.Text ("errMessCertificateKeyNotEntered"), RensaRexRun.Click (form, "buttonOK", "textBoxKey", "", "textBoxCertPassword", "x"));
@@ -124,11 +123,7 @@ namespace Tests
 					Utils.DecryptRijndael (account.CertificationPassword), X509KeyStorageFlags.MachineKeySet);
 				Assert.Contains ("user1", certificate.Subject);
 				Assert.Equal (1, account.IsSecure);
-				// 次からの要求は証明書付きの入口を通り、同期が通る
-				run.Server.Store.CreateFolder ("user1", "cab1/", "user1");
-				run.Server.Store.Put ("user1", "cab1/a.txt", new byte [] { 1 }, "user1");
-				Refresh (run);
-				Refresh (run);
+				// 同期がやり直され、要求は証明書付きの入口 (断られたときに知らされた URI) を通って通る
 				Assert.True (RensaRexRun.Until (() => File.Exists (Path.Combine (run.Cabinet, "cab1", "a.txt"))));
 			}
 		}

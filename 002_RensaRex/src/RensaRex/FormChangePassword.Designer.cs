@@ -60,10 +60,10 @@ namespace RensaRex
             // 
             // textBoxID
             // 
-            this.textBoxID.Location = new System.Drawing.Point(100, 42);
+            this.textBoxID.Location = new System.Drawing.Point(140, 42);
             this.textBoxID.Name = "textBoxID";
             this.textBoxID.ReadOnly = true;
-            this.textBoxID.Size = new System.Drawing.Size(200, 19);
+            this.textBoxID.Size = new System.Drawing.Size(160, 19);
             this.textBoxID.TabIndex = 1;
             this.textBoxID.TabStop = false;
             // 
@@ -78,9 +78,9 @@ namespace RensaRex
             // 
             // textBoxOldPassword
             // 
-            this.textBoxOldPassword.Location = new System.Drawing.Point(100, 71);
+            this.textBoxOldPassword.Location = new System.Drawing.Point(140, 71);
             this.textBoxOldPassword.Name = "textBoxOldPassword";
-            this.textBoxOldPassword.Size = new System.Drawing.Size(200, 19);
+            this.textBoxOldPassword.Size = new System.Drawing.Size(160, 19);
             this.textBoxOldPassword.TabIndex = 3;
             this.textBoxOldPassword.UseSystemPasswordChar = true;
             // 
@@ -95,9 +95,9 @@ namespace RensaRex
             // 
             // textBoxNewPassword
             // 
-            this.textBoxNewPassword.Location = new System.Drawing.Point(100, 100);
+            this.textBoxNewPassword.Location = new System.Drawing.Point(140, 100);
             this.textBoxNewPassword.Name = "textBoxNewPassword";
-            this.textBoxNewPassword.Size = new System.Drawing.Size(200, 19);
+            this.textBoxNewPassword.Size = new System.Drawing.Size(160, 19);
             this.textBoxNewPassword.TabIndex = 9;
             this.textBoxNewPassword.UseSystemPasswordChar = true;
             // 
@@ -112,9 +112,9 @@ namespace RensaRex
             // 
             // textBoxConfirmPassword
             // 
-            this.textBoxConfirmPassword.Location = new System.Drawing.Point(100, 129);
+            this.textBoxConfirmPassword.Location = new System.Drawing.Point(140, 129);
             this.textBoxConfirmPassword.Name = "textBoxConfirmPassword";
-            this.textBoxConfirmPassword.Size = new System.Drawing.Size(200, 19);
+            this.textBoxConfirmPassword.Size = new System.Drawing.Size(160, 19);
             this.textBoxConfirmPassword.TabIndex = 11;
             this.textBoxConfirmPassword.UseSystemPasswordChar = true;
             // 

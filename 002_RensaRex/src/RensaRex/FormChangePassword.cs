@@ -90,6 +90,8 @@ namespace RensaRex
                     return Properties.Resources.errMessChangePasswordFailed;
                 }
                 Static.Instance.Accounts[this.id.ToLower()] = account;
+                // 断られていた同期をやり直す
+                Static.Instance.Thread4Exp.Add(new RefreshMessage { Path = account.DordetiaFolder, Guid = account.GUID, Date = DateTime.Now, IsFullSync = true });
                 Log.WriteOperation(Properties.Resources.OperationTypeChangePassword, Properties.Resources.messResultSuccess, "", account.ID, DateTime.Now);
                 Static.Instance.MainForm.ShowBalloon(ToolTipIcon.Info, Properties.Resources.AppName, Properties.Resources.okMessChangePasswordSuccess);
                 return null;

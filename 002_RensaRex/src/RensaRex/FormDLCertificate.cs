@@ -129,6 +129,8 @@ namespace RensaRex
                     return Properties.Resources.errMessDLCertificateFailed;
                 }
                 Static.Instance.Accounts[this.id.ToLower()] = account;
+                // 断られていた同期をやり直す
+                Static.Instance.Thread4Exp.Add(new RefreshMessage { Path = account.DordetiaFolder, Guid = account.GUID, Date = DateTime.Now, IsFullSync = true });
                 Log.WriteOperation(Properties.Resources.OperationTypeDLCertificate, Properties.Resources.messResultSuccess, "", account.ID, DateTime.Now);
                 return null;
             }

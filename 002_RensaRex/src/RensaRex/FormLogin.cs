@@ -89,6 +89,8 @@ namespace RensaRex
                     return Properties.Resources.errMessLoginFailed;
                 }
                 Static.Instance.Accounts[id.ToLower()] = account;
+                // 断られていた同期をやり直す
+                Static.Instance.Thread4Exp.Add(new RefreshMessage { Path = account.DordetiaFolder, Guid = account.GUID, Date = DateTime.Now, IsFullSync = true });
                 return null;
             }
             catch (Exception ex)
