@@ -98,7 +98,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void LockThroughTheMainProgramShowsOnTheServerAndAnotherAccountsLockIsReported ()
+		public void LockAndUnlockThroughTheMainProgramShowOnTheServerAndAnotherAccountsLockIsReported ()
 		{
 			using (var run = Start ()) {
 				Config.AutoLockMode = 1;
@@ -120,6 +120,12 @@ namespace Tests
 				Assert.Equal (((int)C.LockStatus.NoLocked).ToString (), run.Ask (C.ProcessCode.CheckLock, new P.CheckLockRequestMessage { Path = b }));
 				Assert.Equal (((int)C.LockStatus.OtherLocked) + "\r\nuser2", run.Ask (C.ProcessCode.CheckServerLock, new P.CheckServerLockRequestMessage { Path = b }));
 				Assert.Equal ("user2", run.Server.Store.Find ("user1", "cab1/見積書.txt").Meta.LockOwner);
+
+				// ロックの解除でサーバーのロックも手元の印も外れる
+				run.Ask (C.ProcessCode.Unlock, new P.UnlockRequestMessage { PathList = { a } }, 0);
+				Assert.True (RensaRexRun.Until (() => run.Server.Store.Find ("user1", "cab1/報告書.txt").Meta.LockOwner == null
+					&& DataHelper.GetClntObjectByPathUpper (run.Guid, a).LockFlg == (int)DordetiaLockStatus.Unlocked));
+				Assert.Equal (((int)C.LockStatus.NoLocked).ToString (), run.Ask (C.ProcessCode.CheckServerLock, new P.CheckServerLockRequestMessage { Path = a }));
 			}
 		}
 
