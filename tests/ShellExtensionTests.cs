@@ -290,17 +290,66 @@ namespace Tests
 		{
 			var operations = new log4net.Appender.MemoryAppender ();
 			var logger = (log4net.Repository.Hierarchy.Logger)log4net.LogManager.GetLogger ("OperationLogger").Logger;
+			// 操作ログ (OperationLogger) を読む。起動の Log.Initialize の代わりに、設定済みにしてこの記録先だけを足す
+			bool configured = logger.Repository.Configured;
+			logger.Repository.Configured = true;
 			logger.AddAppender (operations);
 			try {
 				RunMenuCommand (P.DordetiaMenuIcon.FileSend, PathOf ("cab1/docs/a.txt"), PathOf ("cab1/docs/b.txt"));
 				RunMenuCommand (P.DordetiaMenuIcon.FileReceive, PathOf ("cab1/docs"));
 			} finally {
 				logger.RemoveAppender (operations);
+				logger.Repository.Configured = configured;
 			}
 			var lines = operations.GetEvents ().Select (e => e.RenderedMessage).ToList ();
 			Assert.Contains (lines, l => l.StartsWith ("\"ファイル送信\",") && l.Contains ("\"user1\",") && l.Contains (PathOf ("cab1/docs/a.txt")));
 			Assert.Contains (lines, l => l.StartsWith ("\"ファイル送信\",") && l.Contains ("\"user1\",") && l.Contains (PathOf ("cab1/docs/b.txt")));
 			Assert.Contains (lines, l => l.StartsWith ("\"送信ファイルのダウンロード\","));
+		}
+
+		/// <summary>
+		/// 007 のダイアログを作って ShowDialog する (RensaRex のメイン画面と同じスレッド: Mono では Post がそこへ行く)。
+		/// 閉じるまで待ち、その間に出たメッセージボックスは文字を取って閉じる (人が OK を押す代わり)
+		/// </summary>
+		System.Windows.Forms.DialogResult ShowDialog (Func<System.Windows.Forms.Form> create, List<string> boxes = null, Action<System.Windows.Forms.Form> shown = null)
+		{
+			System.Windows.Forms.Form main = Static.Instance.MainForm;
+			System.Windows.Forms.Form dialog = null;
+			IAsyncResult result = main.BeginInvoke ((Func<System.Windows.Forms.DialogResult>)(() => {
+				dialog = create ();
+				if (shown != null)
+					dialog.Shown += (sender, e) => shown (dialog);
+				return dialog.ShowDialog ();
+			}));
+			for (int i = 0; i < 600 && !result.IsCompleted; i++) {
+				Thread.Sleep (100);
+				main.Invoke ((Action)(() => {
+					foreach (var box in System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form> ().Where (f => f != dialog && f != main && f.Visible).ToList ()) {
+						boxes?.Add (string.Join ("\n", box.Controls.Cast<System.Windows.Forms.Control> ().Select (c => c.Text)));
+						box.Close ();
+					}
+				}));
+			}
+			Assert.True (result.IsCompleted, "dialog did not close");
+			return (System.Windows.Forms.DialogResult)main.EndInvoke (result);
+		}
+
+		[Fact]
+		public void Explore ()
+		{
+			log4net.Config.BasicConfigurator.Configure ();
+			Record ("cab1/", 2);
+			Record ("cab1/docs/", 1);
+			Record ("cab1/docs/a.txt", 0);
+			Directory.CreateDirectory (PathOf ("cab1/docs"));
+			Thread.Sleep (2000);
+			foreach (var f in Directory.GetFileSystemEntries (cabinet, "*", SearchOption.AllDirectories))
+				Console.WriteLine ("{0} {1}", f, File.Exists (f) ? new FileInfo (f).Length : -1);
+			var boxes = new List<string> ();
+			var r = ShowDialog (() => new P.FormDownload (PathOf ("cab1/docs/a.txt"), false, P.Utils.GetGUID (cabinet)) { IsExecute = false }, boxes);
+			Console.WriteLine ("result {0} boxes {1}", r, string.Join ("|", boxes));
+			foreach (var f in Directory.GetFileSystemEntries (cabinet, "*", SearchOption.AllDirectories))
+				Console.WriteLine ("{0} {1}", f, File.Exists (f) ? new FileInfo (f).Length : -1);
 		}
 	}
 }
