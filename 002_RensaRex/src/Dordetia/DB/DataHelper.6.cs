@@ -134,7 +134,7 @@ namespace Dordetia.DB
         {
             string parentpathupper = "";
 
-            var separator = @"\"[0];              
+            var separator = System.IO.Path.DirectorySeparatorChar;
             
             if (childpathupper.EndsWith(separator.ToString()))
             {
