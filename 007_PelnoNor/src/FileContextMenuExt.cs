@@ -215,9 +215,12 @@ namespace PelnoNor
                     MessageHelper.FileReceive();
                     break;
                 case CMD_PASTE:
+                    // Explorer の貼り付けと同じくファイルを複写し、RensaRex にはアップロードでなくサーバー上の複写と知らせる
                     foreach (string from in Clipboard.GetFileDropList())
                     {
-                        MessageHelper.SendCopy(accountGuid, from, Path.Combine(selectedPaths[0], Path.GetFileName(from)));
+                        string to = Path.Combine(selectedPaths[0], Path.GetFileName(from));
+                        File.Copy(from, to);
+                        MessageHelper.SendCopy(accountGuid, from, to);
                     }
                     break;
                 default:
