@@ -31,6 +31,8 @@ namespace Tests
 		[Fact]
 		public void AFailedSignatureOpensTheResetDialogAndTheNewPasswordIsStoredAsTheSigningKey ()
 		{
+			if (TestEnv.InHost (this))
+				return;
 			// ウェブでパスワードが変わった: 保存している署名鍵 (pass から) をサーバーが断る
 			using (var run = new RensaRexRun ("user1", "pass", s => { s.Accounts ["user1"] = "pass2"; PutFile (s); })) {
 				FormResetAccount form = RensaRexRun.Opened (() => Static.Instance.MainForm.ResetForm);
@@ -50,6 +52,8 @@ namespace Tests
 		[Fact]
 		public void LogOutAndLogInAgainThroughTheLoginForm ()
 		{
+			if (TestEnv.InHost (this))
+				return;
 			using (var run = new RensaRexRun ("user1", "pass")) {
 				Assert.Equal (C.LogInStatus.LogIn, LogInStatus (run));
 				run.Ask (C.ProcessCode.QueryLogOut, new P.QueryLogOutRequestMessage (), 0);
@@ -83,6 +87,8 @@ namespace Tests
 		[Fact]
 		public void AnExpiredPasswordIsChangedThroughTheDialog ()
 		{
+			if (TestEnv.InHost (this))
+				return;
 			using (var run = new RensaRexRun ("user1", "pass", s => s.ExpiredPasswords.Add ("user1"))) {
 				FormChangePassword form = RensaRexRun.Opened (() => Static.Instance.MainForm.ChangePasswordForm);
 
@@ -106,6 +112,8 @@ namespace Tests
 		[Fact]
 		public void ACertificateIsDownloadedAndStoredWhenTheServiceAsksForOne ()
 		{
+			if (TestEnv.InHost (this))
+				return;
 			using (var run = new RensaRexRun ("user1", "pass", s => { s.CertificateSerials ["user1"] = "SERIAL-1"; PutFile (s); })) {
 				FormDLCertificate form = RensaRexRun.Opened (() => Static.Instance.MainForm.DLCertificateForm);
 
@@ -131,6 +139,8 @@ namespace Tests
 		[Fact]
 		public void EachNoticeIsShownOnceAsABalloon ()
 		{
+			if (TestEnv.InHost (this))
+				return;
 			using (var run = new RensaRexRun ("user1", "pass")) {
 				run.Server.Notices.Add (new CloudServer.Notice { Text = "メンテナンスのお知らせ" });
 				run.Server.Notices.Add (new CloudServer.Notice { Type = "Update", Text = "新しい版があります", File = "http://127.0.0.1/setup.exe", Version = 200 });

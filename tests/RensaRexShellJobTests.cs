@@ -38,6 +38,8 @@ namespace Tests
 		[Fact]
 		public void VersionsTrashAndSearchAnswerTheBrowserUriWithItsTokenAndKeepTheSession ()
 		{
+			if (TestEnv.InHost (this))
+				return;
 			using (var run = Start ()) {
 				// (007 の MessageHelper は Environment.NewLine で切るが、読む側は CRLF にそろえるので、Mono では行末に \r が残る)
 				string versions = RensaRexRun.Shell (() => P.MessageHelper.GetObjectVersion (run.Guid, Path.Combine (run.Cabinet, "cab1", "報告書.txt"))).TrimEnd ('\r');
@@ -65,6 +67,8 @@ namespace Tests
 		[Fact]
 		public void DirectDownloadBringsTheContentLocksItAndHonoursTheErrorAndCancelMarkers ()
 		{
+			if (TestEnv.InHost (this))
+				return;
 			using (var run = Start ()) {
 				string a = Path.Combine (run.Cabinet, "cab1", "報告書.txt");
 				Assert.Equal (0, new FileInfo (a).Length);
@@ -100,6 +104,8 @@ namespace Tests
 		[Fact]
 		public void LockAndUnlockThroughTheMainProgramShowOnTheServerAndAnotherAccountsLockIsReported ()
 		{
+			if (TestEnv.InHost (this))
+				return;
 			using (var run = Start ()) {
 				Config.AutoLockMode = 1;
 				string a = Path.Combine (run.Cabinet, "cab1", "報告書.txt");
@@ -140,6 +146,8 @@ namespace Tests
 		[Fact]
 		public void TheTrayViewsShowTheQueuedJobsAndTheLockedFiles ()
 		{
+			if (TestEnv.InHost (this))
+				return;
 			using (var run = Start ()) {
 				foreach (int direction in new [] { 1, 1, 2 })
 					DataHelper.InsertJobData (new JobData { Type = 1, Path = "x", Key = "x", OptionalData = "", Direction = direction }, run.Guid);
@@ -165,6 +173,8 @@ namespace Tests
 		[Fact]
 		public void TheCdmLinkServiceTheStartHostsSyncsAPathAndDownloadsAFile ()
 		{
+			if (TestEnv.InHost (this))
+				return;
 			using (var run = Start ()) {
 				var service = (DordetiaCdmLinkService)Program.CdmLinkHost.SingletonInstance;
 				string a = Path.Combine (run.Cabinet, "cab1", "報告書.txt");

@@ -41,6 +41,10 @@ namespace Tests
 		{
 			TestEnv.Init ();
 			cabinet = Path.Combine (dir, "cabinet");
+			// 起動はテストを実行する AppDomain だけで (TestEnv.InHost)
+			if (!TestEnv.InHostDomain) {
+				return;
+			}
 			// サーバー: キャビネット cab1 (フォルダ docs にファイル 2 つ)、cab2 (フォルダ in)、cab10 (ファイル 1 つ)。
 			// 更新直後のファイルは編集中とみなされる (ロックが待たされる) ので、更新日時は 1 時間前
 			DateTime modified = DateTime.UtcNow.AddHours (-1);
@@ -91,6 +95,10 @@ namespace Tests
 
 		public void Dispose ()
 		{
+			if (ui == null) {
+				Directory.Delete (dir, true);
+				return;
+			}
 			P.Utils.InProcessReceiver = null;
 			Static.Instance.MainForm.Invoke ((Action)(() => {
 				Program.Stop ();
@@ -216,6 +224,8 @@ namespace Tests
 		[Fact]
 		public void OverlayIsChosenFromTheMainProgramsState ()
 		{
+			if (TestEnv.InHost (this))
+				return;
 			// 同期で来たファイルは仮想、処理中の印 (ダウンロード・アップロードの間) と自動ダウンロードはオブジェクトDB のまま
 			DataHelper.UpdateProc (guid, Clnt ("cab1/docs/pn-b.txt").ID, 1);
 			DataHelper.UpdateProcAndAuto (guid, Clnt ("cab10/pn-d.txt").ID, 1, 0);
@@ -229,6 +239,8 @@ namespace Tests
 		[Fact]
 		public void CopyHookAllowsOrRefusesFromTheInfoReply ()
 		{
+			if (TestEnv.InHost (this))
+				return;
 			const uint FO_MOVE = 1, FO_COPY = 2, FO_DELETE = 3, FO_RENAME = 4, IDYES = 6, IDNO = 7;
 			// cab2 は書けないキャビネット (同期がサーバーの ACL を記録するのと同じ呼び出しで)
 			DataHelper.UpdateACL ("cab2/", false, true, guid);
@@ -262,6 +274,8 @@ namespace Tests
 		[Fact]
 		public void StatusCommandShowsTheVirtualObjectsUnderTheSelection ()
 		{
+			if (TestEnv.InHost (this))
+				return;
 			// 自動ダウンロードのものは数えない
 			DataHelper.UpdateProcAndAuto (guid, Clnt ("cab1/docs/pn-b.txt").ID, 1, 0);
 			var boxes = new List<string> ();
@@ -275,6 +289,8 @@ namespace Tests
 		[Fact]
 		public void LockAndUnlockCommandsLockTheFileOnTheServerAndInTheMainProgram ()
 		{
+			if (TestEnv.InHost (this))
+				return;
 			Config.AutoLockMode = 1;
 			Func<string> owner = () => server.Store.Find ("user1", "cab1/docs/pn-a.txt").Meta.LockOwner;
 
@@ -298,6 +314,8 @@ namespace Tests
 		[Fact]
 		public void AutoAndVirtualCommandsDownloadTheFolderAndTurnItBack ()
 		{
+			if (TestEnv.InHost (this))
+				return;
 			RunMenuCommand (P.DordetiaMenuIcon.AutoAll, "cab1/docs");
 			WaitUntil (() => Content ("cab1/docs/pn-a.txt") == "aaa" && Content ("cab1/docs/pn-b.txt") == "bbbbb");
 			WaitUntil (() => Overlay (PathOf ("cab1/docs/pn-a.txt")) == "AUTO");
@@ -310,6 +328,8 @@ namespace Tests
 		[Fact]
 		public void ClientCheckCommandUploadsWhatTheWatcherMissed ()
 		{
+			if (TestEnv.InHost (this))
+				return;
 			// 同期中 (監視の通知を捨てる間) に置かれたファイルは、クライアントチェックで拾われてサーバーへ
 			Static.Instance.IsSyncEnableInner = false;
 			File.WriteAllText (PathOf ("cab1/docs/missed.txt"), "missed");
@@ -322,17 +342,10 @@ namespace Tests
 		}
 
 		[Fact]
-		public void VersionSearchAndTrashCommandsGetTheirPagesFromTheServer ()
-		{
-			// メニューは返った URI (1 行目) をブラウザーで開く (ここにブラウザーはないので、開く前の URI を見る)
-			Assert.StartsWith (server.Url + "/browse/user1/versions/cab1/docs/pn-a.txt?token=", P.MessageHelper.GetObjectVersion (ShellGuid, PathOf ("cab1/docs/pn-a.txt")));
-			Assert.StartsWith (server.Url + "/browse/user1/search?token=", P.MessageHelper.GetObjectSearch (ShellGuid));
-			Assert.StartsWith (server.Url + "/browse/user1/trash?token=", P.MessageHelper.GetObjectTrash (ShellGuid));
-		}
-
-		[Fact]
 		public void SendAndReceiveCommandsAreRecordedForTheirAccount ()
 		{
+			if (TestEnv.InHost (this))
+				return;
 			// 操作ログ (OperationLogger) を読む。起動の Log.Initialize の代わりに、設定済みにしてこの記録先だけを足す
 			var operations = new log4net.Appender.MemoryAppender ();
 			var logger = (log4net.Repository.Hierarchy.Logger)log4net.LogManager.GetLogger ("OperationLogger").Logger;
@@ -355,6 +368,8 @@ namespace Tests
 		[Fact]
 		public void PasteCommandCopiesTheClipboardFileAndTheServerCopiesItsObject ()
 		{
+			if (TestEnv.InHost (this))
+				return;
 			// 仮想ファイル (中身は空) を貼り付けると、手元は空の複写、サーバーでは元のオブジェクトの複写 (中身あり)
 			OnUiThread (() => Clipboard.SetFileDropList (new System.Collections.Specialized.StringCollection { PathOf ("cab1/docs/pn-a.txt") }));
 			RunMenuCommand ((uint)P.DordetiaMenuIcon.FileReceive + 2, null, "cab10");

@@ -32,6 +32,9 @@ namespace Tests
 		const string HostName = "RensaRexHost";
 		static AppDomain host;
 
+		/// <summary>テストを実行する AppDomain (<see cref="InHost"/>) の中か</summary>
+		public static bool InHostDomain { get { return AppDomain.CurrentDomain.FriendlyName == HostName; } }
+
 		/// <summary>
 		/// RensaRex を起動する (Program.Initialize) テストを、テストの実行の終わりまで破棄しない AppDomain で動かす。
 		/// Mono: 起動処理が開く net.pipe の WCF ホストの受付スレッドは閉じた後も残り、その AppDomain を破棄すると testhost が落ちることがある。
@@ -39,7 +42,7 @@ namespace Tests
 		/// </summary>
 		public static bool InHost (object test, [CallerMemberName] string name = null)
 		{
-			if (AppDomain.CurrentDomain.FriendlyName == HostName)
+			if (InHostDomain)
 				return false;
 			if (host == null)
 				host = AppDomain.CreateDomain (HostName, null, AppDomain.CurrentDomain.SetupInformation);
@@ -54,8 +57,14 @@ namespace Tests
 		{
 			public string Run (string type, string method)
 			{
-				object test = Activator.CreateInstance (Type.GetType (type));
+				object test = null;
+				// Mono の WindowsFormsSynchronizationContext は、AppDomain で最初に WinForms を使ったスレッドのコントロール1つへ
+				// すべてを Post する (Windows はスレッドごと)。そのスレッドは前のテストのものなので、このテストのスレッドへ向け直す
+				var target = new System.Windows.Forms.Control ();
+				target.CreateControl ();
+				typeof (System.Windows.Forms.WindowsFormsSynchronizationContext).GetField ("invoke_control", BindingFlags.Static | BindingFlags.NonPublic)?.SetValue (null, target);
 				try {
+					test = Activator.CreateInstance (Type.GetType (type));
 					test.GetType ().GetMethod (method).Invoke (test, null);
 					return null;
 				} catch (TargetInvocationException e) {
