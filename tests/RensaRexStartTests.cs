@@ -81,8 +81,8 @@ namespace Tests
 					Assert.Empty (new[] { "InstallUserId", "InstallPassword", "InstallDordetiaFolder" }.Intersect (key.GetValueNames ()));
 
 				// 最初のフル同期がキューで実行される
-				for (int i = 0; i < 300 && File.Exists (syncMark); i++)
-					Thread.Sleep (100);
+				// メイン画面のスレッドとして (Application.Run のように) メッセージを処理しながら待つ
+				RensaRexRun.Until (() => !File.Exists (syncMark));
 				Assert.False (File.Exists (syncMark));
 				Assert.Equal (0, Static.Instance.Thread4Exp.Count);
 			} finally {
