@@ -366,6 +366,29 @@ namespace Tests
 		}
 
 		[Fact]
+		public void OpenAndServerCheckCommandsRunTheirDownloadDialogs ()
+		{
+			if (TestEnv.InHost (this))
+				return;
+			Config.AutoLockMode = 1;
+			uint open = (uint)P.DordetiaMenuIcon.FileReceive + 1;
+			// 1 ファイル: ロックするかに「はい」、FormDownload が %TEMP% の印を見ながら中身を待つ
+			var boxes = new List<string> ();
+			RunMenuCommand (open, boxes, "cab1/docs/pn-a.txt");
+			Assert.Single (boxes);
+			Assert.Equal ("aaa", File.ReadAllText (PathOf ("cab1/docs/pn-a.txt")));
+			WaitUntil (() => server.Store.Find ("user1", "cab1/docs/pn-a.txt").Meta.LockOwner == "user1");
+			// 複数: FormDownloadN がまとめて
+			RunMenuCommand (open, null, "cab1/docs/pn-b.txt", "cab10/pn-d.txt");
+			Assert.Equal ("bbbbb", File.ReadAllText (PathOf ("cab1/docs/pn-b.txt")));
+			Assert.Equal ("dddd", File.ReadAllText (PathOf ("cab10/pn-d.txt")));
+			// サーバーの確認: FormDownloadList がフォルダの同期を頼み、終わるまで待つ
+			server.Store.Put ("user1", "cab2/in/pn-c.txt", Encoding.UTF8.GetBytes ("c"), "user1", DateTime.UtcNow.AddHours (-1));
+			RunMenuCommand (P.DordetiaMenuIcon.ServerCheck, "cab2/in");
+			Assert.NotNull (Clnt ("cab2/in/pn-c.txt"));
+		}
+
+		[Fact]
 		public void PasteCommandCopiesTheClipboardFileAndTheServerCopiesItsObject ()
 		{
 			if (TestEnv.InHost (this))
