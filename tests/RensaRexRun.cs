@@ -66,15 +66,21 @@ namespace Tests
 			}
 			Server.Stop ();
 			PelnoNor.Utils.InProcessReceiver = null;
+			DeleteInstall (guid, Dir);
+			if (Directory.Exists (Server.Store.Dir))
+				Directory.Delete (Server.Store.Dir, true);
+		}
+
+		/// <summary>インストールと起動が置いたもの (設定、アカウントの DB、インストールフォルダの空の DB) とテストのフォルダを消す</summary>
+		public static void DeleteInstall (string guid, string dir)
+		{
 			SQLiteConnection.ClearAllPools ();
 			Registry.LocalMachine.DeleteSubKeyTree (SettingKey, false);
 			foreach (string f in Directory.GetFiles (RensaRexDbTests.DataDir, guid + "_*"))
 				File.Delete (f);
 			File.Delete (Path.Combine (Utils.GetAppDirectory (), "account.db"));
 			File.Delete (Path.Combine (Utils.GetAppDirectory (), "object.db"));
-			Directory.Delete (Dir, true);
-			if (Directory.Exists (Server.Store.Dir))
-				Directory.Delete (Server.Store.Dir, true);
+			Directory.Delete (dir, true);
 		}
 
 		/// <summary>アカウント DB の今の行</summary>

@@ -30,13 +30,7 @@ namespace Tests
 		public void Dispose ()
 		{
 			P.Utils.InProcessReceiver = null;
-			SQLiteConnection.ClearAllPools ();
-			Registry.LocalMachine.DeleteSubKeyTree (SettingKey, false);
-			foreach (string f in Directory.GetFiles (RensaRexDbTests.DataDir, guid + "_*"))
-				File.Delete (f);
-			File.Delete (Path.Combine (Utils.GetAppDirectory (), "account.db"));
-			File.Delete (Path.Combine (Utils.GetAppDirectory (), "object.db"));
-			Directory.Delete (dir, true);
+			RensaRexRun.DeleteInstall (guid, dir);
 		}
 
 		[Fact]

@@ -27,14 +27,10 @@ namespace Tests
 	{
 		const string SettingKey = @"software\IXLARIO CORPORATION\RensaRexClient";
 
-		/// <summary>Mono の WindowsFormsSynchronizationContext が Post する先 (プロセスに1つ)</summary>
-		static readonly FieldInfo InvokeControl = typeof (WindowsFormsSynchronizationContext).GetField ("invoke_control", BindingFlags.Static | BindingFlags.NonPublic);
-
 		readonly string dir = TestEnv.NewTempDir ();
 		readonly CloudServer.Server server = new CloudServer.Server ();
 		readonly string cabinet;
 		readonly Thread ui;
-		object previousInvokeControl;
 		string guid;
 
 		public ShellExtensionTests ()
@@ -74,12 +70,7 @@ namespace Tests
 			// Program.Main と同じく、起動処理のスレッドでメイン画面のメッセージループを回す。007 の画面もこのスレッドで開く
 			var started = new ManualResetEvent (false);
 			ui = new Thread (() => {
-				// Mono の WindowsFormsSynchronizationContext は、プロセスで最初に WinForms を使ったスレッドのコントロール1つへ
-				// すべてを Post する (Windows はスレッドごと)。テストごとのこのスレッドへ向け直す
-				var target = new Control ();
-				target.CreateControl ();
-				previousInvokeControl = InvokeControl?.GetValue (null);
-				InvokeControl?.SetValue (null, target);
+				TestEnv.PostToThisThread ();
 				Program.Initialize ();
 				started.Set ();
 				Application.Run (Static.Instance.MainForm);
@@ -105,15 +96,8 @@ namespace Tests
 				Application.ExitThread ();
 			}));
 			ui.Join ();
-			InvokeControl?.SetValue (null, previousInvokeControl);
 			server.Stop ();
-			SQLiteConnection.ClearAllPools ();
-			Registry.LocalMachine.DeleteSubKeyTree (SettingKey, false);
-			foreach (string f in Directory.GetFiles (RensaRexDbTests.DataDir, guid + "_*"))
-				File.Delete (f);
-			File.Delete (Path.Combine (Utils.GetAppDirectory (), "account.db"));
-			File.Delete (Path.Combine (Utils.GetAppDirectory (), "object.db"));
-			Directory.Delete (dir, true);
+			RensaRexRun.DeleteInstall (guid, dir);
 		}
 
 		static void WaitUntil (Func<bool> done, int seconds = 30)

@@ -53,16 +53,23 @@ namespace Tests
 			return true;
 		}
 
+		/// <summary>
+		/// Mono の WindowsFormsSynchronizationContext は、AppDomain で最初に WinForms を使ったスレッドのコントロール1つへ
+		/// すべてを Post する (Windows はスレッドごと)。そのスレッドは前のテストのものなので、今のスレッドへ向け直す
+		/// </summary>
+		public static void PostToThisThread ()
+		{
+			var target = new System.Windows.Forms.Control ();
+			target.CreateControl ();
+			typeof (System.Windows.Forms.WindowsFormsSynchronizationContext).GetField ("invoke_control", BindingFlags.Static | BindingFlags.NonPublic)?.SetValue (null, target);
+		}
+
 		class HostRunner : MarshalByRefObject
 		{
 			public string Run (string type, string method)
 			{
 				object test = null;
-				// Mono の WindowsFormsSynchronizationContext は、AppDomain で最初に WinForms を使ったスレッドのコントロール1つへ
-				// すべてを Post する (Windows はスレッドごと)。そのスレッドは前のテストのものなので、このテストのスレッドへ向け直す
-				var target = new System.Windows.Forms.Control ();
-				target.CreateControl ();
-				typeof (System.Windows.Forms.WindowsFormsSynchronizationContext).GetField ("invoke_control", BindingFlags.Static | BindingFlags.NonPublic)?.SetValue (null, target);
+				PostToThisThread ();
 				try {
 					test = Activator.CreateInstance (Type.GetType (type));
 					test.GetType ().GetMethod (method).Invoke (test, null);
