@@ -31,6 +31,10 @@ namespace Tests
 		{
 			TestEnv.Init ();
 			cabinet = Path.Combine (dir, "cabinet");
+			// 用意はテストを実行する AppDomain だけで (TestEnv.InHost)
+			if (!TestEnv.InHostDomain) {
+				return;
+			}
 			Directory.CreateDirectory (cabinet);
 			Directory.CreateDirectory (RensaRexDbTests.DataDir);
 			RensaRexDbTests.CreateDb (guid + "_object.db", "object.sql");
@@ -62,6 +66,10 @@ namespace Tests
 
 		public void Dispose ()
 		{
+			if (!TestEnv.InHostDomain) {
+				Directory.Delete (dir, true);
+				return;
+			}
 			P.Utils.InProcessReceiver = null;
 			if (started)
 				Program.Stop ();
