@@ -52,9 +52,6 @@ namespace Tests
 				key.SetValue ("InstallPassword", "pass");
 				key.SetValue ("InstallDordetiaFolder", cabinet);
 			}
-			// 同期の終わりを 007 に知らせる印 (同期が終わると消える)
-			string syncMark = Path.Combine (Path.GetTempPath (), "DordetiaSync.__dordetia__");
-			File.WriteAllText (syncMark, "");
 			int slot = Config.AccountNumber + 1;
 
 			Program.Initialize ();
@@ -74,10 +71,10 @@ namespace Tests
 				using (RegistryKey key = Registry.LocalMachine.OpenSubKey (SettingKey))
 					Assert.Empty (new[] { "InstallUserId", "InstallPassword", "InstallDordetiaFolder" }.Intersect (key.GetValueNames ()));
 
-				// 最初のフル同期がキューで実行される
+				// 最初のフル同期がキューで実行され、フォルダ監視が始まる
 				// メイン画面のスレッドとして (Application.Run のように) メッセージを処理しながら待つ
-				RensaRexRun.Until (() => !File.Exists (syncMark));
-				Assert.False (File.Exists (syncMark));
+				RensaRexRun.Until (() => Static.Instance.Thread4FEWatchs.ContainsKey (guid));
+				Assert.True (Static.Instance.Thread4FEWatchs.ContainsKey (guid));
 				Assert.Equal (0, Static.Instance.Thread4Exp.Count);
 			} finally {
 				Program.Stop ();

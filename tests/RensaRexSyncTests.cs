@@ -277,8 +277,14 @@ namespace Tests
 		{
 			if (TestEnv.InHost (this))
 				return;
+			server.Store.CreateFolder (Bucket, "cab1/sub/", "user2");
 			Start ();
+			File.WriteAllText (Local ("cab1/sub/changed.txt"), "v1");
+			WaitFor (() => Stored ("cab1/sub/changed.txt") != null && Clnt ("cab1/sub/changed.txt").Etag == Stored ("cab1/sub/changed.txt").ETag, "upload");
 			server.Stop ();
+			// 変更 (送る前のサーバーの ETag の確認が届かない) と、別のフォルダでの作成
+			File.WriteAllText (Local ("cab1/sub/changed.txt"), "v2");
+			Thread.Sleep (3000);
 			File.WriteAllText (Local ("cab1/offline.txt"), "made offline");
 			Thread.Sleep (3000);
 			// 退避されずに待っている
@@ -286,8 +292,50 @@ namespace Tests
 			Assert.Null (Stored ("cab1/offline.txt"));
 
 			server.Start (new Uri (server.Url).Port);
-			WaitFor (() => StoredText ("cab1/offline.txt") == "made offline", "upload after the server is back");
+			WaitFor (() => StoredText ("cab1/offline.txt") == "made offline" && StoredText ("cab1/sub/changed.txt") == "v2", "upload after the server is back");
 			Assert.Equal ("made offline", File.ReadAllText (Local ("cab1/offline.txt")));
+		}
+
+		/// <summary>RensaRex を止めて (その間に whileStopped を実行し)、もう一度起動する</summary>
+		void Restart (Action whileStopped = null)
+		{
+			Program.Stop ();
+			whileStopped?.Invoke ();
+			Program.Initialize ();
+			Program.CdmLinkHost.Close ();
+		}
+
+		[Fact]
+		public void ARestartWithTheServerStoppedKeepsTheUnsentRenameAndSendsIt ()
+		{
+			if (TestEnv.InHost (this))
+				return;
+			Start ();
+			File.WriteAllText (Local ("cab1/a.txt"), "one");
+			WaitFor (() => Stored ("cab1/a.txt") != null && Clnt ("cab1/a.txt") != null && Clnt ("cab1/a.txt").Etag == Stored ("cab1/a.txt").ETag, "upload");
+			server.Stop ();
+			// 手元のレコードは名前の変更の後になり、サーバーへの名前の変更はジョブとして届くのを待つ
+			File.Move (Local ("cab1/a.txt"), Local ("cab1/b.txt"));
+			WaitFor (() => Clnt ("cab1/b.txt") != null && DataHelper.GetJobData (guid).Count == 1, "rename waiting");
+			Restart ();
+			server.Start (new Uri (server.Url).Port);
+			WaitFor (() => StoredText ("cab1/b.txt") == "one" && Stored ("cab1/a.txt") == null, "rename sent after the restart");
+			Assert.Equal ("one", File.ReadAllText (Local ("cab1/b.txt")));
+		}
+
+		[Fact]
+		public void FilesMadeWhileRensaRexWasStoppedGoUpAfterTheStart ()
+		{
+			if (TestEnv.InHost (this))
+				return;
+			server.Store.CreateFolder (Bucket, "cab1/sub/", "user2");
+			Start ();
+			WaitFor (() => Directory.Exists (Local ("cab1/sub")), "full refresh");
+			Restart (() => {
+				File.WriteAllText (Local ("cab1/shut.txt"), "shut");
+				File.WriteAllText (Local ("cab1/sub/s.txt"), "sub");
+			});
+			WaitFor (() => StoredText ("cab1/shut.txt") == "shut" && StoredText ("cab1/sub/s.txt") == "sub", "uploads after the start");
 		}
 
 		/// <summary>アップロードのキューの代わり: 積まれたメッセージを実行せずに記録する</summary>
@@ -352,6 +400,30 @@ namespace Tests
 			WaitFor (() => conflict () != null && StoredText ("cab1/" + Path.GetFileName (conflict ())) == "mine", "conflict copy uploaded");
 			Assert.Equal ("server", StoredText ("cab1/late.txt"));
 			Assert.Equal ("server", StoredText ("cab1/clash.txt"));
+		}
+
+		[Fact]
+		public void AFullSyncDeletesWhatTheServerDeletedButKeepsUnsentContentAside ()
+		{
+			if (TestEnv.InHost (this))
+				return;
+			Start ();
+			File.WriteAllText (Local ("cab1/sent.txt"), "sent");
+			WaitFor (() => Stored ("cab1/sent.txt") != null && Clnt ("cab1/sent.txt") != null && Clnt ("cab1/sent.txt").Etag == Stored ("cab1/sent.txt").ETag, "upload");
+			// 作成の処理がサーバーへ送る前に書くレコード (処理中の印は起動時に消える)
+			Static.Instance.Thread4Upload = new RecordingQueue ();
+			string unsent = Local ("cab1/unsent.txt");
+			File.WriteAllText (unsent, "unsent");
+			DataHelper.InsertObjectData (unsent, "cab1/unsent.txt", ObjectType.FILE, DateTime.Now, DateTime.Now, DateTime.Now,
+				Utils.CreateEtag (Utils.CreateFileHash (unsent)), 6, 0, Utils.GetFileObjectID (unsent), 0, guid);
+			DataHelper.ProcFlgAllOff (guid);
+			server.Store.Delete (Bucket, "cab1/sent.txt", "user2", null);
+
+			// どちらもサーバーの一覧にない: サーバーと同じ内容は削除し、サーバーに無い内容は退避フォルダへ
+			Program.ServerSync ();
+			WaitFor (() => !File.Exists (Local ("cab1/sent.txt")) && !File.Exists (unsent), "sync");
+			string escaped = Directory.GetFiles (Utils.GetEscapeFolderName (cabinet, guid), "*.txt", SearchOption.AllDirectories).Single ();
+			Assert.Equal ("unsent", File.ReadAllText (escaped));
 		}
 
 		[Fact]

@@ -169,6 +169,12 @@ namespace RensaRex
 			catch (Exception ex)
 			{
 				Log.WriteException(MethodInfo.GetCurrentMethod(), ex);
+				// サーバーに届かないときは、ほかのアップロードと同じく届くようになるまで待ってリトライ
+				WebExceptionType type = Utils.CheckErrorTypeAndRetry(ex.InnerException as WebException);
+				if (type == WebExceptionType.NetworkError || type == WebExceptionType.RetryError)
+				{
+					return ProcEnd.Retry;
+				}
 				string strMsg = Utils.GetMessageFromWebException(ex);
 				Log.WriteOperation(Resources.OperationTypeChangeFile, Resources.messResultFail, strMsg, account.ID, DateTime.Now, msg.Path, "");
 				ErrorData.SendError(strMsg, msg.Path);

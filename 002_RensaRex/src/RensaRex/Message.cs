@@ -43,6 +43,9 @@ namespace RensaRex
 
         /// <summary>空レスポンス受信によるリトライ回数</summary>
         public int RetryConuntReceiveNullResponce { get; set; }
+
+        /// <summary>サーバー処理を待つ間のジョブ(JOBDATA)の ID(0 は未記録)</summary>
+        public long JobID { get; set; }
     }
 
     /// <summary>

@@ -98,12 +98,17 @@ namespace RensaRex
         /// <summary>
         /// メッセージ1件を 実行前確認 → サーバー処理 → 実行後処理 の順に実行します。サーバー処理の間はジョブとして記録します。
         /// サーバー処理が Retry のときはリトライ前の回復処理を済ませて Retry を返します(キューに戻すのは呼び出し側)。
+        /// ジョブはリトライを待つ間も残し(その間に終了したら次の起動で再開する: Program.ResumeJobs)、メッセージが終わったときに消します。
         /// </summary>
         public async Task<ProcEnd> Execute(Message msg)
         {
             ProcEnd result = ExecuteBeforeProcess(msg);
             if (result != ProcEnd.Complete)
             {
+                if (result != ProcEnd.Retry && msg.JobID != 0)
+                {
+                    DataHelper.DeleteJobDataByID(msg.JobID, msg.Guid);
+                }
                 return result;
             }
             // 移動・コピーのメッセージは Path を持たない(SourcePath / DistinationPath)
@@ -111,19 +116,25 @@ namespace RensaRex
             {
                 msg.ClntObject = DataHelper.GetClntObjectByPathUpper(msg.Guid, msg.Path);
             }
-            JobData jobdata = new JobData();
-            jobdata.ObjectID = msg.ClntObject == null ? 0 : msg.ClntObject.ID;
-            jobdata.Status = (int)JobStatus.Processing;
-            jobdata.CreateDate = Utils.DateTimeTextOf(DateTime.Now);
-            SaveJobData(msg, jobdata);
-            long jobid = DataHelper.InsertJobData(jobdata, msg.Guid);
+            if (msg.JobID == 0)
+            {
+                JobData jobdata = new JobData();
+                jobdata.ObjectID = msg.ClntObject == null ? 0 : msg.ClntObject.ID;
+                jobdata.Status = (int)JobStatus.Processing;
+                jobdata.CreateDate = Utils.DateTimeTextOf(DateTime.Now);
+                SaveJobData(msg, jobdata);
+                msg.JobID = DataHelper.InsertJobData(jobdata, msg.Guid);
+            }
             try
             {
                 result = await Execute2Server(msg);
             }
             finally
             {
-                DataHelper.DeleteJobDataByID(jobid, msg.Guid);
+                if (result != ProcEnd.Retry)
+                {
+                    DataHelper.DeleteJobDataByID(msg.JobID, msg.Guid);
+                }
             }
             if (result == ProcEnd.Complete)
             {
@@ -394,12 +405,13 @@ namespace RensaRex
         }
 
         /// <summary>
-        /// 仮想ファイル(0バイト)か、内容がレコードの ETag と同じか
+        /// 仮想ファイル(0バイト)か、内容がサーバーにあるもの(そのパスのアップロード済みのサーバーレコードの ETag)と同じか。
+        /// クライアントレコードの ETag はアップロードの前に書かれるので、まだ送っていない内容とは見分けられない
         /// </summary>
         private static bool IsSameAsServer(Account account, string path, long length, string hash)
         {
-            ClntObject clntObject = DataHelper.GetClntObjectByPathUpper(account.GUID, path);
-            return length == 0 || (clntObject != null && Utils.CreateEtag(hash) == clntObject.Etag);
+            SvrObject svrObject = DataHelper.GetSvrObjectByPathUpper(account.GUID, path);
+            return length == 0 || (svrObject != null && svrObject.UploadFlg == (int)FlgType.ON && Utils.CreateEtag(hash) == svrObject.Etag);
         }
     }
 }

@@ -71,6 +71,10 @@ namespace RensaRex
             s.Thread4Exp = new Thread4Process();
             s.Thread4Sync = new Thread4Process();
             s.Thread4FEMng = new Thread4FEMng();
+            foreach (Account account in s.Accounts.Values)
+            {
+                ResumeJobs(account);
+            }
             ControlFolderService.ExecuteProcessingAtAppStrat();
             foreach (Account account in s.Accounts.Values.Where(a => a.LogInFlg == (int)LogInStatus.LogIn))
             {
@@ -79,6 +83,8 @@ namespace RensaRex
                 msg.Guid = account.GUID;
                 msg.Date = DateTime.Now;
                 msg.IsFullSync = true;
+                // 止まっている間の手元の変更を拾う
+                msg.IsExecSalvage = true;
                 s.Thread4Exp.Add(msg);
             }
             CdmLinkHost = new ServiceHost(new DordetiaCdmLinkService(), new Uri("net.pipe://localhost/DordetiaCdmLink"));
@@ -100,6 +106,43 @@ namespace RensaRex
                 {
                     Static.Instance.Thread4Exp.Add(new RefreshMessage { Path = cabinet.Path, Guid = account.GUID, Date = DateTime.Now, IsFullSync = true, IsBuckGround = true });
                 }
+            }
+        }
+
+        /// <summary>
+        /// 前回の終了時にサーバーの処理を待っていたアップロード(JOBDATA に残ったジョブ)をキューに戻します。
+        /// 作成・コピー・移動先のレコード(サーバーにまだ無い)は処理中にして、起動時の同期が削除しないようにします。
+        /// ダウンロードのジョブは消します(同期がやり直す)。
+        /// </summary>
+        static void ResumeJobs(Account account)
+        {
+            foreach (JobData job in DataHelper.GetJobData(account.GUID).Values)
+            {
+                if (job.Direction != (int)JobDirection.Upload)
+                {
+                    DataHelper.DeleteJobDataByID(job.ID, account.GUID);
+                    continue;
+                }
+                ClntObject target = DataHelper.GetClntObjectByPathUpper(account.GUID, job.Path);
+                Message msg;
+                switch ((JobDataType)job.Type)
+                {
+                    case JobDataType.CREATE: msg = new CreateMessage { Path = job.Path }; break;
+                    case JobDataType.CHANGE: msg = new ChangeMessage { Path = job.Path }; break;
+                    case JobDataType.DELETE: msg = new DeleteMessage { Path = job.Path }; break;
+                    case JobDataType.COPY: msg = new CopyMessage { SourcePath = job.OptionalData, DistinationPath = job.Path }; break;
+                    default: msg = new MoveMessage { SourcePath = job.OptionalData, DistinationPath = job.Path }; break;
+                }
+                msg.Guid = account.GUID;
+                msg.Date = DateTime.Now;
+                msg.ObjectType = target == null ? ObjectType.FILE : (ObjectType)target.FolderFlg;
+                msg.ObjectID = Utils.GetFileObjectID(job.Path);
+                msg.JobID = job.ID;
+                if (target != null && job.Type != (int)JobDataType.CHANGE && job.Type != (int)JobDataType.DELETE)
+                {
+                    DataHelper.UpdateProc(account.GUID, target.ID, (long)FlgType.ON);
+                }
+                Static.Instance.Thread4Upload.Add(msg);
             }
         }
 

@@ -448,13 +448,17 @@ namespace RensaRex
 			if (((RefreshMessage)msg).IsExecSalvage && this.JudgeSalvage(account, msg))
 			{
 				Log.Write(System.Reflection.MethodBase.GetCurrentMethod(), "フォルダのChangeメッセージを送ることで取りこぼしを拾う", null, null);
-				Message newMsg = new Message();
-				newMsg.Guid = account.GUID;
-				newMsg.Path = msg.Path;
-				newMsg.Date = DateTime.Now;
 				try
 				{
-					Static.Instance.Thread4FEWatchs[account.GUID].Add(msg.Path, newMsg);
+					// フル同期は配下のフォルダすべてから(フォルダごとに1階層を調べる)
+					foreach (string folder in new[] { msg.Path }.Concat(((RefreshMessage)msg).IsFullSync ? Directory.GetDirectories(msg.Path, "*", SearchOption.AllDirectories) : new string[0]))
+					{
+						Message newMsg = new Message();
+						newMsg.Guid = account.GUID;
+						newMsg.Path = folder;
+						newMsg.Date = DateTime.Now;
+						Static.Instance.Thread4FEWatchs[account.GUID].Add(folder, newMsg);
+					}
 				}
 				catch (Exception ex)
 				{
