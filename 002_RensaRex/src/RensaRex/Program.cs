@@ -41,7 +41,7 @@ namespace RensaRex
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
                 Initialize();
-                Application.Run(Static.Instance.MainForm);
+                Application.Run();
             }
         }
 
