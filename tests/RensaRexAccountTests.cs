@@ -78,6 +78,21 @@ namespace Tests
 			}
 		}
 
+		[Fact]
+		public void LogOutStopsThePeriodicSyncOfTheAccount ()
+		{
+			if (TestEnv.InHost (this))
+				return;
+			using (var run = new RensaRexRun ("user1", "pass", PutFile)) {
+				Assert.True (RensaRexRun.Until (() => File.Exists (Path.Combine (run.Cabinet, "cab1", "a.txt"))));
+				run.Ask (C.ProcessCode.QueryLogOut, new P.QueryLogOutRequestMessage (), 0);
+				// ログアウトの後は、同期間隔ごとの同期がサーバーに増えたファイルを持って来ない
+				run.Server.Store.Put ("user1", "cab1/b.txt", new byte [] { 1 }, "user1");
+				Program.ServerSync ();
+				Assert.False (RensaRexRun.Until (() => File.Exists (Path.Combine (run.Cabinet, "cab1", "b.txt")), 5));
+			}
+		}
+
 		/// <summary>シェル拡張のログイン状態の問い合わせ (CheckLogInStatus) の答え</summary>
 		static C.LogInStatus LogInStatus (RensaRexRun run)
 		{

@@ -46,6 +46,7 @@ namespace RensaRex
 					// A DB failure here is only logged; the response is still written.
 					account.LogInFlg = (int)LogInStatus.LogOut;
 					DataHelper.UpdateAccount(account);
+					Static.Instance.Accounts[id.ToLower()] = account;
 					resp_header.ReturnCode = ReturnCode.Success;
 				}
 				catch (Exception ex)
