@@ -196,5 +196,18 @@ namespace Tests
 				Assert.Equal ("どこでもキャビネットフォルダー外のパスです。", result.ErrMessage);
 			}
 		}
+
+		[Fact]
+		public void TheCdmLinkSyncOfAFolderBringsANewServerFileUnderIt ()
+		{
+			if (TestEnv.InHost (this))
+				return;
+			using (var run = Start ()) {
+				var service = (DordetiaCdmLinkService)Program.CdmLinkHost.SingletonInstance;
+				run.Server.Store.Put ("user1", "cab1/新規.txt", Content, "user1");
+				Assert.Equal (DordetiaCdmLinkMessage.RESULT_OK, service.Sync (Path.Combine (run.Cabinet, "cab1")).StatusCode);
+				Assert.True (RensaRexRun.Until (() => File.Exists (Path.Combine (run.Cabinet, "cab1", "新規.txt"))));
+			}
+		}
 	}
 }

@@ -53,7 +53,7 @@ namespace RensaRex
         }
 
         /// <summary>
-        /// Explorer からの同期要求をリフレッシュにします。キャビネットフォルダ以外はそのパスだけを、親フォルダの一覧から同期します。
+        /// Explorer からの同期要求を、そのフォルダのリフレッシュにします。
         /// </summary>
         private static RefreshMessage ToRefreshMessage(SyncClass sync)
         {
@@ -61,11 +61,6 @@ namespace RensaRex
             msg.Guid = sync.Account.GUID;
             msg.Path = sync.Path;
             msg.Date = DateTime.Now;
-            if (!sync.Path.Equals(sync.Account.DordetiaFolder, StringComparison.CurrentCultureIgnoreCase))
-            {
-                msg.Path = System.IO.Path.GetDirectoryName(sync.Path);
-                msg.SyncPath = sync.Path;
-            }
             return msg;
         }
     }
