@@ -223,5 +223,23 @@ namespace Tests
 			var members = overlays.Select ((overlay, i) => new { i, hr = overlay.IsMemberOf (path, 0) }).Where (m => m.hr == 0).Select (m => (P.eName)m.i);
 			Assert.Equal (expected.ToString (), string.Join (",", members));
 		}
+
+		[Fact]
+		public void ServerCheckIsOfferedForAFolderButNotForAFile ()
+		{
+			File.WriteAllText (PathOf ("@cabinet/docs/a.txt"), "a");
+			Assert.Equal ("False,False", ServerCheckDisabled ("@cabinet/docs"));
+			Assert.Equal ("True,True", ServerCheckDisabled ("@cabinet/docs/a.txt"));
+		}
+
+		/// <summary>Explorer のように選んだ項目でコンテキストメニューを作り、サーバーチェックの 2 項目が使えない (MFS_DISABLED) かを返す</summary>
+		string ServerCheckDisabled (string name)
+		{
+			var menu = new P.LinkFileContextMenuExt ();
+			menu.Initialize (IntPtr.Zero, new System.Windows.Forms.DataObject (System.Windows.Forms.DataFormats.FileDrop, new[] { PathOf (name) }), IntPtr.Zero);
+			menu.QueryContextMenu (IntPtr.Zero, 0, 1000, 1100, 0);
+			var items = (List<P.DordetiaMenuItem>)typeof (P.FileContextMenuExt).GetField ("menuItems", BindingFlags.Instance | BindingFlags.NonPublic).GetValue (menu);
+			return string.Join (",", items.Where (i => i.Id == (uint)P.DordetiaMenuIcon.ServerCheck || i.Id == (uint)P.DordetiaMenuIcon.ServerCheckAll).Select (i => i.Disabled));
+		}
 	}
 }

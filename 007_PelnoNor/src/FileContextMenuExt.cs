@@ -83,8 +83,8 @@ namespace PelnoNor
                 AddItem("ダウンロードして開く", CMD_OPEN, null, false);
             }
             AddItem(null, 0, null, false);
-            AddItem("サーバーチェック", (uint)DordetiaMenuIcon.ServerCheck, Properties.Resources.ContextServerCheck, false);
-            AddItem("サーバーチェック (すべて)", (uint)DordetiaMenuIcon.ServerCheckAll, Properties.Resources.ContextServerCheckAll, false);
+            AddItem("サーバーチェック", (uint)DordetiaMenuIcon.ServerCheck, Properties.Resources.ContextServerCheck, !isFolders);
+            AddItem("サーバーチェック (すべて)", (uint)DordetiaMenuIcon.ServerCheckAll, Properties.Resources.ContextServerCheckAll, !isFolders);
             AddItem("クライアントチェック", (uint)DordetiaMenuIcon.ClientCheck, Properties.Resources.ContextClientCheck, false);
             AddItem("ステータス", (uint)DordetiaMenuIcon.FileStatus, Properties.Resources.ContextStatus, !isFolders);
             AddItem("自動ダウンロードにする", (uint)DordetiaMenuIcon.Auto, Properties.Resources.ContextAutoDownload, false);
