@@ -14,18 +14,18 @@ namespace Tests
 		/// <summary>このテスト実行のレジストリの置き場所</summary>
 		public static readonly string RegistryPath;
 
-		static TestEnv ()
+		static TestEnv()
 		{
-			RegistryPath = Environment.GetEnvironmentVariable ("MONO_REGISTRY_PATH");
-			if (string.IsNullOrEmpty (RegistryPath))
+			RegistryPath = Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH");
+			if (string.IsNullOrEmpty(RegistryPath))
 			{
-				RegistryPath = NewTempDir ();
-				Environment.SetEnvironmentVariable ("MONO_REGISTRY_PATH", RegistryPath);
+				RegistryPath = NewTempDir();
+				Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", RegistryPath);
 			}
 		}
 
 		/// <summary>静的コンストラクタを走らせる</summary>
-		public static void Init ()
+		public static void Init()
 		{
 		}
 
@@ -40,16 +40,16 @@ namespace Tests
 		/// Mono: 起動処理が開く net.pipe の WCF ホストの受付スレッドは閉じた後も残り、その AppDomain を破棄すると testhost が落ちることがある。
 		/// テストの最初で <c>if (TestEnv.InHost (this)) return;</c> と呼ぶ: その AppDomain で同じテストを新しいインスタンスで実行し、失敗はここで報告する。
 		/// </summary>
-		public static bool InHost (object test, [CallerMemberName] string name = null)
+		public static bool InHost(object test, [CallerMemberName] string name = null)
 		{
 			if (InHostDomain)
 				return false;
 			if (host == null)
-				host = AppDomain.CreateDomain (HostName, null, AppDomain.CurrentDomain.SetupInformation);
-			var runner = (HostRunner)host.CreateInstanceAndUnwrap (typeof (HostRunner).Assembly.FullName, typeof (HostRunner).FullName);
-			string error = runner.Run (test.GetType ().FullName, name);
+				host = AppDomain.CreateDomain(HostName, null, AppDomain.CurrentDomain.SetupInformation);
+			var runner = (HostRunner)host.CreateInstanceAndUnwrap(typeof(HostRunner).Assembly.FullName, typeof(HostRunner).FullName);
+			string error = runner.Run(test.GetType().FullName, name);
 			if (error != null)
-				Assert.Fail (error);
+				Assert.Fail(error);
 			return true;
 		}
 
@@ -57,36 +57,41 @@ namespace Tests
 		/// Mono の WindowsFormsSynchronizationContext は、AppDomain で最初に WinForms を使ったスレッドのコントロール1つへ
 		/// すべてを Post する (Windows はスレッドごと)。そのスレッドは前のテストのものなので、今のスレッドへ向け直す
 		/// </summary>
-		public static void PostToThisThread ()
+		public static void PostToThisThread()
 		{
-			var target = new System.Windows.Forms.Control ();
-			target.CreateControl ();
-			typeof (System.Windows.Forms.WindowsFormsSynchronizationContext).GetField ("invoke_control", BindingFlags.Static | BindingFlags.NonPublic)?.SetValue (null, target);
+			var target = new System.Windows.Forms.Control();
+			target.CreateControl();
+			typeof(System.Windows.Forms.WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic)?.SetValue(null, target);
 		}
 
 		class HostRunner : MarshalByRefObject
 		{
-			public string Run (string type, string method)
+			public string Run(string type, string method)
 			{
 				object test = null;
-				PostToThisThread ();
-				try {
-					test = Activator.CreateInstance (Type.GetType (type));
-					test.GetType ().GetMethod (method).Invoke (test, null);
+				PostToThisThread();
+				try
+				{
+					test = Activator.CreateInstance(Type.GetType(type));
+					test.GetType().GetMethod(method).Invoke(test, null);
 					return null;
-				} catch (TargetInvocationException e) {
-					return e.InnerException.ToString ();
-				} finally {
-					(test as IDisposable)?.Dispose ();
+				}
+				catch (TargetInvocationException e)
+				{
+					return e.InnerException.ToString();
+				}
+				finally
+				{
+					(test as IDisposable)?.Dispose();
 				}
 			}
 		}
 
 		/// <summary>新しい空の一時フォルダを作って返す</summary>
-		public static string NewTempDir ()
+		public static string NewTempDir()
 		{
-			string dir = Path.Combine (Path.GetTempPath (), "dordetia-test-" + Guid.NewGuid ().ToString ("N"));
-			Directory.CreateDirectory (dir);
+			string dir = Path.Combine(Path.GetTempPath(), "dordetia-test-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(dir);
 			return dir;
 		}
 	}
