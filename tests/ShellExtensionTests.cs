@@ -69,7 +69,7 @@ namespace Tests
 				key.SetValue("InstallPassword", "pass");
 				key.SetValue("InstallDordetiaFolder", cabinet);
 			}
-			// Program.Main と同じく、起動処理のスレッドでメイン画面のメッセージループを回す。007 の画面もこのスレッドで開く
+			// Program.Main と同じく、起動処理のスレッドでメッセージループを回す (メイン画面のループにするのは、Dispose の ExitThread で終わらせるため)。007 の画面もこのスレッドで開く
 			var started = new ManualResetEvent(false);
 			ui = new Thread(() =>
 			{
