@@ -307,7 +307,8 @@ namespace Tests
 			Program.Stop();
 			whileStopped?.Invoke();
 			Program.Initialize();
-			Program.CdmLinkHost.Close();
+			// 2つ目の net.pipe ホストの Close は Mono で1分ほど待つことがあるので Abort (RensaRexRun と同じ)
+			Program.CdmLinkHost.Abort();
 		}
 
 		[Fact]
@@ -322,6 +323,8 @@ namespace Tests
 			// 手元のレコードは名前の変更の後になり、サーバーへの名前の変更はジョブとして届くのを待つ
 			File.Move(Local("cab1/a.txt"), Local("cab1/b.txt"));
 			WaitFor(() => Clnt("cab1/b.txt") != null && DataHelper.GetJobData(guid).Count == 1, "rename waiting");
+			// 最初の送信が断られてリトライを待つまで (送信中に止めると、止まったことによる失敗として戻される)
+			Thread.Sleep(1000);
 			Restart();
 			server.Start(new Uri(server.Url).Port);
 			WaitFor(() => StoredText("cab1/b.txt") == "one" && Stored("cab1/a.txt") == null, "rename sent after the restart");
