@@ -126,6 +126,12 @@ namespace Tests
 			return DataHelper.GetClntObjectByPathUpper(guid, Local(relative));
 		}
 
+		/// <summary>サーバーにあり、オブジェクトDBにその版 (ETag) で記録されているか</summary>
+		bool Recorded(string relative)
+		{
+			return Stored(relative) != null && Clnt(relative) != null && Clnt(relative).Etag == Stored(relative).ETag;
+		}
+
 		[Fact]
 		public void LocalChangesGoUpAsTheMatchingObjectOperations()
 		{
@@ -140,7 +146,7 @@ namespace Tests
 			File.WriteAllText(Local("cab1/docs/b.txt"), "bee");
 			WaitFor(() => StoredText("cab1/a.txt") == "one" && StoredText("cab1/docs/b.txt") == "bee", "create");
 			Assert.Equal("FOLDER", Stored("cab1/docs/").Type);
-			WaitFor(() => Clnt("cab1/a.txt") != null && Clnt("cab1/a.txt").Etag == Stored("cab1/a.txt").ETag, "a.txt recorded");
+			WaitFor(() => Recorded("cab1/a.txt"), "a.txt recorded");
 
 			// 変更
 			File.WriteAllText(Local("cab1/a.txt"), "two");
@@ -163,7 +169,7 @@ namespace Tests
 			WaitFor(() => StoredText("cab1/b-copy.txt") == "bee", "copy");
 
 			// オブジェクトDB: 移動先・コピー先が記録され、削除・移動元は削除済み
-			WaitFor(() => Clnt("cab1/b-copy.txt") != null && Clnt("cab1/b-copy.txt").Etag == Stored("cab1/b-copy.txt").ETag, "copy recorded");
+			WaitFor(() => Recorded("cab1/b-copy.txt"), "copy recorded");
 			Assert.Equal("cab1/archive/docs/b.txt", Clnt("cab1/archive/docs/b.txt").Key);
 			Assert.Equal(1, Clnt("cab1/renamed.txt").DelFlg);
 			Assert.True(Clnt("cab1/docs") == null || Clnt("cab1/docs").DelFlg == 1);
@@ -264,7 +270,7 @@ namespace Tests
 				return;
 			Start();
 			File.WriteAllText(Local("cab1/a.txt"), "base");
-			WaitFor(() => StoredText("cab1/a.txt") == "base" && Clnt("cab1/a.txt") != null && Clnt("cab1/a.txt").Etag == Stored("cab1/a.txt").ETag, "upload");
+			WaitFor(() => StoredText("cab1/a.txt") == "base" && Recorded("cab1/a.txt"), "upload");
 
 			// 別のクライアントがサーバーで変更し、その同期の前に手元でも変更する
 			server.Store.Put(Bucket, "cab1/a.txt", Encoding.UTF8.GetBytes("theirs"), "user2");
@@ -285,7 +291,7 @@ namespace Tests
 			server.Store.CreateFolder(Bucket, "cab1/sub/", "user2");
 			Start();
 			File.WriteAllText(Local("cab1/sub/changed.txt"), "v1");
-			WaitFor(() => Stored("cab1/sub/changed.txt") != null && Clnt("cab1/sub/changed.txt").Etag == Stored("cab1/sub/changed.txt").ETag, "upload");
+			WaitFor(() => Recorded("cab1/sub/changed.txt"), "upload");
 			server.Stop();
 			// 変更 (送る前のサーバーの ETag の確認が届かない) と、別のフォルダでの作成
 			File.WriteAllText(Local("cab1/sub/changed.txt"), "v2");
@@ -318,7 +324,7 @@ namespace Tests
 				return;
 			Start();
 			File.WriteAllText(Local("cab1/a.txt"), "one");
-			WaitFor(() => Stored("cab1/a.txt") != null && Clnt("cab1/a.txt") != null && Clnt("cab1/a.txt").Etag == Stored("cab1/a.txt").ETag, "upload");
+			WaitFor(() => Recorded("cab1/a.txt"), "upload");
 			server.Stop();
 			// 手元のレコードは名前の変更の後になり、サーバーへの名前の変更はジョブとして届くのを待つ
 			File.Move(Local("cab1/a.txt"), Local("cab1/b.txt"));
@@ -418,7 +424,7 @@ namespace Tests
 				return;
 			Start();
 			File.WriteAllText(Local("cab1/sent.txt"), "sent");
-			WaitFor(() => Stored("cab1/sent.txt") != null && Clnt("cab1/sent.txt") != null && Clnt("cab1/sent.txt").Etag == Stored("cab1/sent.txt").ETag, "upload");
+			WaitFor(() => Recorded("cab1/sent.txt"), "upload");
 			// 作成の処理がサーバーへ送る前に書くレコード (処理中の印は起動時に消える)
 			Static.Instance.Thread4Upload = new RecordingQueue();
 			string unsent = Local("cab1/unsent.txt");
