@@ -99,6 +99,7 @@ namespace RensaRex
         /// メッセージ1件を 実行前確認 → サーバー処理 → 実行後処理 の順に実行します。サーバー処理の間はジョブとして記録します。
         /// サーバー処理が Retry のときはリトライ前の回復処理を済ませて Retry を返します(キューに戻すのは呼び出し側)。
         /// ジョブはリトライを待つ間も残し(その間に終了したら次の起動で再開する: Program.ResumeJobs)、メッセージが終わったときに消します。
+        /// Thread4Process が RETRY_MAX 回で Retry のメッセージを捨てたときは、ジョブは次の起動の Program.ResumeJobs まで残ります。
         /// </summary>
         public async Task<ProcEnd> Execute(Message msg)
         {

@@ -127,11 +127,21 @@ namespace RensaRex
                 Message msg;
                 switch ((JobDataType)job.Type)
                 {
-                    case JobDataType.CREATE: msg = new CreateMessage { Path = job.Path }; break;
-                    case JobDataType.CHANGE: msg = new ChangeMessage { Path = job.Path }; break;
-                    case JobDataType.DELETE: msg = new DeleteMessage { Path = job.Path }; break;
-                    case JobDataType.COPY: msg = new CopyMessage { SourcePath = job.OptionalData, DistinationPath = job.Path }; break;
-                    default: msg = new MoveMessage { SourcePath = job.OptionalData, DistinationPath = job.Path }; break;
+                    case JobDataType.CREATE:
+                        msg = new CreateMessage { Path = job.Path };
+                        break;
+                    case JobDataType.CHANGE:
+                        msg = new ChangeMessage { Path = job.Path };
+                        break;
+                    case JobDataType.DELETE:
+                        msg = new DeleteMessage { Path = job.Path };
+                        break;
+                    case JobDataType.COPY:
+                        msg = new CopyMessage { SourcePath = job.OptionalData, DistinationPath = job.Path };
+                        break;
+                    default:
+                        msg = new MoveMessage { SourcePath = job.OptionalData, DistinationPath = job.Path };
+                        break;
                 }
                 msg.Guid = account.GUID;
                 msg.Date = DateTime.Now;

@@ -451,7 +451,13 @@ namespace RensaRex
 				try
 				{
 					// フル同期は配下のフォルダすべてから(フォルダごとに1階層を調べる)
-					foreach (string folder in new[] { msg.Path }.Concat(((RefreshMessage)msg).IsFullSync ? Directory.GetDirectories(msg.Path, "*", SearchOption.AllDirectories) : new string[0]))
+					List<string> folders = new List<string>();
+					folders.Add(msg.Path);
+					if (((RefreshMessage)msg).IsFullSync)
+					{
+						folders.AddRange(Directory.GetDirectories(msg.Path, "*", SearchOption.AllDirectories));
+					}
+					foreach (string folder in folders)
 					{
 						Message newMsg = new Message();
 						newMsg.Guid = account.GUID;
