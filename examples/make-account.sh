@@ -17,7 +17,8 @@ sid=$(id -un)
 guid=$(cat /proc/sys/kernel/random/uuid)
 n=1
 if [ -f "$key/values.xml" ]; then
-  n=$(( $(sed -n 's/.*name="AccountNumber"[^>]*>\([0-9]*\)<.*/\1/p' "$key/values.xml" | head -1) + 1 ))
+  # Mono が書き直した values.xml は name= と type= が別の行になるので、行をつないで読む
+  n=$(( $(tr -d '\r\n' < "$key/values.xml" | sed -n 's/.*name="AccountNumber"[^>]*>\([0-9]*\)<.*/\1/p') + 1 ))
 fi
 cat > "$key/values.xml" <<XML
 <values>
