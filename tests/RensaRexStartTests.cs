@@ -25,6 +25,7 @@ namespace Tests
 		public RensaRexStartTests()
 		{
 			TestEnv.Init();
+			Directory.CreateDirectory(RensaRexDbTests.DataDir);
 		}
 
 		public void Dispose()
