@@ -22,6 +22,9 @@ namespace Tests
 				RegistryPath = NewTempDir();
 				Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", RegistryPath);
 			}
+			// 既定の (弱参照の) 接続プールは、プールの接続を使うたびに GC.WaitForPendingFinalizers を呼ぶ。Mono では複数のスレッドが
+			// 同時に呼ぶと1つが戻らないことがある (RensaRex のキューのスレッドが DB を開くところで止まる) ので、強参照のプールにする
+			System.Data.SQLite.SQLiteConnection.ConnectionPool = System.Data.SQLite.SQLiteConnection.CreatePool("strong", null);
 		}
 
 		/// <summary>静的コンストラクタを走らせる</summary>
