@@ -24,7 +24,6 @@ namespace Tests
 		public RensaRexDbTests()
 		{
 			TestEnv.Init();
-			Directory.CreateDirectory(DataDir);
 			CreateDb(guid + "_object.db", "object.sql");
 			CreateDb(guid + "_account.db", "account.sql",
 				"INSERT INTO ACCOUNT (USER_ID, SID, GUID, PASSWORD, DORDETIA_DIR, BUCKET_NAME, LOGIN_FLG) VALUES ('user1', 'root', @p0, 'key', @p1, 'user1', 1)",
@@ -40,9 +39,10 @@ namespace Tests
 			Directory.Delete(cabinet, true);
 		}
 
-		/// <summary>002 の同梱スキーマ (002_RensaRex/src/Dordetia/DB/*.sql) で DB を作る</summary>
+		/// <summary>002 の同梱スキーマ (002_RensaRex/src/Dordetia/DB/*.sql) で DB を作る (アカウントの DB の置き場所 DataDir はインストーラーが作るフォルダ。無ければ作る)</summary>
 		internal static void CreateDb(string file, string schema, string sql = null, params object[] values)
 		{
+			Directory.CreateDirectory(DataDir);
 			string dir = AppDomain.CurrentDomain.BaseDirectory;
 			while (!Directory.Exists(Path.Combine(dir, "002_RensaRex")))
 				dir = Path.GetDirectoryName(dir.TrimEnd('/'));

@@ -32,7 +32,6 @@ namespace Tests
 			TestEnv.Init();
 			Log.Initialize();
 			Id = id;
-			Directory.CreateDirectory(RensaRexDbTests.DataDir);
 			RensaRexDbTests.CreateDb(Path.Combine(Utils.GetAppDirectory(), "account.db"), "account.sql");
 			RensaRexDbTests.CreateDb(Path.Combine(Utils.GetAppDirectory(), "object.db"), "object.sql");
 			Server.Accounts[id] = password;

@@ -25,7 +25,6 @@ namespace Tests
 		public RensaRexStartTests()
 		{
 			TestEnv.Init();
-			Directory.CreateDirectory(RensaRexDbTests.DataDir);
 		}
 
 		public void Dispose()

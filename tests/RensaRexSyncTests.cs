@@ -37,7 +37,6 @@ namespace Tests
 				return;
 			}
 			Directory.CreateDirectory(cabinet);
-			Directory.CreateDirectory(RensaRexDbTests.DataDir);
 			RensaRexDbTests.CreateDb(guid + "_object.db", "object.sql");
 			RensaRexDbTests.CreateDb(guid + "_account.db", "account.sql",
 				"INSERT INTO ACCOUNT (USER_ID, SID, GUID, PASSWORD, DORDETIA_DIR, BUCKET_NAME, LOGIN_FLG) VALUES ('user1', @p2, @p0, 'synckey', @p1, 'user1', 1)",
