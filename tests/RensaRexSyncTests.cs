@@ -128,7 +128,9 @@ namespace Tests
 		/// <summary>サーバーにあり、オブジェクトDBにその版 (ETag) で記録されているか</summary>
 		bool Recorded(string relative)
 		{
-			return Stored(relative) != null && Clnt(relative) != null && Clnt(relative).Etag == Stored(relative).ETag;
+			CloudServer.StoreObject stored = Stored(relative);
+			ClntObject clnt = Clnt(relative);
+			return stored != null && clnt != null && clnt.Etag == stored.ETag;
 		}
 
 		[Fact]
