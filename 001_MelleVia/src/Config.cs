@@ -529,9 +529,9 @@ namespace MelleVia
                 try
                 {
                     account = account1;
-                    // The password is decrypted again here after ProxyAuthenticationPassword
-                    // already decrypted it once; a failure clears both account and password.
-                    password = Utils.DecryptRijndael(password1);
+                    // ProxyAuthenticationPassword has already decrypted the password, so it is
+                    // passed on as is.
+                    password = password1;
                 }
                 catch (Exception)
                 {
