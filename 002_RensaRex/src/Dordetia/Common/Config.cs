@@ -2011,10 +2011,9 @@ namespace Dordetia.Common
             try
             {
                 account = tmpproxyaccount;
-                // The value is decrypted a second time here, on top of the getter's own
-                // decryption. If that throws, both account and password come back empty while
-                // address and port are kept.
-                password = Utils.DecryptRijndael(tmpproxypassword);
+                // The getter has already decrypted the value, so it is passed through as is.
+                // Address and port are kept.
+                password = tmpproxypassword;
             }
             catch (Exception)
             {
