@@ -216,6 +216,7 @@ namespace Dordetia.Common
                             {
                                 //上書きエラー発生なのであれば、ゼロバイトファイルを作成
                                 Utils.SafeCreateZeroFile(entryValue.Path, deleteTargetAccount);
+                                fileInfo.Refresh();
                             }
 
                             // The database flag and running total change only when the file really
