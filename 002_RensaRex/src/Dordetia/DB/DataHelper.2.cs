@@ -254,7 +254,7 @@ namespace Dordetia.DB
 
                             cmd.CommandText = "DELETE FROM clnt_object WHERE path_upper = @path_upper";
                             cmd.Parameters.Clear();
-                            cmd.Parameters.Add(new SQLiteParameter("path_upper", path_upper));
+                            cmd.Parameters.Add(new SQLiteParameter("path_upper", path_upper.TrimEnd('\\')));
                             ret_save = cmd.ExecuteNonQuery();
 
                             // directory_id is the parent's clnt_object id, or NULL when the parent
@@ -296,6 +296,7 @@ namespace Dordetia.DB
                     }
                     catch (Exception e)
                     {
+                        updId = 0;
                         Log.WriteException(MethodBase.GetCurrentMethod(), e);
                     }
                     finally
@@ -584,6 +585,7 @@ namespace Dordetia.DB
                     }
                     catch (Exception e)
                     {
+                        retVal = 0;
                         Log.WriteException(MethodBase.GetCurrentMethod(), e);
                     }
                     finally
