@@ -112,6 +112,7 @@ namespace Dordetia.DB
                     catch (Exception ex)
                     {
                         Dordetia.Common.Log.WriteException(System.Reflection.MethodInfo.GetCurrentMethod(), ex);
+                        ret = 0;
                     }
                     finally
                     {
@@ -198,6 +199,7 @@ namespace Dordetia.DB
                     catch (Exception ex)
                     {
                         Dordetia.Common.Log.WriteException(System.Reflection.MethodInfo.GetCurrentMethod(), ex);
+                        ret = 0;
                     }
                     finally
                     {
@@ -310,6 +312,7 @@ namespace Dordetia.DB
                     catch (Exception ex)
                     {
                         Dordetia.Common.Log.WriteException(System.Reflection.MethodInfo.GetCurrentMethod(), ex);
+                        ret = 0;
                     }
                     finally
                     {
@@ -564,8 +567,8 @@ namespace Dordetia.DB
                             myCommand.Parameters.Add(new System.Data.SQLite.SQLiteParameter("fs_file_id", Dordetia.Common.Utils.GetFileObjectID(path)));
                             myCommand.Parameters.Add(new System.Data.SQLite.SQLiteParameter("id", id));
                             ret = myCommand.ExecuteNonQuery();
-                            // false is returned only when no row matched. Exceptions are logged
-                            // and still fall through to return true.
+                            // false is returned when no row matched. Exceptions are logged
+                            // and also return false.
                             if (1 > ret)
                             {
                                 return false;
@@ -578,6 +581,7 @@ namespace Dordetia.DB
                     catch (Exception ex)
                     {
                         Dordetia.Common.Log.WriteException(System.Reflection.MethodInfo.GetCurrentMethod(), ex);
+                        return false;
                     }
                     finally
                     {
