@@ -226,6 +226,7 @@ namespace Dordetia.DB
                     catch (System.Exception e)
                     {
                         Dordetia.Common.Log.WriteException(System.Reflection.MethodBase.GetCurrentMethod(), e);
+                        id = 0;
                     }
                     finally
                     {
@@ -241,7 +242,7 @@ namespace Dordetia.DB
                 }
             }
 
-            // On success, and also after a logged exception, the method returns id. The early
+            // On success the method returns id; after a logged exception it returns 0. The early
             // returns above return ret instead, which is then 0 or a row count, never an id.
             return id;
         }
