@@ -107,6 +107,7 @@ namespace Dordetia.DB
                     catch (Exception ex)
                     {
                         Log.WriteException(System.Reflection.MethodInfo.GetCurrentMethod(), ex);
+                        ret = 0;
                     }
                     finally
                     {
@@ -124,8 +125,7 @@ namespace Dordetia.DB
                 }
             }
             // This returns the row count of the last statement that ran. A value of 0 or less
-            // means the move was not committed, and exceptions also yield the last count seen, or
-            // 0.
+            // means the move was not committed, and exceptions yield 0.
             return ret;
         }
 
@@ -408,6 +408,7 @@ namespace Dordetia.DB
                     catch (Exception ex)
                     {
                         Log.WriteException(System.Reflection.MethodInfo.GetCurrentMethod(), ex);
+                        ret = 0;
                     }
                     finally
                     {
@@ -495,8 +496,8 @@ namespace Dordetia.DB
                                         string guid
                                         )
         {
-            // On any failure, id may already be nonzero even though the transaction was rolled
-            // back.
+            // On any failure 0 or less is returned, even if id was already read before the
+            // rollback.
             long ret = 0;
             long id = 0;
             // The upper-cased path is the case-insensitive lookup value. The same value goes into
@@ -597,6 +598,7 @@ namespace Dordetia.DB
                     catch (Exception ex)
                     {
                         Log.WriteException(System.Reflection.MethodInfo.GetCurrentMethod(), ex);
+                        id = 0;
                     }
                     finally
                     {
@@ -704,6 +706,7 @@ namespace Dordetia.DB
                     catch (Exception ex)
                     {
                         Log.WriteException(System.Reflection.MethodInfo.GetCurrentMethod(), ex);
+                        ret = 0;
                     }
                     finally
                     {
