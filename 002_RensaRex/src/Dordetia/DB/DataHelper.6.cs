@@ -102,8 +102,9 @@ namespace Dordetia.DB
                     }
                     catch (Exception e2)
                     {
-                        // Errors are logged, not rethrown; the caller sees only the count, which
-                        // may be nonzero even though the transaction was rolled back.
+                        // Errors are logged, not rethrown; the caller sees a count of 0 because
+                        // the transaction was rolled back.
+                        count = 0;
                         Log.WriteException(MethodBase.GetCurrentMethod(), e2);
                     }
                     finally
