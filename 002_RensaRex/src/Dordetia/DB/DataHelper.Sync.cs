@@ -510,11 +510,11 @@ namespace Dordetia.DB
                                                     if (!isSkipDelFlgCheck && row.Value.DelFlg != 0)
                                                     {
                                                         // Only a value other than FILE takes the desktop.ini
-                                                        // branch; type 1 falls through to the file branch.
+                                                        // branch; type 0 falls through to the file branch.
                                                         var isPitInvalidDowndload = DordetiaObjectType.FILE;
                                                         switch (row.Value.Type)
                                                         {
-                                                            case 0:
+                                                            case 1:
                                                                 isPitInvalidDowndload = DordetiaObjectType.FOLDER;
                                                                 break;
                                                             case 2:
