@@ -211,6 +211,7 @@ namespace Dordetia.DB
                     catch (Exception ex)
                     {
                         Log.WriteException(System.Reflection.MethodBase.GetCurrentMethod(), ex);
+                        ret = 0;
                     }
                     finally
                     {
@@ -267,6 +268,10 @@ namespace Dordetia.DB
                     {
                         //新しいオブジェクト登録
                         ret = RenameNewChildObject(account, guid, pair.Value, newID, path, last_access_date, cn, out id, out toPath, parentAutoFlg);
+                        if (1 > ret)
+                        {
+                            throw new InvalidOperationException(string.Format("child object registration failed\tret:{0}", ret));
+                        }
 
                         // Only entries with FolderFlg 1 recurse. The child's new ID becomes the
                         // directory_id for its own children. Its old path is passed so that those
