@@ -101,6 +101,12 @@ namespace RensaRex
                         try
                         {
                             fi = new FileInfo(msg.Path);
+                            if (!fi.Exists)
+                            {
+                                // 仮想ファイルを作成
+                                Utils.SafeCreateZeroFile(msg.Path, Utils.DateTimeOf(clntobj.LastModifyDate), account);
+                                fi.Refresh();
+                            }
                             ct = fi.CreationTime;
                             la = fi.LastAccessTime;
                             lw = fi.LastWriteTime;
@@ -732,7 +738,7 @@ namespace RensaRex
                 }
 
                 downloadEtag = downloadSvrObj.Etag;
-                downloadSize = downloadSvrObj == null ? 0 : downloadSvrObj.Size.Value;
+                downloadSize = downloadSvrObj.Size == null ? 0 : downloadSvrObj.Size.Value;
 
                 // The local file still exists, so it is compared with the downloaded data and the
                 // server metadata to decide whether it can be replaced.
