@@ -262,9 +262,9 @@ namespace RensaRex
             dm.Guid = account.GUID;
             dm.Path = clntobj.Path;
             dm.DownloadType = DownloadType.AUTO;
-            // The temp name uses only the file name without its extension. For example, a.txt and
-            // a.doc in any folder both map to a.__dordetia__ in the temp directory.
-            dm.TemporaryPath = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(clntobj.Path) + ".__dordetia__");
+            // The temp name is the file name without its extension plus a unique part, so files
+            // sharing a base name in any folder each get their own temp file.
+            dm.TemporaryPath = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(clntobj.Path) + "_" + System.Guid.NewGuid().ToString("N") + ".__dordetia__");
             dm.Date = System.DateTime.Now;
             // The download runs later on the download thread, so Complete here means only that the
             // download was queued.
