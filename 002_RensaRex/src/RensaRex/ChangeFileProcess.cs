@@ -600,6 +600,7 @@ namespace RensaRex
             bool retry_flag = false;
             while (true)
             {
+                bool keepTempCopy = false;
                 try
                 {
                     //アップロードリクエストの生成
@@ -686,6 +687,7 @@ namespace RensaRex
                     {
                         Log.Write(MethodInfo.GetCurrentMethod(), "(msg.LastModified後)ファイル削除失敗", account, tempFullpath);
                     }
+                    try { res.Close(); } catch { }
                     return ProcEnd.Complete;
                 }
                 catch (WebException ex)
@@ -703,6 +705,7 @@ namespace RensaRex
                             && !string.IsNullOrEmpty(nowaccount.CertificationFile)
                         ){
                             retry_flag = true;
+                            keepTempCopy = true;
                             continue;
                         }
                     }
@@ -860,11 +863,11 @@ namespace RensaRex
                 finally
                 {
                     // Runs on every exit from the loop body, including returns and continue, so
-                    // the temp copy never outlives one attempt; a certificate retry therefore
-                    // needs the copy rebuilt, which this loop does not do.
+                    // the temp copy never outlives one attempt; only a certificate retry keeps the
+                    // copy for the next pass.
                     try
                     {
-                        if (File.Exists(tempFullpath))
+                        if (!keepTempCopy && File.Exists(tempFullpath))
                         {
                             if (!Utils.SafeDeleteFile(tempFullpath))
                             {
