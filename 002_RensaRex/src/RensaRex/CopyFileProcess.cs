@@ -199,11 +199,12 @@ namespace RensaRex
 							return ProcEnd.Retry;
 						}
 
-						// Only sibling folders created within the last 20 seconds qualify; for
+						// Only sibling folders created within the last 20 seconds and holding a file
+						// with the destination's name qualify; for
 						// example, one created at 10:00:00 matches until 10:00:20. The message is
 						// re-pointed into that folder and its Copies entry is re-keyed under the
 						// new relative destination, so later lookups by path find this message.
-						if (dtCreate.AddSeconds(20) >= DateTime.Now && subFiles != null)
+						if (dtCreate.AddSeconds(20) >= DateTime.Now && subFiles != null && subFiles.Length > 0)
 						{
 							((CopyMessage)msg).DistinationPath = Path.Combine(distDir, Path.GetFileName(((CopyMessage)msg).DistinationPath));
 							Static.Instance.Copies.Remove(Utils.MakeRelativePath(account.DordetiaFolder, ((CopyMessage)msg).DistinationPath));
