@@ -119,8 +119,10 @@ namespace RensaRex
             // registered locally as unmanaged files.
             if (fileSize == 0 && !Config.UploadEmptyFile)
             {
+                result = ProcEnd.End;
                 CreateUnmanagedFile(msg, ref result, account, currentDir, fid);
                 Log.WriteOperation(Resources.OperationTypeCreateFile, Resources.messResultSuccess, "", account.ID, DateTime.Now, msg.Path, "");
+                return result;
             }
 
             // ファイルパスの作成
@@ -535,8 +537,10 @@ namespace RensaRex
 
 
             bool retry_flag = false;
+            bool keepTemp = false;
             while (true)
             {
+                keepTemp = false;
                 try
                 {
                     // アップロードする
@@ -637,6 +641,7 @@ namespace RensaRex
                         if (tmpAccount != null && !string.IsNullOrEmpty(tmpAccount.CertificationPassword) && !string.IsNullOrEmpty(tmpAccount.CertificationFile))
                         {
                             retry_flag = true;
+                            keepTemp = true;
                             continue;
                         }
                     }
@@ -770,11 +775,11 @@ namespace RensaRex
                 }
                 finally
                 {
-                    // The temp copy is removed on every exit from the loop body, including the
-                    // certificate "continue". A retry therefore always starts from a new copy.
+                    // The temp copy is removed on every exit from the loop body, except the
+                    // certificate "continue", whose second attempt reuses the same copy.
                     try
                     {
-                        if (File.Exists(tempFullpath))
+                        if (!keepTemp && File.Exists(tempFullpath))
                         {
                             if (!Utils.SafeDeleteFile(tempFullpath))
                             {
