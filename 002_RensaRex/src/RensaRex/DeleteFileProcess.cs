@@ -150,7 +150,7 @@ namespace RensaRex {
                     ret = ProcEnd.Retry;
                 }
 
-                if (webExceptionType == WebExceptionType.NetworkError) {
+                if (webExceptionType == WebExceptionType.NetworkError || webExceptionType == WebExceptionType.RetryError) {
                     errMessage = Resources.errMessNetworkError;
                     ret = ProcEnd.Retry;
                 } else if (ex.Status == WebExceptionStatus.ProtocolError) {
