@@ -353,6 +353,12 @@ namespace RensaRex
                         try
                         {
                             fiUpd = new FileInfo(msg.Path);
+                            if (!fiUpd.Exists)
+                            {
+                                Utils.SafeCreateZeroFile(msg.Path, account);
+                                DB.DataHelper.UpdateConflictFlg(msg.Guid, msg.Path, 0);
+                                fiUpd.Refresh();
+                            }
                             fiUpdFileHash = Utils.CreateFileHash(msg.Path);
                             creationTime = fiUpd.CreationTime;
                             lastAccessTime = fiUpd.LastAccessTime;
