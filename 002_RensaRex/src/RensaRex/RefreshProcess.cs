@@ -1209,14 +1209,17 @@ namespace RensaRex
 							{
 								keyWork += log.SrcKey;
 							}
-							// An older or equal-time entry for the same key also removes nothing,
-							// so the following Add would throw on the duplicate key; only strictly
-							// newer entries replace the stored one.
+							// An older entry for the same key is skipped; an equal-time or newer
+							// one, later in the log, replaces the stored one.
 							if (logLists.ContainsKey(keyWork))
 							{
-								if (log.OperationTime > logLists[keyWork].OperationTime)
+								if (log.OperationTime >= logLists[keyWork].OperationTime)
 								{
 									logLists.Remove(keyWork);
+								}
+								else
+								{
+									continue;
 								}
 							}
 							logLists.Add(keyWork, log);
