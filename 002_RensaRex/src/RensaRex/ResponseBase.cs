@@ -182,9 +182,9 @@ namespace RensaRex
 				return;
 			}
 
-			// Only bodies whose content type ends in "/xml" are read; any other body is left
-			// unread for the caller.
-			if (this.response.ContentType.ToLower().EndsWith("/xml"))
+			// Only bodies whose media type, ignoring any parameters, ends in "/xml" are read; any
+			// other body is left unread for the caller.
+			if (this.response.ContentType.Split(';')[0].Trim().ToLower().EndsWith("/xml"))
 			{
 				// The stream is decompressed by hand only when the Content-Encoding header is
 				// exactly "gzip".
