@@ -52,15 +52,14 @@ namespace RensaRex
             }
             set
             {
-                // Remove first so a repeated set replaces the value rather than adding a second
+                // The request property replaces any existing value rather than adding a second
                 // header entry.
-                this.request.Headers.Remove("If-Modified-Since");
                 // The value is converted to UTC before formatting with "r" (RFC 1123). Without
                 // this, a local time would be labelled GMT and be off by the machine's offset.
                 // Example: 2020-01-01 09:00 local at UTC+9 becomes "Wed, 01 Jan 2020 00:00:00
                 // GMT".
                 DateTime d = TimeZoneInfo.ConvertTimeToUtc(value);
-                this.request.Headers.Add("If-Modified-Since", d.ToString("r"));
+                this.request.IfModifiedSince = d;
             }
         }
 
@@ -138,10 +137,9 @@ namespace RensaRex
             }
             set
             {
-                this.request.Headers.Remove("If-Modified-Since");
-                // Converted to UTC so the "r" format's GMT label is correct.
+                // Converted to UTC so the header's GMT label is correct.
                 DateTime d = TimeZoneInfo.ConvertTimeToUtc(value);
-                this.request.Headers.Add("If-Modified-Since", d.ToString("r"));
+                this.request.IfModifiedSince = d;
             }
         }
         public string IfNoneMatch
