@@ -12,8 +12,6 @@ namespace RensaRex
 {
     public class Thread4FEMng : WorkerThread
     {
-        private static Mutex eventMutex;
-
         /// <summary>
         /// 処理スレッドメイン
         /// </summary>
@@ -69,7 +67,7 @@ namespace RensaRex
         {
             // The mutex is named after the type name, so it is shared by every instance and by any
             // process that opens the same name.
-            using (eventMutex = new Mutex(false, this.GetType().ToString()))
+            using (var eventMutex = new Mutex(false, this.GetType().ToString()))
             {
                 // WaitOne(0) does not wait. If another pass holds the mutex, this event is
                 // dropped, not queued for later.
