@@ -49,8 +49,9 @@ namespace DordetiaCommon
                     // Four bytes hold the attribute as an Int32, matching BitConverter in Write.
                     allDataLength += 4; // AttributeType
                     // The path is UTF-16 text plus a delimiter. Write also sends the recursive
-                    // flag as text, which this sum leaves out.
+                    // flag as text, four bytes in all.
                     allDataLength += Encoding.Unicode.GetByteCount(param.Path) + ProtocolConst.DELIMITER_LEN;
+                    allDataLength += 4; // IsRecursive
                 }
                 return allDataLength;
             }
