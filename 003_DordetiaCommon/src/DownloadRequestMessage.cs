@@ -30,10 +30,8 @@ namespace DordetiaCommon
         {
             get
             {
-                // This adds one extra byte on top of the two paths and their delimiters. Write
-                // emits no such byte.
-                return 1
-                       + Encoding.Unicode.GetByteCount(DownloadPath) + ProtocolConst.DELIMITER_LEN
+                // The two paths and their delimiters, as Write emits them.
+                return Encoding.Unicode.GetByteCount(DownloadPath) + ProtocolConst.DELIMITER_LEN
                        + Encoding.Unicode.GetByteCount(TemporaryPath) + ProtocolConst.DELIMITER_LEN;
             }
             
@@ -91,9 +89,9 @@ namespace DordetiaCommon
             {
                 int offset = 0;
 
-                // Trailing nulls are trimmed and the rest is split on null. At least two segments
+                // The text is split on null. At least two segments
                 // are needed, or paths[1] throws.
-                string[] paths = Encoding.Unicode.GetString(buf, offset, buf.Length - offset).TrimEnd('\0').Split('\0');
+                string[] paths = Encoding.Unicode.GetString(buf, offset, buf.Length - offset).Split('\0');
                 this.DownloadPath = paths[0];
                 this.TemporaryPath = paths[1];                
             }
