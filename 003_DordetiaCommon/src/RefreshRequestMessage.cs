@@ -75,12 +75,12 @@ namespace DordetiaCommon
         {
             get
             {
-                int length = 0;
+                // One byte for each of the two flags.
+                int length = 2;
 
                 foreach (var path in pathList)
                 {
-                    // Each path adds its UTF-16 length plus one delimiter. Neither flag byte is
-                    // included.
+                    // Each path adds its UTF-16 length plus one delimiter.
                     length += Encoding.Unicode.GetByteCount(path) + ProtocolConst.DELIMITER_LEN;
                 }
 
@@ -136,7 +136,11 @@ namespace DordetiaCommon
             using (MemoryStream stream = new MemoryStream())
             {
                 byte[] buf = null;
-                // Only the paths are written, each ending in NUL. Neither flag is encoded here.
+                // Both flags are written first, one byte each, then the paths, each ending in NUL.
+                buf = BitConverter.GetBytes(this.isFullSync);
+                stream.Write(buf, 0, buf.Length);
+                buf = BitConverter.GetBytes(this.isSyncAll);
+                stream.Write(buf, 0, buf.Length);
                 foreach (var path in this.pathList)
                 {
                     buf = this.EncodePathParameter(path);
