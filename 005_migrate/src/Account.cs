@@ -114,10 +114,10 @@ namespace migrate
                             if (row["CERTIFICATION_SECRET_KEY"] != null) account.CERTIFICATION_SECRET_KEY = row["CERTIFICATION_SECRET_KEY"].ToString();
                             if (row["CERTIFICATION_PASSWORD"] != null) account.CERTIFICATION_PASSWORD = row["CERTIFICATION_PASSWORD"].ToString();
                             if (row["CERTIFICATION_FILE"] != null) account.CERTIFICATION_FILE = row["CERTIFICATION_FILE"].ToString();
-                            // A NULL or non-numeric IS_SECURE makes int.Parse throw, which drops
+                            // A non-numeric IS_SECURE makes int.Parse throw, which drops
                             // every account read so far and returns whatever was added before this
                             // row.
-                            if (row["IS_SECURE"] != null) account.IS_SECURE = int.Parse(row["IS_SECURE"].ToString());
+                            if (row["IS_SECURE"] != null && row["IS_SECURE"] != DBNull.Value) account.IS_SECURE = int.Parse(row["IS_SECURE"].ToString());
                             accounts.Add(account);
                         }
                     }
