@@ -58,6 +58,7 @@ namespace DordetiaMetaClear.Common
             //wait呼び出しの場合
             if (wait == true)
             {
+                p.StandardOutput.ReadToEnd();
                 p.WaitForExit();
                 return p.ExitCode;
             }
