@@ -35,8 +35,8 @@ namespace PelnoNor
 					num += 4;
 					num += 4;
 					// The two 4-byte int fields are counted above. Here the Path adds its UTF-16
-					// bytes plus 1.
-					num += Encoding.Unicode.GetByteCount(param.Path) + 1;
+					// bytes plus a 2-byte terminator.
+					num += Encoding.Unicode.GetByteCount(param.Path) + 2;
 				}
 				return num;
 			}
