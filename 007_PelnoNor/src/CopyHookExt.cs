@@ -109,6 +109,8 @@ public class CopyHookExt : ICopyHook
                         // 退避領域内
                         isSrcSpecialFolder = false;
                         isSrcEscapeFolder = true;
+                        isSrcCabinet = false;
+                        isSrcReadOnly = false;
                     }
                 }
                 else
