@@ -209,7 +209,7 @@ namespace PelnoNor
                 // The reply is taken as the size in bytes. An empty reply counts as 0, which
                 // reports 100% at once. A non-numeric reply throws and ends the run with the
                 // generic download error.
-                int fileSize = int.Parse(message);
+                long fileSize = long.Parse(message);
 
                 // Loops until something ends it: a return on cancel, an ApplicationException from
                 // CheckErrorFile, or FileInfo.Length throwing FileNotFoundException once the
