@@ -88,7 +88,7 @@ namespace PelnoNor
 
             for(int i=0;i<listViewOverwite.Items.Count; i++)
             {
-                listViewOverwite.Items[i].Checked = DateTime.Parse(listViewOverwite.Items[i].SubItems[0].Text) < DateTime.Parse(listViewOverwite.Items[i].SubItems[1].Text);
+                listViewOverwite.Items[i].Checked = DateTime.Parse(listViewOverwite.Items[i].SubItems[1].Text) < DateTime.Parse(listViewOverwite.Items[i].SubItems[2].Text);
             }
         }
 
