@@ -15,7 +15,7 @@ namespace PelnoNor
         int ParseDisplayName(
             IntPtr hwnd,
             IntPtr pbc,
-            string pszDisplayName,
+            [MarshalAs(UnmanagedType.LPWStr)] string pszDisplayName,
             ref uint pchEaten,
             out IntPtr ppidl,
             ref SFGAO pdwAttributes
@@ -74,7 +74,7 @@ namespace PelnoNor
         int SetNameOf(
             IntPtr hwnd,
             IntPtr pidl,
-            string pszName, 
+            [MarshalAs(UnmanagedType.LPWStr)] string pszName, 
             SHGDNF uFlags, 
             out IntPtr ppidlOut);
     };
@@ -94,7 +94,7 @@ namespace PelnoNor
         new int ParseDisplayName(
                 IntPtr hwnd,
                 IntPtr pbc,
-                string pszDisplayName,
+                [MarshalAs(UnmanagedType.LPWStr)] string pszDisplayName,
                 ref uint pchEaten,
                 out IntPtr ppidl,
                 ref SFGAO pdwAttributes);
@@ -130,7 +130,7 @@ namespace PelnoNor
         new int SetNameOf(
             IntPtr hwnd,
             IntPtr pidl,
-            string pszName,
+            [MarshalAs(UnmanagedType.LPWStr)] string pszName,
             SHGDNF uFlags,
             out IntPtr ppidlOut);
 
