@@ -130,6 +130,7 @@ namespace PelnoNor
     /// <summary>
     /// シェル検索拡張の定義構造
     /// </summary>
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     public struct EXTRASEARCH
     {
         public Guid guidSearch;
@@ -137,7 +138,7 @@ namespace PelnoNor
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 80)]
         public string wszFriendlyName;
 
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 2048)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 2084)]
         public string wszUrl;
     };
 
