@@ -159,13 +159,17 @@ namespace RenneLor
         }
       }
 
-      // DeleteLogs can return NeedReboot, which is not downgraded here, so it skips every later
-      // step and ends with the reboot-needed message.
+      // DeleteLogs can return NeedReboot, which is downgraded to OK so the remaining steps still
+      // run; the batch removes the Log folder at the next start.
       if (ret == ResultCode.OK && isRunning)
       {
         progressBarDetail.Value++;
         labelDetail.Text = Properties.Resources.MsgDeleteLogs;
         ret = await DeleteLogs();
+        if (ret == ResultCode.NeedReboot)
+        {
+          ret = ResultCode.OK;
+        }
       }
 
       if (ret == ResultCode.OK && isRunning)
@@ -277,7 +281,7 @@ namespace RenneLor
             // A missing InstallPath element makes root null, and the exception ends the whole
             // uninstall as Error.
             XElement root = doc.XPathSelectElement("InstallInfo/InstallPath");
-            InstallPath = root.FirstNode.ToString();
+            InstallPath = root.Value;
             if (Directory.Exists(InstallPath))
             {
               // The RegAsm from the running runtime's folder matches this process's bitness,
