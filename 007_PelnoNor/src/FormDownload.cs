@@ -165,7 +165,7 @@ namespace PelnoNor
 
                 Utils client = new Utils();
                 string memoryValue = string.Empty;
-                int totalSize;
+                long totalSize;
                 int sleepTime = 200;
 
                 // The memory file is created before the request is sent and stays open until the
@@ -179,9 +179,9 @@ namespace PelnoNor
                 #endregion
 
                 // An empty reply counts as size 0, which reports 100% on every poll. A non-numeric
-                // reply makes int.Parse throw, which ends in the generic error message.
+                // reply makes long.Parse throw, which ends in the generic error message.
                 if (memoryValue == string.Empty) { memoryValue = "0"; }
-                totalSize = int.Parse(memoryValue);
+                totalSize = long.Parse(memoryValue);
 
                 #region ファイルのダウンロード・進捗度の検査
                 while (true)
