@@ -144,8 +144,7 @@ namespace InstallWrapper
 							XDocument doc = XDocument.Load (cfgPath);
 							// A missing InstallPath element throws here, and the catch then
 							// returns 1 even though the installer already finished.
-							var v = doc.XPathSelectElement ("InstallInfo/InstallPath").FirstNode;
-							string dstPath = v.ToString ();
+							string dstPath = doc.XPathSelectElement ("InstallInfo/InstallPath").Value;
 							if (Directory.Exists (dstPath))
 							{
 								psInfo = new ProcessStartInfo ();

@@ -106,7 +106,7 @@ namespace DordetiaMetaClear.Logic
             {
                 var ins = XDocument.Load(xmlPath);
                 var directory = ins.XPathSelectElement("InstallInfo/InstallPath");
-                execPath = directory.FirstNode.ToString();
+                execPath = directory.Value;
             }
             else if (Environment.Is64BitOperatingSystem)
             {

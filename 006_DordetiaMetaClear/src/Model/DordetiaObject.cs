@@ -58,9 +58,9 @@ namespace DordetiaMetaClear.Model
             ins = XDocument.Load(execPath);
             var directory = ins.XPathSelectElement("InstallInfo/InstallPath");
 
-            // The InstallPath element must exist and its first child must be the path text;
-            // otherwise this throws before anything is copied.
-            string fileName = System.IO.Path.Combine(directory.FirstNode.ToString(), "object.db");
+            // The InstallPath element must exist; otherwise this throws before anything is
+            // copied.
+            string fileName = System.IO.Path.Combine(directory.Value, "object.db");
 
             File.Copy(fileName,
                 System.IO.Path.Combine(
