@@ -354,6 +354,7 @@ namespace Dordetia.DB
                     }
                     catch (Exception e)
                     {
+                        ret_save = 0;
                         Log.WriteException(MethodBase.GetCurrentMethod(), e);
                     }
                     finally

@@ -393,6 +393,7 @@ namespace Dordetia.DB
                     catch (Exception ex)
                     {
                         Dordetia.Common.Log.WriteException(System.Reflection.MethodInfo.GetCurrentMethod(), ex);
+                        ret = 0;
                     }
                     finally
                     {
@@ -522,6 +523,7 @@ namespace Dordetia.DB
                     catch (Exception ex)
                     {
                         Dordetia.Common.Log.WriteException(System.Reflection.MethodInfo.GetCurrentMethod(), ex);
+                        ret = 0;
                     }
                     finally
                     {

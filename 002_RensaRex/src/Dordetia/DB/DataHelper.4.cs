@@ -322,6 +322,7 @@ namespace Dordetia.DB
                     catch (System.Exception e)
                     {
                         Dordetia.Common.Log.WriteException(System.Reflection.MethodBase.GetCurrentMethod(), e);
+                        ret = 0;
                     }
                     finally
                     {
@@ -411,6 +412,7 @@ namespace Dordetia.DB
                     catch (System.Exception e)
                     {
                         Dordetia.Common.Log.WriteException(System.Reflection.MethodBase.GetCurrentMethod(), e);
+                        ret = 0;
                     }
                     finally
                     {

@@ -220,6 +220,7 @@ namespace Dordetia.DB
                     catch (Exception ex)
                     {
                         Log.WriteException(System.Reflection.MethodInfo.GetCurrentMethod(), ex);
+                        ret = 0;
                     }
                     finally
                     {

@@ -241,9 +241,9 @@ namespace Dordetia.DB
                     }
                     catch (Exception e)
                     {
-                        // Logged only; the count returned may be nonzero even though nothing was
-                        // committed.
+                        // Logged only; 0 is returned because nothing was committed.
                         Log.WriteException(MethodBase.GetCurrentMethod(), e);
+                        count = 0;
                     }
                     finally
                     {

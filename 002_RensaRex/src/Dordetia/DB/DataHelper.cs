@@ -111,6 +111,7 @@ namespace Dordetia.DB
                     catch (Exception e)
                     {
                         Log.WriteException(MethodBase.GetCurrentMethod(), e);
+                        insertId = 0;
                     }
                     finally
                     {
@@ -387,9 +388,8 @@ namespace Dordetia.DB
                     using (var transaction = connection.BeginTransaction(IsolationLevel.Serializable))
                     {
                         // All deletes share one transaction, so either every id is removed or, on
-                        // an exception, none is, and the logged failure still returns the count
-                        // reached so far. Ids that match no row add 0; an empty array commits
-                        // nothing and returns 0.
+                        // an exception, none is, and the logged failure returns 0. Ids that match
+                        // no row add 0; an empty array commits nothing and returns 0.
                         foreach (var id in ids)
                         {
                             using (var command = connection.CreateCommand())
@@ -408,6 +408,7 @@ namespace Dordetia.DB
             catch (Exception ex)
             {
                 Log.WriteException(MethodBase.GetCurrentMethod(),ex);
+                retVal = 0;
             }
             return retVal;
         }
