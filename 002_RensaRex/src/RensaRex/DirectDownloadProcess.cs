@@ -1068,9 +1068,7 @@ namespace RensaRex
                     var tempEtag = Utils.CreateEtag(tempHash);
                     var tempSize = new System.IO.FileInfo(tempfile_fullpath).Length;
                     var downloadEtag = svrObj.Etag;
-                    // Size.Value throws if Size is null. That exception is caught by the outer
-                    // handler and ends the process.
-                    var downloadSize = svrObj == null ? 0 : svrObj.Size.Value;
+                    var downloadSize = svrObj.Size == null ? 0 : svrObj.Size.Value;
 
                     if (System.IO.File.Exists(msg.Path))
                     {

@@ -369,7 +369,7 @@ namespace RensaRex
                                 var tempSize = fi.Length;
 
                                 var downloadEtag = si.Etag;
-                                var downloadSize = si == null ? 0 : si.Size.Value;
+                                var downloadSize = si.Size == null ? 0 : si.Size.Value;
                                 if (File.Exists(path))
                                 {
                                     var baseFileInfo = new FileInfo(path);
