@@ -675,9 +675,7 @@ namespace RensaRex
                 dm.Guid = account.GUID;
                 dm.Path = targetClntObject.Path;
                 dm.DownloadType = DownloadType.AUTO;
-                // The temp name depends only on the file name, so two files with the same name
-                // share this temp path.
-                dm.TemporaryPath = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(targetClntObject.Path) + ".__dordetia__");
+                dm.TemporaryPath = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(targetClntObject.Path) + "_" + System.Guid.NewGuid().ToString("N") + ".__dordetia__");
                 dm.Date = DateTime.Now;
                 Static.Instance.Thread4Download.Add(dm);
             }

@@ -39,10 +39,10 @@ namespace RensaRex
 				DownloadMessage message = new DownloadMessage();
 
 				message.Path = req_body.DownloadPath;
-				// The temp file name is the download's name without extension plus ".__dordetia__" in
-				// the user temp folder, e.g. report.pdf gives report.__dordetia__. Names that differ
-				// only by extension share one temp path.
-				message.TemporaryPath = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(req_body.DownloadPath) + ".__dordetia__");
+				// The temp file name is the download's name without extension plus a unique part and
+				// ".__dordetia__" in the user temp folder, so names that differ only by extension each
+				// get their own temp path.
+				message.TemporaryPath = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(req_body.DownloadPath) + "_" + System.Guid.NewGuid().ToString("N") + ".__dordetia__");
 				message.Guid = account.GUID;
 				message.Date = DateTime.Now;
 				message.DownloadType = DownloadType.AUTO;
