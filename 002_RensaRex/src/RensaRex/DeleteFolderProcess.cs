@@ -187,15 +187,14 @@ namespace RensaRex {
                 HttpWebResponse errResponse = ex.Response as System.Net.HttpWebResponse;
                 DeleteKeysResponse res = new DeleteKeysResponse(ex);
                 WebExceptionType webExceptionType = Utils.CheckErrorTypeAndRetry(ex);
-                // NetworkError and RetryError both request a retry; RetryError can still be
-                // changed to a final result by the protocol checks below.
+                // NetworkError and RetryError both request a retry.
                 if (webExceptionType == WebExceptionType.NetworkError || webExceptionType == WebExceptionType.RetryError) {
                     Log.Write(MethodBase.GetCurrentMethod(), webExceptionType== WebExceptionType.NetworkError ? "NetworkError" : "RetryError", account, msg.Path);
                     errMessage = Resources.errMessNetworkError;
                     ret = ProcEnd.Retry;
                 }
 
-                if (webExceptionType == WebExceptionType.NetworkError) {
+                if (webExceptionType == WebExceptionType.NetworkError || webExceptionType == WebExceptionType.RetryError) {
                     errMessage = Resources.errMessNetworkError;
                     ret = ProcEnd.Retry;
                 } else if (ex.Status == WebExceptionStatus.ProtocolError) {
