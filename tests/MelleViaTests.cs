@@ -107,6 +107,24 @@ namespace Tests
 			Assert.False((bool)isSpecial.Invoke(null, new object[] { "/tmp/x", null }));
 		}
 
+		[Fact]
+		public void TheProxyPasswordSavedByTheMainProgramIsHandedOnAsTyped()
+		{
+			// 本体 (002) の設定は認証パスワードを暗号化して保存し、002 と 001 の GetProxy は読んだ平文をそのまま渡す
+			Registry.LocalMachine.CreateSubKey(SettingKey).Close();
+			Dordetia.Common.Config.ProxyUserMode = (int)RensaRex.ProxyUserModeType.USEPROXY;
+			Dordetia.Common.Config.ProxyAddress = "proxy.example";
+			Dordetia.Common.Config.ProxyPort = "3128";
+			Dordetia.Common.Config.ProxyAuthenticationRequired = 1;
+			Dordetia.Common.Config.ProxyAuthenticationAccount = "puser";
+			Dordetia.Common.Config.ProxyAuthenticationPassword = "ppass";
+			string address, port, account, password;
+			Dordetia.Common.Config.GetProxy(false, out address, out port, out account, out password);
+			Assert.Equal(new[] { "proxy.example", "3128", "puser", "ppass" }, new[] { address, port, account, password });
+			Config.GetProxy(false, out address, out port, out account, out password);
+			Assert.Equal(new[] { "proxy.example", "3128", "puser", "ppass" }, new[] { address, port, account, password });
+		}
+
 		/// <summary>ごみ箱に 1 件置く: &lt;trash&gt;/&lt;objectId&gt;/&lt;keyName&gt;</summary>
 		void PutTrash(long objectId, string keyName, string text, DateTime contentsTime)
 		{

@@ -213,6 +213,16 @@ namespace Tests
 			Assert.Equal(expected, new P.CopyHookExt().CopyCallback(IntPtr.Zero, wFunc, 0, PathOf(src), 0x10, PathOf(dst), 0));
 		}
 
+		[Fact]
+		public void ACopyHookCalledForAReadOnlyItemThenDeletesAnEscapeItemWithoutAsking()
+		{
+			// Explorer は同じコピーフックを項目ごとに呼ぶ: 前の項目の読み取り専用は退避領域の中の項目に残らない
+			AnswerInfo(new Dictionary<string, C.AttributeType> { { Path.Combine(cabinet, "ro"), C.AttributeType.ReadOnly } });
+			var hook = new P.CopyHookExt();
+			Assert.Equal(IDNO, hook.CopyCallback(IntPtr.Zero, 1u, 0, PathOf("@cabinet/ro"), 0x10, PathOf("@out/c"), 0));
+			Assert.Equal(IDYES, hook.CopyCallback(IntPtr.Zero, 3u, 0, PathOf("@escape/old"), 0x10, null, 0));
+		}
+
 		[Theory]
 		[InlineData("@cabinet/docs/a.txt", C.AttributeType.None, P.eName.VIRTUAL)]
 		[InlineData("@cabinet/docs/a.txt", C.AttributeType.Auto | C.AttributeType.Downloaded, P.eName.AUTO)]

@@ -196,6 +196,21 @@ namespace Tests
 		}
 
 		[Fact]
+		public void AnInstallFolderWithAnAmpersandInItsNameIsRemovedToo()
+		{
+			// インストール情報の XML では & は &amp; と書かれている
+			string folder = install + "&co";
+			Directory.Move(install, folder);
+			WriteInstallInfo("<InstallPath>" + install + "&amp;co</InstallPath><Version>3.1.0.0</Version>");
+			Assert.Equal("OK", Step("RemoveShellExt"));
+			Assert.Equal("OK", Step("DeletePrograms"));
+			bool left = File.Exists(Path.Combine(folder, "RensaRex.exe"));
+			if (Directory.Exists(folder))
+				Directory.Move(folder, install);
+			Assert.False(left);
+		}
+
+		[Fact]
 		public void MissingAccountDbOrInstallInfoIsReportedAsTheCodeDoes()
 		{
 			// アカウントの DB がなければその枠は読まれず、キャビネットとショートカットは残る。

@@ -152,6 +152,12 @@ namespace Tests
 			// 変更
 			File.WriteAllText(Local("cab1/a.txt"), "two");
 			WaitFor(() => StoredText("cab1/a.txt") == "two", "change");
+			// 続けての変更も (変更のアップロードの応答を閉じないと、ホストあたりの接続がふさがって次の要求が止まる)
+			foreach (string text in new[] { "three", "four" })
+			{
+				File.WriteAllText(Local("cab1/a.txt"), text);
+				WaitFor(() => StoredText("cab1/a.txt") == text && Recorded("cab1/a.txt"), "change " + text);
+			}
 
 			// 名前の変更、フォルダの移動、削除
 			Directory.CreateDirectory(Local("cab1/archive"));
