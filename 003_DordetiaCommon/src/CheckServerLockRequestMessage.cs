@@ -129,7 +129,6 @@ namespace DordetiaCommon
             {
                 int start = 0;
                 // 内部情報のため配列では無く、値代入
-                string test = Encoding.Unicode.GetString(buf).TrimEnd('\0');
                 // The path is read up to the first NUL from the start of the buffer.
                 this.path = DecodePathParameter(buf, start);
             }

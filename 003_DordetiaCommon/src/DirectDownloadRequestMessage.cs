@@ -192,10 +192,7 @@ namespace DordetiaCommon
                 // Everything after the two flags is decoded as a single string with trailing NULs
                 // removed. Only downloadPath is set from it; temporaryPath keeps its current
                 // value.
-                string test = Encoding.Unicode.GetString(buf, start, buf.Length - start);
-                test = test.TrimEnd('\0');
-
-                downloadPath = test;
+                downloadPath = Encoding.Unicode.GetString(buf, start, buf.Length - start).TrimEnd('\0');
             }
         }
     }

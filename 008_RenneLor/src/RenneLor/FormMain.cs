@@ -305,7 +305,7 @@ namespace RenneLor
                 process.Start();
                 // Read stdout to the end before WaitForExit, or a full pipe buffer can block RegAsm
                 // and this wait forever.
-                string p1out = process.StandardOutput.ReadToEnd();
+                process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
                 process.Close();
               }
