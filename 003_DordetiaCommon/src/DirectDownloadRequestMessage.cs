@@ -91,7 +91,7 @@ namespace DordetiaCommon
                 int length = 0;
 
                 // The one-byte lock flag comes first, then the two NUL-terminated paths.
-                length += (int)DordetiaMessageRequestBodyBase.LOCK_OPERATION_LEN;
+                length += DordetiaMessageRequestBodyBase.LOCK_OPERATION_LEN;
                 length += Encoding.Unicode.GetByteCount(this.downloadPath) + ProtocolConst.DELIMITER_LEN;
                 length += Encoding.Unicode.GetByteCount(this.temporaryPath) + ProtocolConst.DELIMITER_LEN;
 
@@ -184,10 +184,10 @@ namespace DordetiaCommon
                 // Read expects two one-byte flags at the front: the lock flag, then the execute
                 // flag.
                 this.lockOperation = BitConverter.ToBoolean(buf, start);
-                start += (int)DordetiaMessageRequestBodyBase.LOCK_OPERATION_LEN;
+                start += DordetiaMessageRequestBodyBase.LOCK_OPERATION_LEN;
 
                 this.isExecute = BitConverter.ToBoolean(buf, start);
-                start += (int)DordetiaMessageRequestBodyBase.LOCK_OPERATION_LEN;
+                start += DordetiaMessageRequestBodyBase.LOCK_OPERATION_LEN;
 
                 // Everything after the two flags is decoded as a single string with trailing NULs
                 // removed. Only downloadPath is set from it; temporaryPath keeps its current
