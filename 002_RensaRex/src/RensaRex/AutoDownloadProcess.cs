@@ -101,6 +101,8 @@ namespace RensaRex
                         try
                         {
                             fi = new FileInfo(msg.Path);
+                            // If the virtual file is missing, it is recreated with zero length and
+                            // the server's modification date, so Explorer keeps showing an entry.
                             if (!fi.Exists)
                             {
                                 // 仮想ファイルを作成
@@ -128,14 +130,6 @@ namespace RensaRex
                             return ProcEnd.Retry;
                         }
 
-                        // If the virtual file is missing, it is recreated with zero length and the
-                        // server's modification date, so Explorer keeps showing an entry.
-                        if (!fi.Exists)
-                        {
-                            // 仮想ファイルを作成
-                            Utils.SafeCreateZeroFile(msg.Path, Utils.DateTimeOf(clntobj.LastModifyDate), account);
-                            fi.Refresh();
-                        }
                         // DBを更新
                         DataHelper.UpdateAfterVirtualbyBatch(msg.Guid, clntobj.ID, ct, la, lw, clntobj.Etag, size, oid);
                     }

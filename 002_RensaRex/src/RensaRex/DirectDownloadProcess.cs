@@ -353,6 +353,8 @@ namespace RensaRex
                         try
                         {
                             fiUpd = new FileInfo(msg.Path);
+                            // A missing placeholder is recreated as a zero-byte file and its
+                            // conflict flag is cleared before its metadata is read.
                             if (!fiUpd.Exists)
                             {
                                 Utils.SafeCreateZeroFile(msg.Path, account);
@@ -371,24 +373,6 @@ namespace RensaRex
                             Log.WriteException(MethodInfo.GetCurrentMethod(), e);
                             return ProcEnd.Retry;
                         }
-                        // A missing placeholder is recreated as a zero-byte file and its conflict
-                        // flag is cleared. The database row still gets the metadata read above.
-                        if (!fiUpd.Exists)
-                        {
-                            Utils.SafeCreateZeroFile(msg.Path, account);
-
-                            DB.DataHelper.UpdateConflictFlg(msg.Guid, msg.Path, 0);
-                            try
-                            {
-                                fiUpd.Refresh();
-                            }
-                            catch (Exception e)
-                            {
-                                Log.Write(MethodInfo.GetCurrentMethod(), "Refresh失敗", account, msg.Path);
-                                Log.WriteException(MethodInfo.GetCurrentMethod(), e);
-                            }
-                        }
-
                         DB.DataHelper.UpdateAfterVirtualbyBatch(msg.Guid, clntobj.ID, creationTime, lastAccessTime,
                             lastWriteTime, Utils.CreateEtag(fiUpdFileHash), fileSize, fileObjectId);
                     }
