@@ -148,11 +148,6 @@ namespace RensaRex {
                     Log.Write(MethodBase.GetCurrentMethod(), webExceptionType== WebExceptionType.NetworkError ? "NetworkError" : "RetryError", account, msg.Path);
                     errMessage = Resources.errMessNetworkError;
                     ret = ProcEnd.Retry;
-                }
-
-                if (webExceptionType == WebExceptionType.NetworkError || webExceptionType == WebExceptionType.RetryError) {
-                    errMessage = Resources.errMessNetworkError;
-                    ret = ProcEnd.Retry;
                 } else if (ex.Status == WebExceptionStatus.ProtocolError) {
                     if (errResponse.StatusCode == HttpStatusCode.NotFound) {
                         ret = ProcEnd.Complete;

@@ -192,11 +192,6 @@ namespace RensaRex {
                     Log.Write(MethodBase.GetCurrentMethod(), webExceptionType== WebExceptionType.NetworkError ? "NetworkError" : "RetryError", account, msg.Path);
                     errMessage = Resources.errMessNetworkError;
                     ret = ProcEnd.Retry;
-                }
-
-                if (webExceptionType == WebExceptionType.NetworkError || webExceptionType == WebExceptionType.RetryError) {
-                    errMessage = Resources.errMessNetworkError;
-                    ret = ProcEnd.Retry;
                 } else if (ex.Status == WebExceptionStatus.ProtocolError) {
                     // errResponse is only dereferenced inside ProtocolError, where the status code
                     // is read from the server response.
