@@ -53,11 +53,9 @@ namespace RensaRex
             set
             {
                 // The request property replaces any existing value rather than adding a second
-                // header entry.
-                // The value is converted to UTC before formatting with "r" (RFC 1123). Without
-                // this, a local time would be labelled GMT and be off by the machine's offset.
-                // Example: 2020-01-01 09:00 local at UTC+9 becomes "Wed, 01 Jan 2020 00:00:00
-                // GMT".
+                // header entry, and formats the time as RFC 1123 in GMT. The value is converted
+                // to UTC first. Example: 2020-01-01 09:00 local at UTC+9 becomes "Wed, 01 Jan 2020
+                // 00:00:00 GMT".
                 DateTime d = TimeZoneInfo.ConvertTimeToUtc(value);
                 this.request.IfModifiedSince = d;
             }
