@@ -537,10 +537,9 @@ namespace RensaRex
 
 
             bool retry_flag = false;
-            bool keepTemp = false;
             while (true)
             {
-                keepTemp = false;
+                bool keepTemp = false;
                 try
                 {
                     // アップロードする
