@@ -264,7 +264,7 @@ namespace RensaRex
             dm.DownloadType = DownloadType.AUTO;
             // The temp name is the file name without its extension plus a unique part, so files
             // sharing a base name in any folder each get their own temp file.
-            dm.TemporaryPath = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(clntobj.Path) + "_" + System.Guid.NewGuid().ToString("N") + ".__dordetia__");
+            dm.TemporaryPath = Utils.CreateDownloadTemporaryPath(clntobj.Path);
             dm.Date = System.DateTime.Now;
             // The download runs later on the download thread, so Complete here means only that the
             // download was queued.

@@ -675,7 +675,7 @@ namespace RensaRex
                 dm.Guid = account.GUID;
                 dm.Path = targetClntObject.Path;
                 dm.DownloadType = DownloadType.AUTO;
-                dm.TemporaryPath = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(targetClntObject.Path) + "_" + System.Guid.NewGuid().ToString("N") + ".__dordetia__");
+                dm.TemporaryPath = Utils.CreateDownloadTemporaryPath(targetClntObject.Path);
                 dm.Date = DateTime.Now;
                 Static.Instance.Thread4Download.Add(dm);
             }

@@ -42,7 +42,7 @@ namespace RensaRex
 				// The temp file name is the download's name without extension plus a unique part and
 				// ".__dordetia__" in the user temp folder, so names that differ only by extension each
 				// get their own temp path.
-				message.TemporaryPath = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(req_body.DownloadPath) + "_" + System.Guid.NewGuid().ToString("N") + ".__dordetia__");
+				message.TemporaryPath = Utils.CreateDownloadTemporaryPath(req_body.DownloadPath);
 				message.Guid = account.GUID;
 				message.Date = DateTime.Now;
 				message.DownloadType = DownloadType.AUTO;

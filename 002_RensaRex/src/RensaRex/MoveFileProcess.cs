@@ -710,7 +710,7 @@ namespace RensaRex
                             dlmsg.Guid = account.GUID;
                             dlmsg.Path = clntObj.Path; //移動先のフォルダのパス
                             dlmsg.DownloadType = DownloadType.AUTO;
-                            dlmsg.TemporaryPath = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(clntObj.Path) + "_" + System.Guid.NewGuid().ToString("N") + ".__dordetia__"); //移動先のフォルダをコピーしたテンポラリパス 
+                            dlmsg.TemporaryPath = Utils.CreateDownloadTemporaryPath(clntObj.Path); //移動先のフォルダをコピーしたテンポラリパス 
                             dlmsg.Date = DateTime.Now;
                             Static.Instance.Thread4Download.Add(dlmsg);
                         }

@@ -555,7 +555,7 @@ namespace RensaRex
                                 downloadMessage.Guid = account.GUID;
                                 downloadMessage.Path = file.Path;
                                 downloadMessage.DownloadType = DownloadType.AUTO;
-                                downloadMessage.TemporaryPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetFileNameWithoutExtension(file.Path) + "_" + System.Guid.NewGuid().ToString("N") + ".__dordetia__");
+                                downloadMessage.TemporaryPath = Utils.CreateDownloadTemporaryPath(file.Path);
                                 downloadMessage.Date = DateTime.Now;
 
                                 Static.Instance.Thread4Download.Add(downloadMessage);

@@ -1767,7 +1767,7 @@ namespace RensaRex
 			downloadMessage.Guid = account.GUID;
 			downloadMessage.Path = vwObject.Path;
 			downloadMessage.DownloadType = DownloadType.AUTO;
-			downloadMessage.TemporaryPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetFileNameWithoutExtension(vwObject.Path) + "_" + System.Guid.NewGuid().ToString("N") + ".__dordetia__");
+			downloadMessage.TemporaryPath = Utils.CreateDownloadTemporaryPath(vwObject.Path);
 			downloadMessage.Date = DateTime.Now;
 			Static.Instance.Thread4Download.Add(downloadMessage);
 		}

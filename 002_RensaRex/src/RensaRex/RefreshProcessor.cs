@@ -60,7 +60,7 @@ namespace RensaRex
                         {
                             var dlMessage = new DownloadMessage();
                             dlMessage.Path = dlObj;
-                            dlMessage.TemporaryPath = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(dlObj) + "_" + System.Guid.NewGuid().ToString("N") + ".__dordetia__");
+                            dlMessage.TemporaryPath = Utils.CreateDownloadTemporaryPath(dlObj);
                             dlMessage.Guid = account.GUID;
                             dlMessage.Date = DateTime.Now;
                             dlMessage.DownloadType = DownloadType.AUTO;

@@ -675,6 +675,14 @@ namespace Dordetia.Common
         }
 
         /// <summary>
+        /// 自動ダウンロードの一時ファイルのパス (%TEMP%\拡張子を除いたファイル名_一意な値.__dordetia__) を返します。
+        /// </summary>
+        public static string CreateDownloadTemporaryPath(string path)
+        {
+            return Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(path) + "_" + System.Guid.NewGuid().ToString("N") + ".__dordetia__");
+        }
+
+        /// <summary>
         /// フォルダを一時フォルダ(%TEMP%\tempFolder\guid)へ移してから配下ごと削除します。
         /// </summary>
         public static bool DeleteDirectory(string tempFolder, string guid, DirectoryInfo directory)
