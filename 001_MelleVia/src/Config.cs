@@ -526,18 +526,10 @@ namespace MelleVia
             }
             else
             {
-                try
-                {
-                    account = account1;
-                    // ProxyAuthenticationPassword has already decrypted the password, so it is
-                    // passed on as is.
-                    password = password1;
-                }
-                catch (Exception)
-                {
-                    account = string.Empty;
-                    password = string.Empty;
-                }
+                account = account1;
+                // ProxyAuthenticationPassword has already decrypted the password, so it is
+                // passed on as is.
+                password = password1;
             }
         }
 

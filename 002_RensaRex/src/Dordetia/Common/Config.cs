@@ -2008,18 +2008,9 @@ namespace Dordetia.Common
                 password = string.Empty;
                 return;
             }
-            try
-            {
-                account = tmpproxyaccount;
-                // The getter has already decrypted the value, so it is passed through as is.
-                // Address and port are kept.
-                password = tmpproxypassword;
-            }
-            catch (Exception)
-            {
-                account = string.Empty;
-                password = string.Empty;
-            }
+            account = tmpproxyaccount;
+            // The getter has already decrypted the value, so it is passed through as is.
+            password = tmpproxypassword;
         }
 
         /// <summary>
