@@ -71,7 +71,15 @@ namespace RensaRex
 
 		public bool Contains(string path)
 		{
-			return tempMsgs.ContainsKey(path);
+			eventMutex.WaitOne();
+			try
+			{
+				return tempMsgs.ContainsKey(path);
+			}
+			finally
+			{
+				eventMutex.ReleaseMutex();
+			}
 		}
 
 		/// <summary>
@@ -81,12 +89,12 @@ namespace RensaRex
 		/// </summary>
 		private void Callback(object state)
 		{
+			eventMutex.WaitOne();
 			try
 			{
 				timer.Dispose();
 
-				// This reads tempMsgs without eventMutex, while the handler tasks write to it
-				// under the mutex.
+				// tempMsgs is read and changed under eventMutex, as the handler tasks do.
 				if (tempMsgs.Count > 0)
 				{
 					Message[] msgs = new Message[tempMsgs.Count];
@@ -121,6 +129,7 @@ namespace RensaRex
 			}
 			finally
 			{
+				eventMutex.ReleaseMutex();
 				// The new timer is created in finally, so polling continues even after an
 				// exception.
 				timer = new Timer(Callback, null, 1000, Timeout.Infinite);
@@ -454,27 +463,35 @@ namespace RensaRex
 								string s;
 								Static.Instance.DireDeletedTemp.TryRemove(name, out s);
 
-								// This runs on the timer thread without eventMutex.
 								if (!Static.Instance.DeletedFolders.ContainsKey(fullpath) &&
 									!Static.Instance.DeletedFolders.TryAdd(fullpath, fullpath))
 								{
 									Log.Write(MethodInfo.GetCurrentMethod(), "DeletedFolders追加失敗", account, fullpath);
 								}
 
+								// This runs on the timer thread, so it takes eventMutex itself.
 								string dir = Path.GetDirectoryName(fullpath);
-								if (!tempMsgs.ContainsKey(dir))
+								eventMutex.WaitOne();
+								try
 								{
-									Message m = new Message
+									if (!tempMsgs.ContainsKey(dir))
 									{
-										Guid = account.GUID,
-										Path = dir,
-										Date = DateTime.Now.AddSeconds(1)
-									};
-									tempMsgs.Add(dir, m);
+										Message m = new Message
+										{
+											Guid = account.GUID,
+											Path = dir,
+											Date = DateTime.Now.AddSeconds(1)
+										};
+										tempMsgs.Add(dir, m);
+									}
+									else
+									{
+										tempMsgs[dir].Date = DateTime.Now.AddSeconds(1);
+									}
 								}
-								else
+								finally
 								{
-									tempMsgs[dir].Date = DateTime.Now.AddSeconds(1);
+									eventMutex.ReleaseMutex();
 								}
 							}
 							// The callback disposes its own timer, so it runs once. If an
@@ -593,11 +610,12 @@ namespace RensaRex
 		}
 
 		/// <summary>
-		/// Queues a folder from outside the watcher without taking eventMutex. An existing entry
-		/// only has its Date refreshed, and the passed message is dropped.
+		/// Queues a folder from outside the watcher under eventMutex. An existing entry only has
+		/// its Date refreshed, and the passed message is dropped.
 		/// </summary>
 		public new void Add(string s, Message msg)
 		{
+			eventMutex.WaitOne();
 			try
 			{
 				if (!tempMsgs.ContainsKey(msg.Path))
@@ -612,6 +630,10 @@ namespace RensaRex
 			catch (Exception exp)
 			{
 				Log.WriteException(MethodInfo.GetCurrentMethod(), exp);
+			}
+			finally
+			{
+				eventMutex.ReleaseMutex();
 			}
 		}
 
