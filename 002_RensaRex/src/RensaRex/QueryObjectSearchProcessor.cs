@@ -128,10 +128,11 @@ namespace RensaRex
 						}
 
 						// The error message is shown to the user; no response body is written in
-						// this case.
+						// this case, and the shared memory is released as on the other errors.
 						ErrorData.SendError(b);
 
 						resp_header.ReturnCode = ReturnCode.Error;
+						resp_body.DisposeMemory(requestHeader.MemoryName);
 
 						return;
 					}

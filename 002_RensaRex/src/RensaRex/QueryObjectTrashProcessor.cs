@@ -139,11 +139,12 @@ namespace RensaRex
                             messageStr = Utils.GetMessageFromWebException(ex);
                         }
 
-                        // The error is shown to the user, but this path neither writes nor
-                        // disposes the shared memory.
+                        // The error is shown to the user, and the shared memory is released
+                        // without a response, as on the other errors.
                         ErrorData.SendError(messageStr, "");
 
                         responseHeader.ReturnCode = ReturnCode.Error;
+                        responseMessage.DisposeMemory(requestHeader.MemoryName);
 
                         return;
                     }

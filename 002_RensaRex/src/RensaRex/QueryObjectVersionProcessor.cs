@@ -146,11 +146,12 @@ namespace RensaRex
                             messageStr = Utils.GetMessageFromWebException(ex);
                         }
 
-                        // The requested path is attached to the user-facing error, but this path
-                        // neither writes nor disposes the shared memory.
+                        // The requested path is attached to the user-facing error, and the shared
+                        // memory is released without a response, as on the other errors.
                         ErrorData.SendError(messageStr, path);
 
                         responseHeader.ReturnCode = ReturnCode.Error;
+                        responseMessage.DisposeMemory(requestHeader.MemoryName);
 
                         return;
                     }
