@@ -108,13 +108,21 @@ namespace Tests
 		}
 
 		[Fact]
-		public void CheckEnvironmentReportsMissingInstallInfoAndExistingEscapedPath()
+		public void CheckEnvironmentReportsMissingInstallInfoExistingEscapedPathAndAnUnreadableAccount()
 		{
 			File.Delete(installInfo);
 			Assert.Equal(Resource("messNotExistInstallInfo"), form.CheckEnvironment());
 			File.WriteAllText(installInfo, "<InstallInfo><InstallPath>" + dir + "</InstallPath></InstallInfo>");
 			Directory.CreateDirectory(Path.Combine(dir, "user2_old"));
 			Assert.Equal(Resource("messExistEscapedPath"), form.CheckEnvironment());
+			// 2 件目のアカウントの行が読めない (IS_SECURE が int に入らない) とき、1 件目だけで先へ進まない
+			Directory.Delete(Path.Combine(dir, "user2_old"));
+			using (SQLiteConnection con = new SQLiteConnection("data source=" + Path.Combine(dir, "server.db")))
+			{
+				con.Open();
+				Execute(con, "UPDATE ACCOUNT SET IS_SECURE = 4294967296 WHERE GUID = 'user2'");
+			}
+			Assert.Equal(Resource("messCheckEnvUnkownError"), form.CheckEnvironment());
 		}
 
 		private static string Resource(string name)

@@ -54,8 +54,8 @@ namespace migrate
         /// <returns>アカウント一覧</returns>
         public static List<Account> Load()
         {
-            // Callers always get a list, empty when the install info, its path node or the
-            // database cannot be read.
+            // Callers get an empty list when the install info or its path node is missing. A
+            // failure while reading the database is thrown to the caller.
             List<Account> accounts = new List<Account>();
 
             try
@@ -114,9 +114,7 @@ namespace migrate
                             if (row["CERTIFICATION_SECRET_KEY"] != null) account.CERTIFICATION_SECRET_KEY = row["CERTIFICATION_SECRET_KEY"].ToString();
                             if (row["CERTIFICATION_PASSWORD"] != null) account.CERTIFICATION_PASSWORD = row["CERTIFICATION_PASSWORD"].ToString();
                             if (row["CERTIFICATION_FILE"] != null) account.CERTIFICATION_FILE = row["CERTIFICATION_FILE"].ToString();
-                            // A non-numeric IS_SECURE makes int.Parse throw, which drops
-                            // every account read so far and returns whatever was added before this
-                            // row.
+                            // A non-numeric IS_SECURE makes int.Parse throw, and the load fails.
                             if (row["IS_SECURE"] != null && row["IS_SECURE"] != DBNull.Value) account.IS_SECURE = int.Parse(row["IS_SECURE"].ToString());
                             accounts.Add(account);
                         }
@@ -131,10 +129,9 @@ namespace migrate
             }
             catch (Exception)
             {
+                // A partial list would make the migration skip the accounts not yet read.
+                throw;
             }
-            // Any failure, including a locked or missing database, is swallowed and the partial
-            // list is returned.
-            return accounts;
         }
 
         /// <summary>
