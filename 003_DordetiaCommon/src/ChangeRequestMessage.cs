@@ -48,8 +48,7 @@ namespace DordetiaCommon
                 {
                     // Four bytes hold the attribute as an Int32, matching BitConverter in Write.
                     allDataLength += 4; // AttributeType
-                    // The path is UTF-16 text plus a delimiter. Write also sends the recursive
-                    // flag as text, four bytes in all.
+                    // The path is UTF-16 text plus a delimiter, and the recursive flag an Int32.
                     allDataLength += Encoding.Unicode.GetByteCount(param.Path) + ProtocolConst.DELIMITER_LEN;
                     allDataLength += 4; // IsRecursive
                 }
@@ -92,14 +91,13 @@ namespace DordetiaCommon
                     byteBuf = BitConverter.GetBytes((int)param.Attribute);
                     memStream.Write(byteBuf, 0, byteBuf.Length);
 
+                    // The recursive flag follows as an Int32 1 or 0, in the order Read takes it.
+                    byteBuf = BitConverter.GetBytes(param.IsRecursive?1:0);
+                    memStream.Write(byteBuf, 0, byteBuf.Length);
+
                     // The path ends with a UTF-16 null, two bytes, which marks where the field
                     // ends.
                     byteBuf = Encoding.Unicode.GetBytes(param.Path + "\0");
-                    memStream.Write(byteBuf, 0, byteBuf.Length);
-
-                    // The recursive flag is sent as the text "1" or "0" ending in a null, which is
-                    // four bytes in all.
-                    byteBuf = Encoding.Unicode.GetBytes((param.IsRecursive?1:0).ToString() + "\0");
                     memStream.Write(byteBuf, 0, byteBuf.Length);
                 }
                 byteBuf = memStream.ToArray();
@@ -123,7 +121,7 @@ namespace DordetiaCommon
                 {
                     ChangeRequestParameter param = new ChangeRequestParameter();
                     // Read takes the attribute first, then a four-byte recursive value, then the
-                    // path. This order differs from Write, where the path comes before the flag.
+                    // path, as Write sends them.
                     param.Attribute = (AttributeType)BitConverter.ToInt32(buf, offset); offset += 4;
                     int isRecursiveBytes = BitConverter.ToInt32(buf, offset);
                     // Only exactly 1 counts as recursive. Any other value reads as false.

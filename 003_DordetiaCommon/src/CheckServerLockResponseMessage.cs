@@ -63,12 +63,12 @@ namespace DordetiaCommon
         {
             get
             {
-                // This counts 1 status byte plus the UTF-16 user name, with no delimiter added.
-                // For example, the name "ab" gives 5. lockUserName must not be null.
+                // This counts the two UTF-8 lines that Write puts out. For example, status 2 and
+                // the name "ab" give 1 + 2 + two newlines. lockUserName must not be null.
                 int length = 0;
 
-                // LockStatus(1byte) + LockUserName
-                length += (1 + Encoding.Unicode.GetByteCount(lockUserName));
+                // LockStatus + LockUserName
+                length += (Encoding.UTF8.GetByteCount(((int)lockStatus).ToString()) + Encoding.UTF8.GetByteCount(lockUserName) + 2 * Environment.NewLine.Length);
 
                 return length;
             }
@@ -149,13 +149,12 @@ namespace DordetiaCommon
             // When the header reports no body, the status and user name are left as they are.
             if (this.header.DataLength > 0)
             {
-                int start = 0;
-                // LockStatus(1byte)
-                lockStatus = (LockStatus)buf[0];
-                // The user name text starts after the single status byte.
-                start += 1;
+                // The status and the user name are the two UTF-8 lines that Write puts out.
+                string[] lines = Encoding.UTF8.GetString(buf).TrimEnd('\0').Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
+                // LockStatus
+                lockStatus = (LockStatus)int.Parse(lines[0]);
                 // LockUserName
-                lockUserName = DecodePathParameter(buf, start);
+                lockUserName = lines[1];
             }
         }
     }

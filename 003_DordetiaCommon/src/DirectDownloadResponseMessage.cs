@@ -34,9 +34,9 @@ namespace DordetiaCommon
         {
             get
             {
-                // The body is a single 8-byte long holding the file size.
+                // The body is a single line holding the file size as decimal text.
                 return 0
-                    + sizeof(long);
+                    + System.Text.Encoding.UTF8.GetByteCount(Size.ToString()) + Environment.NewLine.Length;
             }
         }
 
@@ -77,8 +77,8 @@ namespace DordetiaCommon
         /// </remarks>
         public override void Write(Guid guid)
         {
-            // The map is named by the GUID string. The size is written as decimal text, not as the
-            // 8 raw bytes that Read expects.
+            // The map is named by the GUID string. The size is written as decimal text, which Read
+            // parses back.
             using (var fileStream = System.IO.MemoryMappedFiles.MemoryMappedFile.CreateOrOpen(guid.ToString(), 1000).CreateViewStream())
             using (var writer = new System.IO.StreamWriter(fileStream))
             {
@@ -98,9 +98,8 @@ namespace DordetiaCommon
         {
             if (this.header.DataLength > 0)
             {
-                // This reads 8 bytes in the machine's byte order from offset 0, so buf must hold
-                // at least 8 bytes.
-                Size = BitConverter.ToInt64(buf, 0);
+                // The size is the first UTF-8 line that Write puts out.
+                Size = long.Parse(System.Text.Encoding.UTF8.GetString(buf).TrimEnd('\0').Split(new string[] { Environment.NewLine }, StringSplitOptions.None)[0]);
             }
             
         }

@@ -5,7 +5,7 @@ using System.IO;
 namespace DordetiaCommon
 {
     /// <summary>
-    /// Download response carrying the size in bytes as one 64-bit value. DataLength is 8.
+    /// Download response carrying the size in bytes as one line of decimal text.
     /// </summary>
     public class DownloadResponseMessage : DordetiaMessageResponseBodyBase
     {
@@ -27,7 +27,7 @@ namespace DordetiaCommon
         /// </summary>
         public override int DataLength
         {
-            get { return 8; }
+            get { return System.Text.Encoding.UTF8.GetByteCount(this.Size.ToString()) + Environment.NewLine.Length; }
         }
 
         /// <summary>
@@ -58,8 +58,7 @@ namespace DordetiaCommon
             using (MemoryMappedViewStream stream = memoryMappedFile.CreateViewStream())
             using (StreamWriter streamWriter = new StreamWriter(stream))
             {
-                // Size is written as decimal text, while Read expects eight raw little-endian
-                // bytes.
+                // Size is written as decimal text, which Read parses back.
                 streamWriter.WriteLine(this.Size);
             }
 
@@ -73,8 +72,8 @@ namespace DordetiaCommon
         {
             if (this.header.DataLength > 0)
             {
-                // Takes the first 8 bytes, so buf must hold at least 8 bytes or this throws.
-                this.Size = BitConverter.ToInt64(buf, 0);
+                // The size is the first UTF-8 line that Write puts out.
+                this.Size = long.Parse(System.Text.Encoding.UTF8.GetString(buf).TrimEnd('\0').Split(new string[] { Environment.NewLine }, StringSplitOptions.None)[0]);
             }
         }
     }

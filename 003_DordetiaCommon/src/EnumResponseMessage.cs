@@ -42,10 +42,10 @@ namespace DordetiaCommon
 				int len = 0;
 				foreach (EnumResponseParameter param in this.parameters)
 				{
-					// 属性(4) + ファイルサイズ(8) + 最終更新日時(8)
-					len += DordetiaMessageResponseBodyBase.ATTRIBUTE_LEN + DordetiaMessageResponseBodyBase.FILESIZE_LEN + DordetiaMessageResponseBodyBase.LASTMODIFIEDDATE_LEN;
+					// 属性 + ファイルサイズ + 最終更新日時 の 3 行 (Write と同じ UTF-8 テキスト)
+					len += Encoding.UTF8.GetByteCount(((int)param.Attribute).ToString() + param.FileSize.ToString() + param.LastModified.ToString()) + 3 * Environment.NewLine.Length;
 					// オブジェクトのパス名
-					len += Encoding.Unicode.GetByteCount(param.Path) + ProtocolConst.DELIMITER_LEN;
+					len += Encoding.UTF8.GetByteCount(param.Path) + Environment.NewLine.Length;
 				}
 				return len;
 			}
@@ -104,18 +104,16 @@ namespace DordetiaCommon
 		{
 			if (this.header.DataLength > 0)
 			{
-				// Entries are parsed back to back. Each is 20 bytes plus a NUL-terminated UTF-16
-				// path.
+				// Entries are parsed back to back. Each is the four UTF-8 lines that Write puts out.
+				string[] lines = Encoding.UTF8.GetString(buf).TrimEnd('\0').Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
 				int ptr = 0;
 				do
 				{
 
-					AttributeType attr;
-					long size;
-					DateTime lastModified;
-					string path;
-
-					this.DecodePathParameter(buf, ptr, out attr, out size, out lastModified, out path);
+					AttributeType attr = (AttributeType)int.Parse(lines[ptr]);
+					long size = long.Parse(lines[ptr + 1]);
+					DateTime lastModified = DateTime.Parse(lines[ptr + 2]);
+					string path = lines[ptr + 3];
 
 					EnumResponseParameter param = new EnumResponseParameter();
 					param.Attribute = attr;
@@ -125,10 +123,10 @@ namespace DordetiaCommon
 					// This appends to the existing list. Call Read on a fresh instance.
 					this.parameters.Add(param);
 
-					// Advance by exactly the encoded size. The path is taken to the first NUL, so
-					// this offset stays aligned with the next entry.
-					ptr += DordetiaMessageResponseBodyBase.ATTRIBUTE_LEN + DordetiaMessageResponseBodyBase.FILESIZE_LEN + DordetiaMessageResponseBodyBase.LASTMODIFIEDDATE_LEN + Encoding.Unicode.GetByteCount(path) + ProtocolConst.DELIMITER_LEN;
-				} while (ptr < buf.Length);
+					// Advance by the four lines. The last newline leaves one empty line after the
+					// entries.
+					ptr += 4;
+				} while (ptr < lines.Length - 1);
 			}
 			return;
 		}

@@ -5,8 +5,7 @@ using System.IO;
 namespace DordetiaCommon
 {
     /// <summary>
-    /// Folder status response carrying four 64-bit counters and a delimiter, so DataLength is 32 +
-    /// DELIMITER_LEN.
+    /// Folder status response carrying four 64-bit counters, one line of decimal text each.
     /// </summary>
     public class FolderStatusResponseMessage : DordetiaMessageResponseBodyBase
     {
@@ -33,7 +32,11 @@ namespace DordetiaCommon
         /// </summary>
         public override int DataLength
         {
-            get { return 32 + ProtocolConst.DELIMITER_LEN; }
+            get
+            {
+                return System.Text.Encoding.UTF8.GetByteCount(this.parameter.VirtualFileSize.ToString() + this.parameter.VirtualFileCount.ToString()
+                    + this.parameter.VirtualCabinetCount.ToString() + this.parameter.VirtualFolderCount.ToString()) + 4 * Environment.NewLine.Length;
+            }
         }
 
         /// <summary>
@@ -89,15 +92,16 @@ namespace DordetiaCommon
         {
             if (this.header.DataLength > 0)
             {
+                string[] lines = System.Text.Encoding.UTF8.GetString(buf).TrimEnd('\0').Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
                 int offset = 0;
 
                 do
                 {
-                    // Each record is four Int64 values, 32 bytes, followed by a delimiter.
-                    long virtualFileSize = BitConverter.ToInt64(buf, offset); offset += 8;
-                    long virtualFileCount = BitConverter.ToInt64(buf, offset); offset += 8;
-                    long virtualCabinetCount = BitConverter.ToInt64(buf, offset); offset += 8;
-                    long virtualFolderCount = BitConverter.ToInt64(buf, offset); offset += 8;
+                    // Each record is four lines of decimal text, as Write puts them out.
+                    long virtualFileSize = long.Parse(lines[offset]); offset += 1;
+                    long virtualFileCount = long.Parse(lines[offset]); offset += 1;
+                    long virtualCabinetCount = long.Parse(lines[offset]); offset += 1;
+                    long virtualFolderCount = long.Parse(lines[offset]); offset += 1;
 
                     FolderStatusResponseParameter param
                         = new FolderStatusResponseParameter(virtualFileSize,
@@ -106,12 +110,9 @@ namespace DordetiaCommon
                                                             virtualFolderCount);
                     // When there are several records, only the last one is kept.
                     this.parameter = param;
-
-                    // Moves past the delimiter after the four counters. A shorter buffer throws on
-                    // ToInt64.
-                    offset += ProtocolConst.DELIMITER_LEN;
                 }
-                while (offset < buf.Length);
+                // The last newline leaves one empty line after the records.
+                while (offset < lines.Length - 1);
 
             }
         }

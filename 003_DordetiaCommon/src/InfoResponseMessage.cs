@@ -43,10 +43,10 @@ namespace DordetiaCommon
 				int len = 0;
 				foreach (InfoResponseParameter param in this.parameters)
 				{
-					// オブジェクト属性(4) + ファイルサイズ(8) + 更新年月日(8)
-					len += DordetiaMessageResponseBodyBase.ATTRIBUTE_LEN + DordetiaMessageResponseBodyBase.FILESIZE_LEN + DordetiaMessageResponseBodyBase.LASTMODIFIEDDATE_LEN;
+					// オブジェクト属性 + ファイルサイズ + 更新年月日 の 3 行 (Write と同じ UTF-8 テキスト)
+					len += Encoding.UTF8.GetByteCount(((int)param.Attribute).ToString() + param.FileSize.ToString() + param.LastModified.ToString()) + 3 * Environment.NewLine.Length;
 					// オブジェクトのパス名
-					len += Encoding.Unicode.GetByteCount(param.Path) + ProtocolConst.DELIMITER_LEN;
+					len += Encoding.UTF8.GetByteCount(param.Path) + Environment.NewLine.Length;
 				}
 				return len;
 			}
@@ -106,17 +106,14 @@ namespace DordetiaCommon
 			{
 				// ptr walks entry by entry. The do/while parses at least one entry once DataLength
 				// is positive.
+				string[] lines = Encoding.UTF8.GetString(buf).TrimEnd('\0').Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
 				int ptr = 0;
 				do
 				{
-					AttributeType attr;
-					long size;
-					DateTime lastModified;
-					string path;
-
-					// The path is decoded up to its first NUL, searching from after the 20-byte
-					// prefix.
-					this.DecodePathParameter(buf, ptr, out attr, out size, out lastModified, out path);
+					AttributeType attr = (AttributeType)int.Parse(lines[ptr]);
+					long size = long.Parse(lines[ptr + 1]);
+					DateTime lastModified = DateTime.Parse(lines[ptr + 2]);
+					string path = lines[ptr + 3];
 
 					InfoResponseParameter param = new InfoResponseParameter();
 					param.Attribute = attr;
@@ -126,11 +123,10 @@ namespace DordetiaCommon
 					// Entries are appended, so reading twice into one instance duplicates them.
 					this.parameters.Add(param);
 
-					// The next entry starts after 20 bytes + the path bytes + 2 for the NUL. This
-					// must match EncodePathParameter's layout exactly, or later entries are
-					// misread.
-					ptr += DordetiaMessageResponseBodyBase.ATTRIBUTE_LEN + DordetiaMessageResponseBodyBase.FILESIZE_LEN + DordetiaMessageResponseBodyBase.LASTMODIFIEDDATE_LEN + Encoding.Unicode.GetByteCount(path) + ProtocolConst.DELIMITER_LEN;
-				} while (ptr < buf.Length);
+					// The next entry starts four lines on, as Write puts them out. The last newline
+					// leaves one empty line after the entries.
+					ptr += 4;
+				} while (ptr < lines.Length - 1);
 			}
 			return;
 		}

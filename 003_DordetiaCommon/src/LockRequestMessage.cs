@@ -53,11 +53,8 @@ namespace DordetiaCommon
 
                 foreach (var parameter in parameters)
                 {
-                    // This reserves 16 bytes per entry, the same width as GUID_LEN, but Write
-                    // sends only the path.
-                    length += 16;
-
-                    // For example, the path "ab" adds 16 + 4 + DELIMITER_LEN bytes.
+                    // Write sends only the path. For example, the path "ab" adds 4 + DELIMITER_LEN
+                    // bytes.
                     length += Encoding.Unicode.GetByteCount(parameter.Path) + ProtocolConst.DELIMITER_LEN;
                 }
 

@@ -96,17 +96,17 @@ namespace DordetiaCommon
         {
             get
             {
-                // The seven fields are summed as UTF-16 bytes plus a delimiter each. For a URI of
-                // 3 characters and six empty cookie fields, that is 6 + 7 × DELIMITER_LEN bytes. A
-                // null field makes GetByteCount throw.
+                // The seven fields are summed as the UTF-8 lines that Write puts out. For a URI of
+                // 3 characters and six empty cookie fields, that is 3 bytes + 7 newlines. A null
+                // field makes GetByteCount throw.
                 return 0
-                       + Encoding.Unicode.GetByteCount(this.uri) + ProtocolConst.DELIMITER_LEN
-                       + Encoding.Unicode.GetByteCount(this.CookieName) + ProtocolConst.DELIMITER_LEN
-                       + Encoding.Unicode.GetByteCount(this.cookieValue) + ProtocolConst.DELIMITER_LEN
-                       + Encoding.Unicode.GetByteCount(this.cookieDomain) + ProtocolConst.DELIMITER_LEN
-                       + Encoding.Unicode.GetByteCount(this.cookiePath) + ProtocolConst.DELIMITER_LEN
-                       + Encoding.Unicode.GetByteCount(this.cookieSecure) + ProtocolConst.DELIMITER_LEN
-                       + Encoding.Unicode.GetByteCount(this.cookieExpires) + ProtocolConst.DELIMITER_LEN;
+                       + Encoding.UTF8.GetByteCount(this.uri) + Environment.NewLine.Length
+                       + Encoding.UTF8.GetByteCount(this.CookieName) + Environment.NewLine.Length
+                       + Encoding.UTF8.GetByteCount(this.cookieValue) + Environment.NewLine.Length
+                       + Encoding.UTF8.GetByteCount(this.cookieDomain) + Environment.NewLine.Length
+                       + Encoding.UTF8.GetByteCount(this.cookiePath) + Environment.NewLine.Length
+                       + Encoding.UTF8.GetByteCount(this.cookieSecure) + Environment.NewLine.Length
+                       + Encoding.UTF8.GetByteCount(this.cookieExpires) + Environment.NewLine.Length;
             }
         }
 
@@ -159,7 +159,7 @@ namespace DordetiaCommon
             using (StreamWriter streamWriter = new StreamWriter(stream))
             {
                 // Fields are written one per line in UTF-8, as StreamWriter does by default. Read
-                // instead walks null-ended UTF-16 fields, so the order here must match Read.
+                // takes the lines back in this order.
                 streamWriter.WriteLine(this.uri);
                 streamWriter.WriteLine(this.cookieName);
                 streamWriter.WriteLine(this.cookieValue);
@@ -180,18 +180,16 @@ namespace DordetiaCommon
             // When the header length is zero, every field keeps its previous value.
             if (this.header.DataLength > 0)
             {
-                int offset = 0;
-                // Each step decodes one field, then moves past its UTF-16 bytes and delimiter to
-                // the start of the next. The order must match Write and DataLength.
-                this.uri = DecodePathParameter(buf, offset); offset += Encoding.Unicode.GetByteCount(this.uri) + ProtocolConst.DELIMITER_LEN;
-                this.cookieName = DecodePathParameter(buf, offset); offset += Encoding.Unicode.GetByteCount(this.cookieName) + ProtocolConst.DELIMITER_LEN;
-                this.cookieValue = DecodePathParameter(buf, offset); offset += Encoding.Unicode.GetByteCount(this.cookieValue) + ProtocolConst.DELIMITER_LEN;
-                this.cookieDomain = DecodePathParameter(buf, offset); offset += Encoding.Unicode.GetByteCount(this.cookieDomain) + ProtocolConst.DELIMITER_LEN;
-                this.cookiePath = DecodePathParameter(buf, offset); offset += Encoding.Unicode.GetByteCount(this.cookiePath) + ProtocolConst.DELIMITER_LEN;
-                this.cookieSecure = DecodePathParameter(buf, offset); offset += Encoding.Unicode.GetByteCount(this.cookieSecure) + ProtocolConst.DELIMITER_LEN;
-                // This last offset step keeps the pattern the same, but the value is not used
-                // after this.
-                this.cookieExpires = DecodePathParameter(buf, offset); offset += Encoding.Unicode.GetByteCount(this.cookieExpires) + ProtocolConst.DELIMITER_LEN;
+                // The fields are the UTF-8 lines that Write puts out, in the same order. The map
+                // is padded with NULs after the last line.
+                string[] lines = Encoding.UTF8.GetString(buf).TrimEnd('\0').Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
+                this.uri = lines[0];
+                this.cookieName = lines[1];
+                this.cookieValue = lines[2];
+                this.cookieDomain = lines[3];
+                this.cookiePath = lines[4];
+                this.cookieSecure = lines[5];
+                this.cookieExpires = lines[6];
             }
         }
     }

@@ -137,17 +137,17 @@ namespace DordetiaCommon
             {
                 int length = 0;
 
-                // Each field counts its UTF-16 byte length plus one delimiter. For example, "ab"
-                // takes 4 bytes plus DELIMITER_LEN. GetByteCount throws on null, so every field
-                // must be non-null before this runs. The default constructor sets them all to
-                // empty.
-                length += Encoding.Unicode.GetByteCount(this.uri) + ProtocolConst.DELIMITER_LEN;
-                length += Encoding.Unicode.GetByteCount(this.CookieName) + ProtocolConst.DELIMITER_LEN;
-                length += Encoding.Unicode.GetByteCount(this.cookieValue) + ProtocolConst.DELIMITER_LEN;
-                length += Encoding.Unicode.GetByteCount(this.cookieDomain) + ProtocolConst.DELIMITER_LEN;
-                length += Encoding.Unicode.GetByteCount(this.cookiePath) + ProtocolConst.DELIMITER_LEN;
-                length += Encoding.Unicode.GetByteCount(this.cookieSecure) + ProtocolConst.DELIMITER_LEN;
-                length += Encoding.Unicode.GetByteCount(this.cookieExpires) + ProtocolConst.DELIMITER_LEN;
+                // Each field counts its UTF-8 byte length plus one newline, as Write puts it out.
+                // For example, "ab" takes 2 bytes plus the newline. GetByteCount throws on null,
+                // so every field must be non-null before this runs. The default constructor sets
+                // them all to empty.
+                length += Encoding.UTF8.GetByteCount(this.uri) + Environment.NewLine.Length;
+                length += Encoding.UTF8.GetByteCount(this.CookieName) + Environment.NewLine.Length;
+                length += Encoding.UTF8.GetByteCount(this.cookieValue) + Environment.NewLine.Length;
+                length += Encoding.UTF8.GetByteCount(this.cookieDomain) + Environment.NewLine.Length;
+                length += Encoding.UTF8.GetByteCount(this.cookiePath) + Environment.NewLine.Length;
+                length += Encoding.UTF8.GetByteCount(this.cookieSecure) + Environment.NewLine.Length;
+                length += Encoding.UTF8.GetByteCount(this.cookieExpires) + Environment.NewLine.Length;
 
                 return length;
             }
@@ -241,7 +241,7 @@ namespace DordetiaCommon
             using (var writer = new StreamWriter(fileStream))
             {
                 // StreamWriter writes one text line per field, in UTF-8 by default. The reader has
-                // to take the lines in exactly this order.
+                // to take the lines in exactly this order, as Read does.
                 writer.WriteLine(this.uri);
                 writer.WriteLine(this.cookieName);
                 writer.WriteLine(this.cookieValue);
@@ -265,30 +265,16 @@ namespace DordetiaCommon
             // When the header reports no body, the fields keep their current values.
             if (this.header.DataLength > 0)
             {
-                int start = 0;
-
-                // Each field starts right after the previous one's UTF-16 bytes and delimiter. If
-                // the order changes here, it must change the same way on the sending side.
-                this.uri = this.DecodePathParameter(buf, start);
-                start += Encoding.Unicode.GetByteCount(this.uri) + ProtocolConst.DELIMITER_LEN;
-                
-                this.cookieName = this.DecodePathParameter(buf, start);
-                start += Encoding.Unicode.GetByteCount(this.cookieName) + ProtocolConst.DELIMITER_LEN;
-                
-                this.cookieValue = this.DecodePathParameter(buf, start);
-                start += Encoding.Unicode.GetByteCount(this.cookieValue) + ProtocolConst.DELIMITER_LEN;
-
-                this.cookieDomain = this.DecodePathParameter(buf, start);
-                start += Encoding.Unicode.GetByteCount(this.cookieDomain) + ProtocolConst.DELIMITER_LEN;
-
-                this.cookiePath = this.DecodePathParameter(buf, start);
-                start += Encoding.Unicode.GetByteCount(this.cookiePath) + ProtocolConst.DELIMITER_LEN;
-
-                this.cookieSecure = this.DecodePathParameter(buf, start);
-                start += Encoding.Unicode.GetByteCount(this.cookieSecure) + ProtocolConst.DELIMITER_LEN;
-
-                this.cookieExpires = this.DecodePathParameter(buf, start);
-                start += Encoding.Unicode.GetByteCount(this.cookieExpires) + ProtocolConst.DELIMITER_LEN;
+                // The fields are the UTF-8 lines that Write puts out, in the same order. The map
+                // is padded with NULs after the last line.
+                string[] lines = Encoding.UTF8.GetString(buf).TrimEnd('\0').Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
+                this.uri = lines[0];
+                this.cookieName = lines[1];
+                this.cookieValue = lines[2];
+                this.cookieDomain = lines[3];
+                this.cookiePath = lines[4];
+                this.cookieSecure = lines[5];
+                this.cookieExpires = lines[6];
             }
         }
     }

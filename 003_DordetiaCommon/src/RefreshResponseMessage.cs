@@ -54,12 +54,11 @@ namespace DordetiaCommon
 
                 foreach (var parameter in this.parameters)
                 {
-                    // Each entry has a 20-byte fixed part: a 4-byte attribute, an 8-byte size and
-                    // an 8-byte FILETIME. This matches the layout of the four-argument
-                    // EncodePathParameter in the request base class.
-                    length += 20;
-                    // For example, the path "x" gives 20 + 2 + DELIMITER_LEN bytes.
-                    length += Encoding.Unicode.GetByteCount(parameter.Path) + ProtocolConst.DELIMITER_LEN;
+                    // Each entry is the four UTF-8 lines that Write puts out: the attribute as an
+                    // int, the size, the last-modified time and the path.
+                    length += Encoding.UTF8.GetByteCount(((int)parameter.Attribute).ToString() + parameter.FileSize.ToString() + parameter.LastModified.ToString()) + 3 * Environment.NewLine.Length;
+                    // For example, the path "x" gives 1 byte and a newline.
+                    length += Encoding.UTF8.GetByteCount(parameter.Path) + Environment.NewLine.Length;
                 }
 
                 return length;
@@ -116,7 +115,7 @@ namespace DordetiaCommon
             using (var writer = new StreamWriter(fileStream))
             {
                 // Each entry becomes four text lines: attribute as an int, size, last-modified,
-                // then path. The reader must take them four at a time.
+                // then path. Read takes them four at a time.
                 foreach (var _parameter in this.parameters)
                 {
                     writer.WriteLine(
@@ -138,28 +137,24 @@ namespace DordetiaCommon
         /// </summary>
         /// <param name="buf">Bodyから読まれたデータ</param>
         /// <remarks>
-        /// 数バイトのバイナリデータ(レスポンスボディ)を本クラスのメンバーに設定します。
+        /// 共有メモリのテキスト(レスポンスボディ)を本クラスのメンバーに設定します。
         /// </remarks>
         public override void Read(byte[] buf)
         {
                 // When the header reports no body, nothing is added to the list.
                 if (header.DataLength > 0)
                 {
+                    string[] lines = Encoding.UTF8.GetString(buf).TrimEnd('\0').Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
                     int start = 0;
 
                     // The loop body always runs at least once, so a non-empty header needs a
                     // buffer holding at least one full entry.
                     do
                     {
-                        AttributeType attribute;
-                        long filesize;
-                        DateTime lastModified;
-                        string path;
-                        this.DecodePathParameter(buf, start,
-                            out attribute,
-                            out filesize,
-                            out lastModified,
-                            out path);
+                        AttributeType attribute = (AttributeType)int.Parse(lines[start]);
+                        long filesize = long.Parse(lines[start + 1]);
+                        DateTime lastModified = DateTime.Parse(lines[start + 2]);
+                        string path = lines[start + 3];
 
                         RefreshResponseParameter parameter = new RefreshResponseParameter();
                         parameter.Attribute = attribute;
@@ -170,13 +165,10 @@ namespace DordetiaCommon
                         // Entries are appended, so reading twice into the same instance duplicates
                         // them.
                         this.parameters.Add(parameter);
-                        // The next entry starts after the 20-byte fixed part, the UTF-16 path and
-                        // its delimiter. The loop ends once this offset reaches the end of the
-                        // buffer.
-                        start += 20 +
-                            Encoding.Unicode.GetByteCount(path) +
-                            ProtocolConst.DELIMITER_LEN;
-                    } while (start < buf.Length);
+                        // The next entry starts four lines on. The loop ends at the empty line that
+                        // the last newline leaves.
+                        start += 4;
+                    } while (start < lines.Length - 1);
                 }
         }
     }

@@ -54,10 +54,8 @@ namespace DordetiaCommon
 
                 foreach (var parameter in parameters)
                 {
-                    // GUID_LEN reserves 16 bytes per entry, but Write sends only the path.
-                    length += (int)DordetiaMessageRequestBodyBase.GUID_LEN;
-
-                    // For example, the path "ab" adds 16 + 4 + DELIMITER_LEN bytes.
+                    // Write sends only the path. For example, the path "ab" adds 4 + DELIMITER_LEN
+                    // bytes.
                     length += Encoding.Unicode.GetByteCount(parameter.Path) + ProtocolConst.DELIMITER_LEN;
                 }
 
