@@ -150,7 +150,7 @@ public class DordetiaShellFolderImpl : IShellFolder2, IPersistFolder2
         }
     }
 
-    public int GetDetailsEx(IntPtr pidl, PROPERTYKEY pscid, out object pv)
+    public int GetDetailsEx(IntPtr pidl, ref PROPERTYKEY pscid, out object pv)
     {
         pv = null;
         return WinError.MAKE_HRESULT(0x80004001, 0, 0);

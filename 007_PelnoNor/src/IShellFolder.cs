@@ -147,7 +147,7 @@ namespace PelnoNor
         int GetDefaultColumnState(uint iColumn, out SHCOLSTATEF pcsFlags);
 
         [PreserveSig()]
-        int GetDetailsEx(IntPtr pidl, PROPERTYKEY pscid, out object pv);
+        int GetDetailsEx(IntPtr pidl, ref PROPERTYKEY pscid, out object pv);
 
         /// <summary>
         /// Returning a failure for a column past the last one tells the shell there are no more
