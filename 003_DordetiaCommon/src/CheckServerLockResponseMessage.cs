@@ -150,7 +150,7 @@ namespace DordetiaCommon
             if (this.header.DataLength > 0)
             {
                 // The status and the user name are the two UTF-8 lines that Write puts out.
-                string[] lines = Encoding.UTF8.GetString(buf).TrimEnd('\0').Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
+                string[] lines = DecodeLines(buf);
                 // LockStatus
                 lockStatus = (LockStatus)int.Parse(lines[0]);
                 // LockUserName

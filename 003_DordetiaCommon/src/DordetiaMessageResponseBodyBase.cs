@@ -180,6 +180,15 @@ namespace DordetiaCommon
 			return wkStr.Substring(0, wkStr.IndexOf('\0'));
 		}
 
+		/// <summary>Write が共有メモリに書いた UTF-8 の行を返却します。</summary>
+		/// <param name="bytes">共有メモリの内容</param>
+		/// <returns>行の配列 (最後の改行の後に空の行が 1 つ付く)</returns>
+		protected string[] DecodeLines(byte[] bytes)
+		{
+			// The map is padded with NULs after the last line.
+			return Encoding.UTF8.GetString(bytes).TrimEnd('\0').Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
+		}
+
 		/// <summary>応答情報部分を連結したバイトバッファから応答情報部分を分解して返却します。</summary>
 		/// <param name="bytes">変換元のバイトバッファ</param>
 		/// <param name="type">属性区分</param>

@@ -73,7 +73,7 @@ namespace DordetiaCommon
             if (this.header.DataLength > 0)
             {
                 // The size is the first UTF-8 line that Write puts out.
-                this.Size = long.Parse(System.Text.Encoding.UTF8.GetString(buf).TrimEnd('\0').Split(new string[] { Environment.NewLine }, StringSplitOptions.None)[0]);
+                this.Size = long.Parse(DecodeLines(buf)[0]);
             }
         }
     }

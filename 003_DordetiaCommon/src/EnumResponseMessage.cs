@@ -105,7 +105,7 @@ namespace DordetiaCommon
 			if (this.header.DataLength > 0)
 			{
 				// Entries are parsed back to back. Each is the four UTF-8 lines that Write puts out.
-				string[] lines = Encoding.UTF8.GetString(buf).TrimEnd('\0').Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
+				string[] lines = DecodeLines(buf);
 				int ptr = 0;
 				do
 				{

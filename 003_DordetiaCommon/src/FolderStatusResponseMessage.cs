@@ -92,7 +92,7 @@ namespace DordetiaCommon
         {
             if (this.header.DataLength > 0)
             {
-                string[] lines = System.Text.Encoding.UTF8.GetString(buf).TrimEnd('\0').Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
+                string[] lines = DecodeLines(buf);
                 int offset = 0;
 
                 do

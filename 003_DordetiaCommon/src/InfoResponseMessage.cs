@@ -106,7 +106,7 @@ namespace DordetiaCommon
 			{
 				// ptr walks entry by entry. The do/while parses at least one entry once DataLength
 				// is positive.
-				string[] lines = Encoding.UTF8.GetString(buf).TrimEnd('\0').Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
+				string[] lines = DecodeLines(buf);
 				int ptr = 0;
 				do
 				{

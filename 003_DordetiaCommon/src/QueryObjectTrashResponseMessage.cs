@@ -180,9 +180,8 @@ namespace DordetiaCommon
             // When the header length is zero, every field keeps its previous value.
             if (this.header.DataLength > 0)
             {
-                // The fields are the UTF-8 lines that Write puts out, in the same order. The map
-                // is padded with NULs after the last line.
-                string[] lines = Encoding.UTF8.GetString(buf).TrimEnd('\0').Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
+                // The fields are the UTF-8 lines that Write puts out, in the same order.
+                string[] lines = DecodeLines(buf);
                 this.uri = lines[0];
                 this.cookieName = lines[1];
                 this.cookieValue = lines[2];

@@ -144,7 +144,7 @@ namespace DordetiaCommon
                 // When the header reports no body, nothing is added to the list.
                 if (header.DataLength > 0)
                 {
-                    string[] lines = Encoding.UTF8.GetString(buf).TrimEnd('\0').Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
+                    string[] lines = DecodeLines(buf);
                     int start = 0;
 
                     // The loop body always runs at least once, so a non-empty header needs a
